@@ -1,0 +1,8 @@
+namespace ValteMex.SEUM.Common
+{
+	public enum LicensedModule
+	{
+		BusinessLayer,
+		Website
+	}
+}

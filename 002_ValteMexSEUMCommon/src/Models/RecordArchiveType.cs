@@ -1,0 +1,9 @@
+namespace ValteMex.SEUM.Common.Models
+{
+    public enum RecordArchiveType
+    {
+        Detail,
+        Hourly,
+        Daily
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValteMex.SEUM.Common.Player
+{
+    public enum RunStatus {
+        Unknown,
+        Successful,
+        Failed
+    }
+}

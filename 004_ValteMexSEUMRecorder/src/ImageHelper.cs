@@ -1,0 +1,57 @@
+using ValteMex.SEUM.Common.Helpers;
+
+namespace ValteMex.SEUM.Recorder
+{
+    /// <summary>
+    /// Maps a polling status to an icon list index or a step image name; unlisted values fall back
+    /// to unknown.
+    /// </summary>
+    public class ImageHelper
+    {
+        /// <summary>
+        /// Index order: 0 unknown, 1 warning, 2 success, 3 failure; Failure and Error share one
+        /// icon.
+        /// </summary>
+        public static int GetStatusImageIndex(PollingStatus polingStatus)
+        {
+            switch(polingStatus)
+            {
+                case PollingStatus.Unknown: //Unknown
+                case PollingStatus.None: //Unknown
+                    return 0;
+                case PollingStatus.Warning: //Warning
+                    return 1;
+                case PollingStatus.Success://Success
+                    return 2;
+                case PollingStatus.Failure: //Failure
+                case PollingStatus.Error: //Failure
+                    return 3;
+
+                default:
+                    return 0;
+            }
+        }
+
+        /// <summary>
+        /// Returns an image key name, not a number, despite the method name.
+        /// </summary>
+        public static string GetStepImageIndex(PollingStatus polingStatus)
+        {
+            switch (polingStatus)
+            {
+                case PollingStatus.Unknown: //Unknown
+                case PollingStatus.None: //Unknown
+                    return "step_unknown";
+                case PollingStatus.Warning: //Warning
+                    return "step_warning";
+                case PollingStatus.Success: //Success
+                    return "step_OK";
+                case PollingStatus.Failure: //Failure
+                case PollingStatus.Error: //Failure
+                    return "step_critical";
+                default:
+                    return "step_unknown";
+            }
+        }
+    }
+}
