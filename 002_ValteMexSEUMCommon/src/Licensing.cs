@@ -14,7 +14,7 @@ namespace ValteMex.SEUM.Common
 		/// </summary>
 		private const long CacheTimeoutInSeconds = 2 * 60;
 		private readonly object _syncRoot = new object();
-		private readonly LicenseManager _manager;
+		private readonly ValteMex.Licensing.Framework.LicenseManager _manager;
 
 		private DateTime _licenseLoadTime = DateTime.MinValue;
 		private IProductLicense _cachedLicense = null;
@@ -29,7 +29,7 @@ namespace ValteMex.SEUM.Common
 		{
 			try
 			{
-				_manager = new LicenseManager();
+				_manager = new ValteMex.Licensing.Framework.LicenseManager();
 			}
 			catch (Exception e)
 			{

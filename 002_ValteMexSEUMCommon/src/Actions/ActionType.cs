@@ -19,6 +19,7 @@ namespace ValteMex.SEUM.Common.Actions
         Authenticate,
         FileDownload,
         CloseWindow,
-        FileUpload
+        FileUpload,
+        Screenshot
     }
 }

@@ -25,6 +25,7 @@ namespace ValteMex.SEUM.Common.Element
         TextField,
         PasswordField,
         Unknown,
-        Any
+        Any,
+        Option
     }
 }
