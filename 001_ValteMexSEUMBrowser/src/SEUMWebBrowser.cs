@@ -17,6 +17,7 @@ using ValteMex.SEUM.Common;
 using ValteMex.SEUM.Common.Actions;
 using ValteMex.SEUM.Common.Element;
 using ValteMex.SEUM.Common.Native;
+using AuthenticateEventArgs = ValteMex.SEUM.Browser.Events.AuthenticateEventArgs;
 
 namespace ValteMex.SEUM.Browser
 {
@@ -592,8 +593,8 @@ namespace ValteMex.SEUM.Browser
             // Only these element types get their inner HTML captured in the identification.
             var getUpdatedSourceCodeElements = new[]
                 {
-                    ElementType.A, ElementType.BUTTON, ElementType.DIV, ElementType.LI,
-                    ElementType.LABEL, ElementType.SPAN, ElementType.SELECT, ElementType.OPTION
+                    ElementType.Link, ElementType.Button, ElementType.Div, ElementType.ListItem,
+                    ElementType.Label, ElementType.Span, ElementType.SelectList, ElementType.Option
                 };
 
 
@@ -608,7 +609,7 @@ namespace ValteMex.SEUM.Browser
                 identification.Attributes.AddRange(GetElementAttributes(element));
                 // For checkboxes and radios the "value" attribute is removed, so the
                 // identification does not depend on that value.
-                if (identification.ElementType == ElementType.CHECKBOX || identification.ElementType == ElementType.RADIO)
+                if (identification.ElementType == ElementType.Checkbox || identification.ElementType == ElementType.RadioButton)
                 {
                     var valueAttribute =
                         identification.Attributes.FirstOrDefault(a => a.Name.Equals("value", StringComparison.OrdinalIgnoreCase));
@@ -739,7 +740,7 @@ namespace ValteMex.SEUM.Browser
                     var attributes = GetElementAttributes(e);
 
                     // fix input elements - necessary in case input element is empty
-                    if (identification.ElementType == ElementType.CHECKBOX || identification.ElementType == ElementType.RADIO)
+                    if (identification.ElementType == ElementType.Checkbox || identification.ElementType == ElementType.RadioButton)
                     {
                         // Checkbox and radio values were also dropped from the identification, so
                         // they are excluded here as well. Otherwise the attribute counts would

@@ -5,7 +5,7 @@ using ValteMex.SEUM.Common;
 using ValteMex.SEUM.Common.Actions;
 using ValteMex.SEUM.Common.Element;
 using csExWB;
-using EventArgs=ValteMex.SEUM.Common.EventArgs;
+using AuthenticateEventArgs = ValteMex.SEUM.Browser.Events.AuthenticateEventArgs;
 
 namespace ValteMex.SEUM.Browser.EventProcessors
 {

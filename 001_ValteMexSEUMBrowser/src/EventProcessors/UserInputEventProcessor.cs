@@ -997,12 +997,9 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
                 switch (elementIdentification.ElementType)
                 {
-                    case ElementType.Anchor:
+                    case ElementType.Link:
                         {
                             OnActionPerformed(new ActionDoubleClick(elementIdentification));
-                            // The as-cast to IHTMLInputFileElement yields null for an anchor, so
-                            // null is what gets passed here.
-                            parentProcessor.NotifyFileUploadRequested(element as IHTMLInputFileElement);
                             break;
                         }
                 }
@@ -1020,8 +1017,8 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
                 switch (elementIdentification.ElementType)
                 {
-                    case ElementType.CheckBox:
-                    case ElementType.File:
+                    case ElementType.Checkbox:
+                    case ElementType.FileUploadField:
                         var inputEl = element as IHTMLInputElement;
                         if (inputEl == null)
                         {
@@ -1030,19 +1027,19 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
                         switch (elementIdentification.ElementType)
                         {
-                            case ElementType.CheckBox:
+                            case ElementType.Checkbox:
                                 actionToPerform = new ActionCheckbox(elementIdentification, inputEl.@checked);
                                 shouldRecordEvent = true;
                                 break; 
-                            case ElementType.File:
+                            case ElementType.FileUploadField:
                                 actionToPerform = new ActionClick(elementIdentification);
                                 shouldRecordEvent = true;
+                                parentProcessor.NotifyFileUploadRequested(element as IHTMLInputFileElement);
                                 break;
                         }
                         break;
-                    case ElementType.Anchor:
+                    case ElementType.Link:
                         OnActionPerformed(new ActionClick(elementIdentification));
-                        parentProcessor.NotifyFileUploadRequested(element as IHTMLInputFileElement);
                         break;
                 }
             }

@@ -138,6 +138,9 @@ namespace ValteMex.SEUM.Common.Element
                         case "select":
                             type = ElementType.SelectList;
                             break;
+                        case "option":
+                            type = ElementType.Option;
+                            break;
                         case "span":
                             type = ElementType.Span;
                             break;
