@@ -71,15 +71,39 @@ namespace ValteMex.Orion.Common
 
         public void ApplyClientBehavior(OperationDescription description, System.ServiceModel.Dispatcher.ClientOperation proxy)
         {
+            var copy = MonoDescription(description);
+            if (copy != null)
+                ((IOperationBehavior)copy.Behaviors.Find<DataContractSerializerOperationBehavior>()).ApplyClientBehavior(copy, proxy);
             UseNetDataContractSerializer(description);
         }
 
         public void ApplyDispatchBehavior(OperationDescription description, System.ServiceModel.Dispatcher.DispatchOperation dispatch)
         {
+            var copy = MonoDescription(description);
+            if (copy != null)
+                ((IOperationBehavior)copy.Behaviors.Find<DataContractSerializerOperationBehavior>()).ApplyDispatchBehavior(copy, dispatch);
             UseNetDataContractSerializer(description);
         }
 
         public void Validate(OperationDescription description) { }
+
+        // Mono describes an operation without a DataContractSerializerOperationBehavior, and its
+        // formatter takes the serializer from the behaviours of the description it is built from,
+        // which can't change while they are being applied: there the formatter is built from a copy
+        // of the description that carries the NetDataContractSerializer. Null elsewhere.
+        private static OperationDescription MonoDescription(OperationDescription description)
+        {
+            if (description.Behaviors.Find<DataContractSerializerOperationBehavior>() != null)
+                return null;
+            var copy = new OperationDescription(description.Name, description.DeclaringContract)
+            {
+                SyncMethod = description.SyncMethod, BeginMethod = description.BeginMethod, EndMethod = description.EndMethod
+            };
+            foreach (var message in description.Messages)
+                copy.Messages.Add(message);
+            copy.Behaviors.Add(new NetDataContractOperationBehavior(copy));
+            return copy;
+        }
 
         private static void UseNetDataContractSerializer(OperationDescription description)
         {
