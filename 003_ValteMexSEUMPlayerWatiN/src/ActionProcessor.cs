@@ -1087,7 +1087,7 @@ namespace ValteMex.SEUM.Player.WatiN
             {
                 switch (action.FileNameRelation)
                 {
-                    case FileAttributeRelation.Equal:
+                    case FileAttributeRelation.Equals:
                         fileNameVerificationPassed = LastFileDownloadDescription.FileName.Equals(action.FileName, StringComparison.OrdinalIgnoreCase);
                         fileNameVerificationFailedMessage = "is not equal to";
                         break;
@@ -1116,27 +1116,27 @@ namespace ValteMex.SEUM.Player.WatiN
             {
                 switch (action.FileSizeRelation)
                 {
-                    case FileAttributeRelation.Equal:
+                    case FileAttributeRelation.Equals:
                         fileSizeVerificationPassed = LastFileDownloadDescription.FileSize == action.FileSize;
                         fileSizeVerificationFailedMessage = "is not equal to";
                         break;
 
-                    case FileAttributeRelation.GreaterThan:
+                    case FileAttributeRelation.Greater:
                         fileSizeVerificationPassed = LastFileDownloadDescription.FileSize > action.FileSize;
                         fileSizeVerificationFailedMessage = "is not greater than";
                         break;
 
-                    case FileAttributeRelation.GreaterThanOrEqual:
+                    case FileAttributeRelation.GreaterOrEqual:
                         fileSizeVerificationPassed = LastFileDownloadDescription.FileSize >= action.FileSize;
                         fileSizeVerificationFailedMessage = "is not greater than or equal to";
                         break;
 
-                    case FileAttributeRelation.LessThan:
+                    case FileAttributeRelation.Smaller:
                         fileSizeVerificationPassed = LastFileDownloadDescription.FileSize < action.FileSize;
                         fileSizeVerificationFailedMessage = "is not smaller than";
                         break;
 
-                    case FileAttributeRelation.LessThanOrEqual:
+                    case FileAttributeRelation.SmallerOrEqual:
                         fileSizeVerificationPassed = LastFileDownloadDescription.FileSize <= action.FileSize;
                         fileSizeVerificationFailedMessage = "is not smaller than or equal to";
                         break;

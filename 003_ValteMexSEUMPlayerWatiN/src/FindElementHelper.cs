@@ -29,11 +29,11 @@ namespace ValteMex.SEUM.Player.WatiN
 		/// location check and as a filter before attributes.
 		/// </summary>
 		private ElementType[] elementsForInnerHtml = new[] { 
-																		   ElementType.LINK,
-																		   ElementType.UNKNOWN,
-																		   ElementType.SPAN,
-																		   ElementType.LABEL,
-																		   ElementType.OPTION
+																		   ElementType.Link,
+																		   ElementType.Unknown,
+																		   ElementType.Span,
+																		   ElementType.Label,
+																		   ElementType.Option
 																	   };
 
 		/// <summary>

@@ -1085,30 +1085,30 @@ namespace ValteMex.SEUM.Player.WatiN
                     // WarnMinimum 2, the warning is max(1200, 2000) = 2000 ms. With
                     // CriticalMultiplier 3 and CriticalMinimum 5, the critical is max(2400, 5000)
                     // = 5000 ms. Unset multipliers stay 0, which leaves only the minimums.
-                    if (stepResult.Step.PollingStatus == PollingStatus.NONE || stepResult.Step.PollingStatus == PollingStatus.EXECUTION_ERROR && stepResult.Step.WarningThreshold.TotalMilliseconds == 0 && stepResult.Step.CriticalThreshold.TotalMilliseconds == 0)
+                    if (stepResult.Step.PollingStatus == PollingStatus.Undefined || stepResult.Step.PollingStatus == PollingStatus.Failed && stepResult.Step.WarningThreshold.TotalMilliseconds == 0 && stepResult.Step.CriticalThreshold.TotalMilliseconds == 0)
                     {
                         stepResult.Step.WarningThreshold = TimeSpan.FromMilliseconds(Math.Max(duration * WarnMultiplier, WarnMinimum * 1000));
                         stepResult.Step.CriticalThreshold = TimeSpan.FromMilliseconds(Math.Max(duration * CriticalMultiplier, CriticalMinimum * 1000));
-                        stepResult.Step.PollingStatus = PollingStatus.CLIENT_THRESHOLDS_DEFINED;
+                        stepResult.Step.PollingStatus = PollingStatus.Thesholds_Calculated;
                     }
                     else if (stepResult.Duration.TotalMilliseconds >= stepResult.Step.CriticalThreshold.TotalMilliseconds)
                     {
-                        stepResult.Step.PollingStatus = PollingStatus.CRITICAL_THRESHOLD_EXCEEDED;
+                        stepResult.Step.PollingStatus = PollingStatus.Critical;
                     }
                     else if (stepResult.Duration.TotalMilliseconds >= stepResult.Step.WarningThreshold.TotalMilliseconds && stepResult.Duration.TotalMilliseconds <= stepResult.Step.CriticalThreshold.TotalMilliseconds)
                     {
-                        stepResult.Step.PollingStatus = PollingStatus.WARNING_THRESHOLD_EXCEEDED;
+                        stepResult.Step.PollingStatus = PollingStatus.Warning;
                     }
                     else
                     {
-                        stepResult.Step.PollingStatus = PollingStatus.OK_FLAG;
+                        stepResult.Step.PollingStatus = PollingStatus.OK;
                     }
                 }
                 else
                 {
                     // Any failure, including one ignored under FireEventsForFailedActions, marks
                     // EXECUTION_ERROR and leaves the thresholds untouched.
-                    stepResult.Step.PollingStatus = PollingStatus.EXECUTION_ERROR;
+                    stepResult.Step.PollingStatus = PollingStatus.Failed;
                 }
 
                 return true;
@@ -1184,14 +1184,14 @@ namespace ValteMex.SEUM.Player.WatiN
                         return false;
                     }
 
-                    // Only GoTo, and ClickLink with a recorded download, get a measured duration;
+                    // Only Navigate, and FileDownload with a recorded download, get a measured duration;
                     // every other action reports zero.
                     switch (action.ActionType)
                     {
-                        case ActionType.GoTo:
+                        case ActionType.Navigate:
                             duration = this.browser.PageLoadDuration;
                             break;
-                        case ActionType.ClickLink:
+                        case ActionType.FileDownload:
                             if (this.actionProcessor.LastFileDownloadDescription != null)
                             {
                                 duration = this.actionProcessor.LastFileDownloadDescription.DownloadTime;

@@ -319,21 +319,21 @@ namespace ValteMex.SEUM.Recorder
             // FileSizeRelation cast SelectedItem back to RelationItem.
             this.fileNameRelationBox.DisplayMember = "Label";
             this.fileNameRelationBox.ValueMember = "Relation";
-            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.EQUAL, FileDownloadDialog.equalsLabel));
-            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.CONTAIN, FileDownloadDialog.containsLabel));
-            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.START_WITH, FileDownloadDialog.startsLabel));
-            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.ENDS_WITH, FileDownloadDialog.endsLabel));
+            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.Equals, FileDownloadDialog.equalsLabel));
+            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.Contains, FileDownloadDialog.containsLabel));
+            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.StartsWith, FileDownloadDialog.startsLabel));
+            this.fileNameRelationBox.Items.Add(new RelationItem(FileAttributeRelation.EndsWith, FileDownloadDialog.endsLabel));
             // Selecting the first item keeps SelectedItem non-null, so the relation getters never
             // cast null.
             this.fileNameRelationBox.SelectedIndex = 0;
 
             this.sizeRelationBox.DisplayMember = "Label";
             this.sizeRelationBox.ValueMember = "Relation";
-            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.EQUAL, FileDownloadDialog.equalsSizeLabel));
-            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.GREATER, FileDownloadDialog.greaterLabel));
-            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.GREATER_EQ, FileDownloadDialog.greaterEqualLabel));
-            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.SMALLER, FileDownloadDialog.smallerLabel));
-            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.SMALLER_EQ, FileDownloadDialog.smallerEqualLabel));
+            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.Equals, FileDownloadDialog.equalsSizeLabel));
+            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.Greater, FileDownloadDialog.greaterLabel));
+            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.GreaterOrEqual, FileDownloadDialog.greaterEqualLabel));
+            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.Smaller, FileDownloadDialog.smallerLabel));
+            this.sizeRelationBox.Items.Add(new RelationItem(FileAttributeRelation.SmallerOrEqual, FileDownloadDialog.smallerEqualLabel));
             this.sizeRelationBox.SelectedIndex = 0;
 
             this.fileNameCheckBox.Checked = true;

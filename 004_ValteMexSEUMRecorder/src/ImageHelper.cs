@@ -16,15 +16,15 @@ namespace ValteMex.SEUM.Recorder
         {
             switch(polingStatus)
             {
-                case PollingStatus.Unknown: //Unknown
-                case PollingStatus.None: //Unknown
+                case PollingStatus.Undefined: //Unknown
+                case PollingStatus.Thesholds_Calculated: //Unknown
                     return 0;
                 case PollingStatus.Warning: //Warning
                     return 1;
-                case PollingStatus.Success://Success
+                case PollingStatus.OK://Success
                     return 2;
-                case PollingStatus.Failure: //Failure
-                case PollingStatus.Error: //Failure
+                case PollingStatus.Critical: //Failure
+                case PollingStatus.Failed: //Failure
                     return 3;
 
                 default:
@@ -39,15 +39,15 @@ namespace ValteMex.SEUM.Recorder
         {
             switch (polingStatus)
             {
-                case PollingStatus.Unknown: //Unknown
-                case PollingStatus.None: //Unknown
+                case PollingStatus.Undefined: //Unknown
+                case PollingStatus.Thesholds_Calculated: //Unknown
                     return "step_unknown";
                 case PollingStatus.Warning: //Warning
                     return "step_warning";
-                case PollingStatus.Success: //Success
+                case PollingStatus.OK: //Success
                     return "step_OK";
-                case PollingStatus.Failure: //Failure
-                case PollingStatus.Error: //Failure
+                case PollingStatus.Critical: //Failure
+                case PollingStatus.Failed: //Failure
                     return "step_critical";
                 default:
                     return "step_unknown";

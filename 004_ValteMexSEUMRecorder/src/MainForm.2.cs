@@ -27,7 +27,6 @@ namespace ValteMex.SEUM.Recorder
     using ValteMex.SEUM.Player.WatiN;
     using ValteMex.SEUM.Player.WatiN.Configuration;
     using ValteMex.SEUM.Recorder.Configuration;
-    using ValteMex.SEUM.Recorder.Stylesheet;
 
     #endregion
 
@@ -37,7 +36,7 @@ namespace ValteMex.SEUM.Recorder
 
         private void OpenNewBrowser()
         {
-            browser = new SEUMWebBrowser(EventProcessorType.RecorderOne | EventProcessorType.RecorderTwo | EventProcessorType.PlayerOne | EventProcessorType.PlayerTwo | EventProcessorType.PlayerThree | EventProcessorType.Window);
+            browser = new SEUMWebBrowser(EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload);
             browser.Dock = DockStyle.Fill;
             browser.ClickAwareElements = RecorderConfiguration.Instance.ClickAwareElements;
             browser.PossibleClickAwareElements = RecorderConfiguration.Instance.PossibleClickAwareElements;
@@ -454,7 +453,7 @@ namespace ValteMex.SEUM.Recorder
             // A recording that was changed and never played, and whose polling status is still
             // unknown, is played back first. This method is queued to run again after playback,
             // and false means "not exported yet" rather than "failed".
-            if (!recording.WasPlayed && recording.IsDirty && recording.Recording.PollingStatus == PollingStatus.Unknow)
+            if (!recording.WasPlayed && recording.IsDirty && recording.Recording.PollingStatus == PollingStatus.Undefined)
             {
                 // The registered delegate is this same method, so after playback WasPlayed is true
                 // and this branch is skipped on the second pass.

@@ -5,13 +5,10 @@ using System.Windows.Forms;
 using ValteMex.Logging;
 using ValteMex.SEUM.Browser;
 using ValteMex.SEUM.Common.Actions;
-using ValteMex.SEUM.Common.Configuration;
 using ValteMex.SEUM.Common.Models;
 using ValteMex.SEUM.Recorder.Configuration;
 using ValteMex.SEUM.Common;
-using ValteMex.SEUM.Recorder.Wizards;
 using ValteMex.SEUM.Common.Helpers;
-using ValteMex.SEUM.Recorder.Wizards.ChangeStepAction;
 
 namespace ValteMex.SEUM.Recorder
 {
@@ -481,7 +478,7 @@ namespace ValteMex.SEUM.Recorder
                 // action is neither a navigation nor a dialog result, a navigation to the current
                 // page is inserted before it. For example, a first click on a loaded page is
                 // stored as [Navigate(current url), Click].
-                if (recording.IsEmpty && action.ActionType != ActionType.Navigate && action.ActionType != ActionType.DialogResult)
+                if (recording.IsEmpty && action.ActionType != ActionType.Navigate && action.ActionType != ActionType.HandleDialog)
                 {
                     recording.AddAction(new ActionNavigate(browser.DocumentTitle, browser.CurrentUrl));
                 }

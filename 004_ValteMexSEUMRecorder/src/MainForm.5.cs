@@ -9,18 +9,13 @@ using System.Reflection;
 using System.Windows.Forms;
 using ValteMex.SEUM.Common;
 using ValteMex.SEUM.Common.Actions;
-using ValteMex.SEUM.Common.Diagnostic;
 using ValteMex.SEUM.Common.Exceptions;
 using ValteMex.SEUM.Common.Helpers;
 using ValteMex.SEUM.Common.Models;
 using ValteMex.SEUM.Common.Player;
-using ValteMex.SEUM.Common.Validation;
-using ValteMex.SEUM.Common.Xml.Configuration;
 using ValteMex.SEUM.Common.XMLPersistence;
 using ValteMex.SEUM.Recorder.Components;
 using ValteMex.SEUM.Recorder.Configuration;
-using ValteMex.SEUM.Recorder.Dialogs;
-using ValteMex.SEUM.Recorder.Xsd;
 using ValteMex.Logging;
 using System.Text;
 

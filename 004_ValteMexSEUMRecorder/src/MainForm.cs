@@ -465,8 +465,7 @@ namespace ValteMex.SEUM.Recorder
 	    /// Keeps the autostart setting and the HKCU Run entry in agreement. If the setting is off,
 	    /// it is switched on whenever a Run value already exists. If it is on and the value is
 	    /// missing or empty, the value is written. An existing Run value is never removed here.
-	    /// OpenSubKey returns null if the Run key does not exist, and key would then be
-	    /// dereferenced.
+	    /// The Run key is created when it does not exist yet.
 	    /// </summary>
 	    private void LoadCommonSettings()
 		{
@@ -474,12 +473,12 @@ namespace ValteMex.SEUM.Recorder
 
 			if (!Settings.Default.StartOnWindows)
 			{
-				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegRunKey, true))
+				using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegRunKey))
 					Settings.Default.StartOnWindows = (string)key.GetValue(RegValName, String.Empty) != String.Empty;
 			}
 			else
 			{
-				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegRunKey, true))
+				using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RegRunKey))
 					if ((string)key.GetValue(RegValName, String.Empty) == String.Empty)
 						key.SetValue(RegValName, "\"" + typeof(Settings).Assembly.Location + "\"");
 			}

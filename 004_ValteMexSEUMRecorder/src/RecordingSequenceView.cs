@@ -13,7 +13,6 @@ using ValteMex.SEUM.Common.Actions;
 using ValteMex.SEUM.Common.Models;
 using ValteMex.SEUM.Common.Player;
 using ValteMex.Logging;
-using Screen = ValteMex.SEUM.Common.Models.Screen;
 using ValteMex.SEUM.Common.Element;
 using ValteMex.SEUM.Common.Helpers;
 
@@ -525,7 +524,7 @@ namespace ValteMex.SEUM.Recorder
 
                 // In threshold mode the steps after the first NotTimely step are not listed; that
                 // step itself is still added.
-                if (ShowThresholds && step.PollingStatus == PollingStatus.NotTimely)
+                if (ShowThresholds && step.PollingStatus == PollingStatus.Failed)
                 {
                     break;
                 }
@@ -570,7 +569,7 @@ namespace ValteMex.SEUM.Recorder
                 {
                     // A NotTimely step is shown without a duration, giving "2)  Name" with two
                     // spaces.
-                    return string.Format("{0}) {1} {2}", stepNode.Index + 1, step.PollingStatus == PollingStatus.NotTimely ? string.Empty : FormatDuration(step.StepDuration), step.Name);
+                    return string.Format("{0}) {1} {2}", stepNode.Index + 1, step.PollingStatus == PollingStatus.Failed ? string.Empty : FormatDuration(step.StepDuration), step.Name);
                 }
             }
             return string.Format("{0}) {1} {2}", stepNode.Index + 1, extraText, step.Name);
@@ -656,7 +655,7 @@ namespace ValteMex.SEUM.Recorder
             {
                 editForm.EditValue = action.Text;
                 // Password fields are edited in masked form.
-                editForm.IsPassword = action.ElementIdentification.ElementType == ElementType.InputPassword;
+                editForm.IsPassword = action.ElementIdentification.ElementType == ElementType.PasswordField;
                 DialogResult dialogResult = editForm.ShowDialog();
 
                 if (dialogResult == DialogResult.OK)

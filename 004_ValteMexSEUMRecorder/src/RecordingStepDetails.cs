@@ -87,12 +87,12 @@ namespace ValteMex.SEUM.Recorder
                 // Typical is half the warning threshold, rounded to two decimals with midpoints
                 // away from zero; for example, a warning threshold of 5.005 s gives 2.5025, shown
                 // as "2.5 sec".
-                lblTypicalValue.Text = step.PollingStatus == PollingStatus.Unmonitored ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds / 2, 2, MidpointRounding.AwayFromZero)); // let's use 50% of warning threshold value as typical
-                lblWarningValue.Text = step.PollingStatus == PollingStatus.Unmonitored ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
-                lblCriticalValue.Text = step.PollingStatus == PollingStatus.Unmonitored ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.CriticalThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
+                lblTypicalValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds / 2, 2, MidpointRounding.AwayFromZero)); // let's use 50% of warning threshold value as typical
+                lblWarningValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
+                lblCriticalValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.CriticalThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
                 // Unmonitored steps show "unknown" for every threshold and leave the duration
                 // blank.
-                lblDuration.Text = step.PollingStatus == PollingStatus.Unmonitored ? string.Empty : string.Format("{0} sec", Math.Round(step.StepDuration.TotalSeconds, 2, MidpointRounding.AwayFromZero));
+                lblDuration.Text = step.PollingStatus == PollingStatus.Undefined ? string.Empty : string.Format("{0} sec", Math.Round(step.StepDuration.TotalSeconds, 2, MidpointRounding.AwayFromZero));
             }
             catch (Exception ex)
             {

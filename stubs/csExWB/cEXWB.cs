@@ -305,6 +305,7 @@ namespace csExWB
                         continue;
                     }
                 }
+                foreach (Cookie cookie in http.Cookies) WindowsHost.AddCookieEntry(cookie);
                 response.Http = http;
                 response.Status = (int)http.StatusCode;
                 response.Url = http.ResponseUri.ToString();

@@ -1,6 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
-using System.Web;
+using System.Net;
 
 namespace ValteMex.SEUM.Common.Helpers
 {
@@ -17,7 +17,7 @@ namespace ValteMex.SEUM.Common.Helpers
         /// </summary>
         public static string GetCleanTextFromHtml(string html)
         {
-            return HttpUtility.HtmlDecode(tagRegex.Replace(html, string.Empty));
+            return WebUtility.HtmlDecode(tagRegex.Replace(html, string.Empty));
         }
 
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using System.Web;
+using System.Net;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Security;
@@ -57,7 +57,7 @@ namespace ValteMex.SEUM.Common.XMLPersistence
                 new XAttribute(FramesLocationAttributeName, GetLocationString(elementIdentification.FramesLocation)),
                 new XAttribute(IndexAttributeName, elementIdentification.IndexInGroup),
                 new XAttribute(CoordinatesAttributeName, string.Format("{0},{1}", elementIdentification.Coordinates.X, elementIdentification.Coordinates.Y)),
-                new XElement(InnerHtmlElementName, HttpUtility.HtmlEncode(elementIdentification.InnerHtml)),
+                new XElement(InnerHtmlElementName, WebUtility.HtmlEncode(elementIdentification.InnerHtml)),
                 // Attributes
                 new XElement(AttributesElementName,
                     from attribute in elementIdentification.Attributes
@@ -127,7 +127,7 @@ namespace ValteMex.SEUM.Common.XMLPersistence
             // InnerHtml
             if (elementElement.Element(InnerHtmlElementName) != null)
             {
-                eid.InnerHtml = HttpUtility.HtmlDecode(elementElement.Element(InnerHtmlElementName).Value);
+                eid.InnerHtml = WebUtility.HtmlDecode(elementElement.Element(InnerHtmlElementName).Value);
             }
 
             // Attributes

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using csExWB;
+using mshtml;
+using ValteMex.SEUM.Browser;
+using ValteMex.SEUM.Common.Models;
+using ValteMex.SEUM.Common.Actions;
+using ValteMex.SEUM.Common.Element;
+using ValteMex.SEUM.Common.Native;
+using ValteMex.SEUM.Player.WatiN;
+using Xunit;
+
+namespace ValteMex.SEUM.Tests
+{
+    /// <summary>The code that calls Windows, run on the Windows-host stand-in under SEUMWebBrowser.</summary>
+    public class WindowsHostTests
+    {
+        private const string Page = @"<html><head><title>Host</title></head><body>
+<form action=""/sent"" method=""get""><input type=""text"" name=""user""> <input type=""file"" name=""doc""> <input type=""submit"" name=""go"" value=""Send""></form>
+</body></html>";
+
+        private const string Chooser = "Choose File to Upload";
+
+        [Fact]
+        public void KeyPressPlayedThroughTheKeyboardSimulatorSubmitsTheForm()
+        {
+            WithBrowser((browser, server) =>
+            {
+                var user = new ElementIdentification("INPUT");
+                foreach (var step in new[] { "HTML", "BODY", "FORM", "INPUT" }) user.Location.AddChild(step, 0);
+                user.Attributes.Add(new ElementAttribute("name", "user"));
+                var recording = new Recording { Name = "enter" };
+                recording.AddAction(new ActionNavigate("Host", server.Url, true));
+                recording.AddAction(new ActionTextWrite(user, "alice", 0));
+                recording.AddAction(new ActionKeyPress(user, "{ENTER}"));
+                using (var player = new WatiNPlayer())
+                {
+                    player.Init(browser, browser.FindForm());
+                    player.Run(recording, false);
+                    WaitFor(() => ("" + server.LastRequest).StartsWith("/sent?user=alice&"));
+                }
+            });
+        }
+
+        [Fact]
+        public void FileChooserOfAFileInputIsFilledOrCancelledByTheUploadProcessor()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "upload me");
+            WithBrowser((browser, server) =>
+            {
+                var actions = new List<ActionBase>();
+                var starts = 0;
+                browser.ActionPerformed += (s, e) => actions.Add(e.Object);
+                browser.FileUploadSelectionStart += (s, e) => starts++;
+                browser.Navigate(server.Url, false);
+                var input = (IHTMLInputFileElement)Element(browser, "doc");
+
+                browser.InternalBrowser.ClickElement((IHTMLElement)input);
+                WaitFor(() => starts == 1);
+                Assert.Contains(Chooser, NativeMethods.GetOpenWindows(false).Values);
+                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(true).Values);
+                browser.OnCancelFileUploadSelection();
+                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
+                Assert.Equal(string.Empty, input.value);
+
+                browser.InternalBrowser.ClickElement((IHTMLElement)input);
+                WaitFor(() => starts == 2);
+                browser.OnFileUploadSelectionEnd(file);
+                WaitFor(() => actions.OfType<ActionFileUpload>().Any());
+                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
+                Assert.Equal(file, input.value);
+                var upload = actions.OfType<ActionFileUpload>().Single();
+                Assert.Equal(file, upload.FullName);
+                Assert.Equal("upload me", File.ReadAllText(upload.BackupFullName));
+            });
+        }
+
+        [Fact]
+        public void ClearCookiesRemovesTheSessionCookieAndPrivacyTemplateRoundTrips()
+        {
+            WithBrowser((browser, server) =>
+            {
+                browser.Navigate(server.Url + "cookie", false);
+                browser.Navigate(server.Url, false);
+                Assert.Equal("sid=42", server.LastCookie);
+                browser.ClearCookies();
+                browser.Navigate(server.Url, false);
+                Assert.Null(server.LastCookie);
+
+                var original = browser.GetCookiesPrivacyTemplate(PrivacyType.PRIVACY_TYPE_FIRST_PARTY);
+                browser.SetCookiesPrivacyTemplate(PrivacyTemplate.PRIVACY_TEMPLATE_HIGH);
+                Assert.Equal(PrivacyTemplate.PRIVACY_TEMPLATE_HIGH, browser.GetCookiesPrivacyTemplate(PrivacyType.PRIVACY_TYPE_FIRST_PARTY));
+                Assert.Equal(PrivacyTemplate.PRIVACY_TEMPLATE_HIGH, browser.GetCookiesPrivacyTemplate(PrivacyType.PRIVACY_TYPE_THIRD_PARTY));
+                browser.SetCookiesPrivacyTemplate(original);
+            });
+        }
+
+        private static IHTMLElement Element(SEUMWebBrowser browser, string name)
+        {
+            return ((WebBrowserObject)browser.NativeBrowser).HtmlDocument.Elements.First(e => Equals(e.getAttribute("name"), name));
+        }
+
+        /// <summary>Runs the form's message loop until the condition holds.</summary>
+        private static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>SEUMWebBrowser with every processor on a shown form, on an STA thread, as the recorder creates it.</summary>
+        private static void WithBrowser(Action<SEUMWebBrowser, Server> body)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var server = new Server())
+                    using (var form = new Form { Width = 800, Height = 600 })
+                    {
+                        var browser = new SEUMWebBrowser(EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload
+                            | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload) { Dock = DockStyle.Fill };
+                        browser.ClickAwareElements = new ElementIdentification[0];
+                        browser.PossibleClickAwareElements = new ElementIdentification[0];
+                        form.Controls.Add(browser);
+                        form.Show();
+                        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                        body(browser, server);
+                    }
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "test timed out");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext posts to the first thread that made a control, so
+        /// a BackgroundWorker started on this test's thread completes on this thread's form instead.
+        /// </summary>
+        private sealed class FormContext : SynchronizationContext
+        {
+            private readonly Control form;
+
+            public FormContext(Control form)
+            {
+                this.form = form;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                form.BeginInvoke(d, state);
+            }
+        }
+
+        /// <summary>Serves the page (/cookie also sets a session cookie); keeps the last request and the cookie it carried.</summary>
+        private sealed class Server : IDisposable
+        {
+            private readonly HttpListener listener = new HttpListener();
+
+            public Server()
+            {
+                var port = new TcpListener(IPAddress.Loopback, 0);
+                port.Start();
+                Url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+                port.Stop();
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            public string Url { get; private set; }
+            public string LastRequest { get; private set; }
+            public string LastCookie { get; private set; }
+
+            private void Serve()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; }
+                    LastRequest = context.Request.RawUrl;
+                    LastCookie = context.Request.Headers["Cookie"];
+                    if (context.Request.Url.AbsolutePath == "/cookie") context.Response.Headers.Add("Set-Cookie", "sid=42; path=/");
+                    context.Response.ContentType = "text/html; charset=utf-8";
+                    var bytes = Encoding.UTF8.GetBytes(Page);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
+        }
+    }
+}
