@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
-using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using csExWB;
 using mshtml;
@@ -27,9 +24,6 @@ namespace ValteMex.SEUM.Tests
 <input type=""submit"" name=""go"" value=""Send"">
 <button type=""button"" name=""ask"" onclick=""return confirm('Sure?')"">Ask</button>
 </form></body></html>";
-
-        private const EventProcessorType AllProcessors = EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload
-            | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload;
 
         [Fact]
         public void PersonsActionsOnAPageBecomeRecordedActions()
@@ -108,74 +102,28 @@ namespace ValteMex.SEUM.Tests
             return port;
         }
 
-        /// <summary>Runs the body on an STA thread with SEUMWebBrowser on a shown form, as the recorder creates it.</summary>
-        private static void WithBrowser(Action<SEUMWebBrowser, Server> body)
+        /// <summary>Runs the body with SEUMWebBrowser on a shown form and a site serving the form page and its answer.</summary>
+        private static void WithBrowser(Action<SEUMWebBrowser, TestSite> body)
         {
-            Exception error = null;
-            var thread = new Thread(() =>
+            Ui.RunSta(() =>
             {
-                try
+                using (var server = new TestSite(Serve))
+                using (var form = new Form { Width = 800, Height = 600 })
                 {
-                    using (var server = new Server())
-                    using (var form = new Form { Width = 800, Height = 600 })
-                    {
-                        var browser = new SEUMWebBrowser(AllProcessors) { Dock = DockStyle.Fill };
-                        browser.ClickAwareElements = new ElementIdentification[0];
-                        browser.PossibleClickAwareElements = new ElementIdentification[0];
-                        form.Controls.Add(browser);
-                        form.Show();
-                        body(browser, server);
-                    }
+                    body(Ui.ShowBrowser(form), server);
                 }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "browser test timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            }, 60);
         }
 
-        /// <summary>Serves the form page on 127.0.0.1 and 404 for anything else; keeps the last request.</summary>
-        private sealed class Server : IDisposable
+        private static void Serve(HttpListenerContext context)
         {
-            private readonly HttpListener listener = new HttpListener();
-
-            public Server()
+            var path = context.Request.Url.AbsolutePath;
+            if (path == "/form") TestSite.Send(context, FormPage);
+            else if (path == "/submit") TestSite.Send(context, "<html><head><title>Sent</title></head><body>Thanks</body></html>");
+            else
             {
-                Url = "http://127.0.0.1:" + FreePort() + "/";
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            public string Url { get; private set; }
-            public string LastRequest { get; private set; }
-
-            private void Serve()
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    LastRequest = context.Request.RawUrl;
-                    var path = context.Request.Url.AbsolutePath;
-                    var found = path == "/form" || path == "/submit";
-                    context.Response.StatusCode = found ? 200 : 404;
-                    context.Response.ContentType = "text/html; charset=utf-8";
-                    var page = path == "/form" ? FormPage : found ? "<html><head><title>Sent</title></head><body>Thanks</body></html>" : "<html><body>Not found</body></html>";
-                    var bytes = Encoding.UTF8.GetBytes(page);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
+                context.Response.StatusCode = 404;
+                TestSite.Send(context, "<html><body>Not found</body></html>");
             }
         }
     }

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -41,7 +39,7 @@ namespace ValteMex.SEUM.Tests
         [Fact]
         public void RecordingPlaysToCompletionWithTimedStepsAndThresholds()
         {
-            using (var server = new Server())
+            using (var server = new TestSite(Serve))
             {
                 var recording = FormRecording(server, "alice", new ActionVerifyContent("Thanks alice", true));
                 var run = Play(recording, false, null);
@@ -63,7 +61,7 @@ namespace ValteMex.SEUM.Tests
         [Fact]
         public void MissingElementIsSkippedAndFailedVerificationStopsTheRun()
         {
-            using (var server = new Server())
+            using (var server = new TestSite(Serve))
             {
                 var recording = FormRecording(server, "bob", new ActionVerifyContent("Goodbye", true));
                 var missing = new ActionClick(Id("TEXTAREA", Form + "TEXTAREA:0", "name=comment"));
@@ -97,7 +95,7 @@ namespace ValteMex.SEUM.Tests
         [Fact]
         public void DebugRunStopsAfterEachActionUntilContinued()
         {
-            using (var server = new Server())
+            using (var server = new TestSite(Serve))
             {
                 var recording = FormRecording(server, "carol", new ActionVerifyContent("Thanks carol", true));
                 int actions = recording.Steps.Sum(s => s.Actions.Count());
@@ -131,7 +129,7 @@ namespace ValteMex.SEUM.Tests
         [Fact]
         public void AuthenticationAndFileDownloadPlayBack()
         {
-            using (var server = new Server())
+            using (var server = new TestSite(Serve))
             {
                 var recording = new Recording { Name = "auth and download" };
                 recording.AddAction(new ActionNavigate("Secret", server.Url + "secret", true));
@@ -155,7 +153,7 @@ namespace ValteMex.SEUM.Tests
         }
 
         /// <summary>Navigate to the form, type the user, pick Green, tick the box, submit; then the verify action on the answer.</summary>
-        private static Recording FormRecording(Server server, string user, ActionVerifyContent verify)
+        private static Recording FormRecording(TestSite server, string user, ActionVerifyContent verify)
         {
             var recording = new Recording { Name = "form" };
             recording.AddAction(new ActionNavigate("Form", server.Url + "form", true));
@@ -197,135 +195,54 @@ namespace ValteMex.SEUM.Tests
         private static RunResult Play(Recording recording, bool debug, Action<WatiNPlayer, RunResult> onPartial)
         {
             RunResult final = null;
-            Exception error = null;
-            var thread = new Thread(() =>
+            Ui.RunSta(() =>
             {
-                try
+                using (var form = new Form { Width = 800, Height = 600 })
+                using (var player = new WatiNPlayer { WarnMultiplier = 2, WarnMinimum = 1, CriticalMultiplier = 3, CriticalMinimum = 2 })
                 {
-                    using (var form = new Form { Width = 800, Height = 600 })
-                    using (var player = new WatiNPlayer { WarnMultiplier = 2, WarnMinimum = 1, CriticalMultiplier = 3, CriticalMinimum = 2 })
+                    var browser = Ui.ShowBrowser(form);
+                    bool ended = false;
+                    player.Init(browser, form);
+                    player.FireEventsForFailedActions = true;
+                    player.ThrowWrongLocationExceptions = true;
+                    player.BeginPlayback += (s, e) => browser.BeginPlayback();
+                    player.EndPlayback += (s, e) => { browser.EndPlayback(); ended = true; };
+                    player.RunCompleted += (s, e) =>
                     {
-                        var browser = new SEUMWebBrowser(EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload
-                            | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload) { Dock = DockStyle.Fill };
-                        browser.ClickAwareElements = new ElementIdentification[0];
-                        browser.PossibleClickAwareElements = new ElementIdentification[0];
-                        form.Controls.Add(browser);
-                        form.Show();
+                        if (!e.Object.Finished && onPartial != null) onPartial(player, e.Object);
+                        else if (e.Object.Finished) final = e.Object;
+                    };
+                    player.Run(recording, debug);
 
-                        bool ended = false;
-                        player.Init(browser, form);
-                        player.FireEventsForFailedActions = true;
-                        player.ThrowWrongLocationExceptions = true;
-                        player.BeginPlayback += (s, e) => browser.BeginPlayback();
-                        player.EndPlayback += (s, e) => { browser.EndPlayback(); ended = true; };
-                        player.RunCompleted += (s, e) =>
-                        {
-                            if (!e.Object.Finished && onPartial != null) onPartial(player, e.Object);
-                            else if (e.Object.Finished) final = e.Object;
-                        };
-                        player.Run(recording, debug);
-
-                        var timeout = DateTime.UtcNow.AddSeconds(90);
-                        // A stopped run sends no EndPlayback.
-                        while (!ended && !(final != null && final.Stopped) && DateTime.UtcNow < timeout)
-                        {
-                            Application.DoEvents();
-                            Thread.Sleep(10);
-                        }
-                    }
+                    // A stopped run sends no EndPlayback.
+                    Ui.WaitFor(() => ended || (final != null && final.Stopped), 90);
                 }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(120)), "playback test timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            }, 120);
             Assert.NotNull(final);
             return final;
         }
 
-        /// <summary>The test's web site on 127.0.0.1: the form and its answer, a page behind HTTP authentication and a file download.</summary>
-        private sealed class Server : IDisposable
+        /// <summary>The test's web site: the form and its answer, a page behind HTTP authentication and a file download.</summary>
+        private static void Serve(HttpListenerContext context)
         {
-            private readonly HttpListener listener = new HttpListener();
-            private readonly List<string> requests = new List<string>();
-
-            public Server()
+            var path = context.Request.Url.AbsolutePath;
+            if (path == "/form") TestSite.Send(context, FormPage);
+            else if (path == "/submit") TestSite.Send(context, "<html><head><title>Thanks</title></head><body><p>Thanks " + WebUtility.HtmlEncode(context.Request.QueryString["user"]) + "</p></body></html>");
+            else if (path == "/downloads") TestSite.Send(context, "<html><head><title>Downloads</title></head><body><a href=\"/file\">Report</a></body></html>");
+            else if (path == "/secret" && context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw")))
+                TestSite.Send(context, "<html><head><title>Secret</title></head><body><p>Welcome user</p></body></html>");
+            else if (path == "/secret")
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
+                context.Response.StatusCode = 401;
+                context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"test\"");
+                TestSite.Send(context, "<html><body>Unauthorized</body></html>");
             }
-
-            public string Url { get; private set; }
-
-            public string[] Requests
+            else if (path == "/file")
             {
-                get { lock (requests) return requests.ToArray(); }
+                context.Response.AddHeader("Content-Disposition", "attachment; filename=report.txt");
+                TestSite.Send(context, FileBody, "application/octet-stream");
             }
-
-            private void Serve()
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try
-                    {
-                        context = listener.GetContext();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-
-                    lock (requests) requests.Add(context.Request.RawUrl);
-                    var response = context.Response;
-                    var path = context.Request.Url.AbsolutePath;
-                    string html = null;
-                    byte[] body = null;
-                    if (path == "/form") html = FormPage;
-                    else if (path == "/submit") html = "<html><head><title>Thanks</title></head><body><p>Thanks " + WebUtility.HtmlEncode(context.Request.QueryString["user"]) + "</p></body></html>";
-                    else if (path == "/downloads") html = "<html><head><title>Downloads</title></head><body><a href=\"/file\">Report</a></body></html>";
-                    else if (path == "/secret" && context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw")))
-                        html = "<html><head><title>Secret</title></head><body><p>Welcome user</p></body></html>";
-                    else if (path == "/secret")
-                    {
-                        response.StatusCode = 401;
-                        response.AddHeader("WWW-Authenticate", "Basic realm=\"test\"");
-                        html = "<html><body>Unauthorized</body></html>";
-                    }
-                    else if (path == "/file")
-                    {
-                        response.ContentType = "application/octet-stream";
-                        response.AddHeader("Content-Disposition", "attachment; filename=report.txt");
-                        body = FileBody;
-                    }
-                    else response.StatusCode = 404;
-
-                    if (html != null)
-                    {
-                        response.ContentType = "text/html; charset=utf-8";
-                        body = Encoding.UTF8.GetBytes(html);
-                    }
-
-                    body = body ?? new byte[0];
-                    response.ContentLength64 = body.Length;
-                    response.OutputStream.Write(body, 0, body.Length);
-                    response.Close();
-                }
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
-            }
+            else context.Response.StatusCode = 404;
         }
     }
 }

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using csExWB;
@@ -45,7 +41,7 @@ namespace ValteMex.SEUM.Tests
                 {
                     player.Init(browser, browser.FindForm());
                     player.Run(recording, false);
-                    WaitFor(() => ("" + server.LastRequest).StartsWith("/sent?user=alice&"));
+                    Ui.WaitFor(() => ("" + server.LastRequest).StartsWith("/sent?user=alice&"));
                 }
             });
         }
@@ -65,7 +61,7 @@ namespace ValteMex.SEUM.Tests
                 var input = (IHTMLInputFileElement)Element(browser, "doc");
 
                 browser.InternalBrowser.ClickElement((IHTMLElement)input);
-                WaitFor(() => starts == 1);
+                Ui.WaitFor(() => starts == 1);
                 Assert.Contains(Chooser, NativeMethods.GetOpenWindows(false).Values);
                 Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(true).Values);
                 browser.OnCancelFileUploadSelection();
@@ -73,9 +69,9 @@ namespace ValteMex.SEUM.Tests
                 Assert.Equal(string.Empty, input.value);
 
                 browser.InternalBrowser.ClickElement((IHTMLElement)input);
-                WaitFor(() => starts == 2);
+                Ui.WaitFor(() => starts == 2);
                 browser.OnFileUploadSelectionEnd(file);
-                WaitFor(() => actions.OfType<ActionFileUpload>().Any());
+                Ui.WaitFor(() => actions.OfType<ActionFileUpload>().Any());
                 Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
                 Assert.Equal(file, input.value);
                 var upload = actions.OfType<ActionFileUpload>().Single();
@@ -109,48 +105,23 @@ namespace ValteMex.SEUM.Tests
             return ((WebBrowserObject)browser.NativeBrowser).HtmlDocument.Elements.First(e => Equals(e.getAttribute("name"), name));
         }
 
-        /// <summary>Runs the form's message loop until the condition holds.</summary>
-        private static void WaitFor(Func<bool> condition)
+        /// <summary>SEUMWebBrowser with every processor on a shown form, on an STA thread, with the site serving the page (/cookie also sets a session cookie).</summary>
+        private static void WithBrowser(Action<SEUMWebBrowser, TestSite> body)
         {
-            var until = DateTime.Now.AddSeconds(20);
-            while (!condition())
+            Ui.RunSta(() =>
             {
-                Assert.True(DateTime.Now < until, "timed out");
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
-
-        /// <summary>SEUMWebBrowser with every processor on a shown form, on an STA thread, as the recorder creates it.</summary>
-        private static void WithBrowser(Action<SEUMWebBrowser, Server> body)
-        {
-            Exception error = null;
-            var thread = new Thread(() =>
-            {
-                try
+                using (var server = new TestSite(context =>
                 {
-                    using (var server = new Server())
-                    using (var form = new Form { Width = 800, Height = 600 })
-                    {
-                        var browser = new SEUMWebBrowser(EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload
-                            | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload) { Dock = DockStyle.Fill };
-                        browser.ClickAwareElements = new ElementIdentification[0];
-                        browser.PossibleClickAwareElements = new ElementIdentification[0];
-                        form.Controls.Add(browser);
-                        form.Show();
-                        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
-                        body(browser, server);
-                    }
-                }
-                catch (Exception e)
+                    if (context.Request.Url.AbsolutePath == "/cookie") context.Response.Headers.Add("Set-Cookie", "sid=42; path=/");
+                    TestSite.Send(context, Page);
+                }))
+                using (var form = new Form { Width = 800, Height = 600 })
                 {
-                    error = e;
+                    var browser = Ui.ShowBrowser(form);
+                    SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                    body(browser, server);
                 }
-            });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "test timed out");
-            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            }, 90);
         }
 
         /// <summary>
@@ -169,49 +140,6 @@ namespace ValteMex.SEUM.Tests
             public override void Post(SendOrPostCallback d, object state)
             {
                 form.BeginInvoke(d, state);
-            }
-        }
-
-        /// <summary>Serves the page (/cookie also sets a session cookie); keeps the last request and the cookie it carried.</summary>
-        private sealed class Server : IDisposable
-        {
-            private readonly HttpListener listener = new HttpListener();
-
-            public Server()
-            {
-                var port = new TcpListener(IPAddress.Loopback, 0);
-                port.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
-                port.Stop();
-                listener.Prefixes.Add(Url);
-                listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            public string Url { get; private set; }
-            public string LastRequest { get; private set; }
-            public string LastCookie { get; private set; }
-
-            private void Serve()
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    LastRequest = context.Request.RawUrl;
-                    LastCookie = context.Request.Headers["Cookie"];
-                    if (context.Request.Url.AbsolutePath == "/cookie") context.Response.Headers.Add("Set-Cookie", "sid=42; path=/");
-                    context.Response.ContentType = "text/html; charset=utf-8";
-                    var bytes = Encoding.UTF8.GetBytes(Page);
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }
-
-            public void Dispose()
-            {
-                listener.Close();
             }
         }
     }

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using ValteMex.SEUM.Browser;
+using ValteMex.SEUM.Common.Element;
+using Xunit;
+
+namespace ValteMex.SEUM.Tests
+{
+    /// <summary>
+    /// The tests' web site on 127.0.0.1 (a free port): the handler answers each request, and
+    /// the site keeps the requests it saw.
+    /// </summary>
+    internal sealed class TestSite : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        private readonly Action<HttpListenerContext> handler;
+        private readonly List<string> requests = new List<string>();
+
+        public TestSite(Action<HttpListenerContext> handler)
+        {
+            this.handler = handler;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public string Url { get; private set; }
+        public string LastRequest { get; private set; }
+        public string LastCookie { get; private set; }
+
+        public string[] Requests
+        {
+            get { lock (requests) return requests.ToArray(); }
+        }
+
+        /// <summary>Answers with a page (or any body and content type).</summary>
+        public static void Send(HttpListenerContext context, string html)
+        {
+            Send(context, Encoding.UTF8.GetBytes(html), "text/html; charset=utf-8");
+        }
+
+        public static void Send(HttpListenerContext context, byte[] body, string contentType)
+        {
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+        }
+
+        private void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (Exception) { return; }
+                lock (requests) requests.Add(context.Request.RawUrl);
+                LastRequest = context.Request.RawUrl;
+                LastCookie = context.Request.Headers["Cookie"];
+                try { handler(context); }
+                catch (Exception) { context.Response.StatusCode = 500; }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+
+    internal static class Ui
+    {
+        public const EventProcessorType AllProcessors = EventProcessorType.UserInput | EventProcessorType.BrowserEvents | EventProcessorType.FileDownload
+            | EventProcessorType.Authentication | EventProcessorType.Dialogs | EventProcessorType.WindowHandling | EventProcessorType.FileUpload;
+
+        /// <summary>SEUMWebBrowser with every processor on a shown form, as the recorder creates it.</summary>
+        public static SEUMWebBrowser ShowBrowser(Form form)
+        {
+            var browser = new SEUMWebBrowser(AllProcessors) { Dock = DockStyle.Fill };
+            browser.ClickAwareElements = new ElementIdentification[0];
+            browser.PossibleClickAwareElements = new ElementIdentification[0];
+            form.Controls.Add(browser);
+            form.Show();
+            return browser;
+        }
+
+        /// <summary>Runs the body on an STA thread, as a Windows Forms program runs, and rethrows what it threw.</summary>
+        public static void RunSta(Action body, int seconds)
+        {
+            Exception error = null;
+            var thread = new Thread(() =>
+            {
+                try { body(); }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(seconds)), "test timed out");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
+        /// <summary>Runs the thread's message loop until the condition holds.</summary>
+        public static void WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
