@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
@@ -8,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ValteMex.SEUM.Browser;
 using ValteMex.SEUM.Common.Element;
+using ValteMex.SEUM.Recorder;
 using Xunit;
 
 namespace ValteMex.SEUM.Tests
@@ -118,6 +120,83 @@ namespace ValteMex.SEUM.Tests
                 Assert.True(DateTime.Now < until, "timed out");
                 Application.DoEvents();
                 Thread.Sleep(20);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The recorder started as Program starts it (Program.Main on its own STA thread, with the
+    /// given command line); Do runs code on its window's thread.
+    /// </summary>
+    internal sealed class RecorderProcess : IDisposable
+    {
+        private readonly Thread thread;
+        private Exception error;
+
+        public RecorderProcess(params string[] args)
+        {
+            thread = new Thread(() =>
+            {
+                try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            for (int i = 0; i < 600 && Form == null && thread.IsAlive; i++)
+            {
+                Thread.Sleep(100);
+                Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible);
+            }
+            Assert.Null(error);
+            Assert.NotNull(Form);
+            WaitForIdle();
+        }
+
+        public MainForm Form { get; private set; }
+
+        /// <summary>Mono ignores some calls (such as Close) while the window is still loading: wait until its loop is idle.</summary>
+        public void WaitForIdle()
+        {
+            var idle = new ManualResetEvent(false);
+            EventHandler onIdle = null;
+            onIdle = (s, e) => { Application.Idle -= onIdle; idle.Set(); };
+            Form.Invoke((Action)(() => Application.Idle += onIdle));
+            Assert.True(idle.WaitOne(30000));
+        }
+
+        public void Do(Action<MainForm> action)
+        {
+            Form.Invoke(action, Form);
+        }
+
+        public T Do<T>(Func<MainForm, T> function)
+        {
+            return (T)Form.Invoke(function, Form);
+        }
+
+        /// <summary>True when the program ended (its window closed) within the time.</summary>
+        public bool WaitForExit(int seconds)
+        {
+            return thread.Join(TimeSpan.FromSeconds(seconds));
+        }
+
+        public static T Find<T>(Control parent) where T : Control
+        {
+            foreach (Control child in parent.Controls)
+            {
+                var found = child as T ?? Find<T>(child);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            if (thread.IsAlive)
+            {
+                Form.BeginInvoke((Action)(() => Application.Exit()));
+                thread.Join(TimeSpan.FromSeconds(30));
             }
         }
     }
