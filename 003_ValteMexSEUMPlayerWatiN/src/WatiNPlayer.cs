@@ -348,6 +348,8 @@ namespace ValteMex.SEUM.Player.WatiN
         public void Pause()
         {
             ShouldPause = true;
+            // Run leaves the gate open for a first debug action; closed here so the next action waits.
+            this.pauseWaitHandle.Reset();
         }
 
         /// <summary>

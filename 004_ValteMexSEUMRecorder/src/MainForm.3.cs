@@ -463,6 +463,7 @@ namespace ValteMex.SEUM.Recorder
                                 return;
                             case "sw://record/":
                                 recordRecorderToolbarButton.Checked = true;
+                                Record();
                                 return;
                             case "sw://pack-results/":
                                 PackResults();
@@ -873,19 +874,19 @@ namespace ValteMex.SEUM.Recorder
             MessageBoxButtons messageBoxButton;
             // The masked checks run in this order, so overlapping bit patterns resolve to the
             // first match. For example, 3 gives YesNoCancel before the check for 1 (OKCancel) is
-            // reached, and 7 gives YesNoCancel too. A value of 5 matches the test for 4 first, so
-            // it yields YesNo, not RetryCancel.
+            // reached, and 7 gives YesNoCancel too. A value of 5 (RetryCancel) is tested before 4
+            // (YesNo), whose bit it contains.
             if ((dialogType & 3) == 3)
             {
                 messageBoxButton = MessageBoxButtons.YesNoCancel;
             }
-            else if ((dialogType & 4) == 4)
-            {
-                messageBoxButton = MessageBoxButtons.YesNo;
-            }
             else if ((dialogType & 5) == 5)
             {
                 messageBoxButton = MessageBoxButtons.RetryCancel;
+            }
+            else if ((dialogType & 4) == 4)
+            {
+                messageBoxButton = MessageBoxButtons.YesNo;
             }
             else if ((dialogType & 1) == 1)
             {

@@ -146,9 +146,9 @@ namespace ValteMex.SEUM.Recorder
         {
             bool success = false;
             // Marshals onto the UI thread because the polling engine calls in from elsewhere.
-            // EndInvoke blocks the caller until the lambda has run, so success is read only after
-            // it has been set.
-            IAsyncResult result = this.BeginInvoke(new Action(() =>{
+            // Invoke blocks the caller until the lambda has run (on the UI thread itself, as for
+            // Play Now, it runs at once), so success is read only after it has been set.
+            this.Invoke(new Action(() =>{
                 try
                 {
                     // A run starts only from the Stopped state. A tick that arrives while
@@ -181,9 +181,6 @@ namespace ValteMex.SEUM.Recorder
                 // the polling engine.
                 success = false;
             }));
-            // If this ever runs on the UI thread, EndInvoke would wait on a delegate queued behind
-            // the current message and never return.
-            EndInvoke(result);
             return success;
         }
 
@@ -302,14 +299,15 @@ namespace ValteMex.SEUM.Recorder
             if (!ValidateTime(out loopInterval, out errorMessage) && pollingEngine != null)
             {
                 MessageBox.Show(errorMessage, "Invalid time", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                tbTime.Text = (FreeToolConstants.Interval).ToString();
+                // The default interval in minutes, which the polling engine also gets below.
+                tbTime.Text = (loopInterval = FreeToolConstants.Interval/60.0).ToString();
                 cbTimeType.SelectedIndex = 0;
-                // The stored value is the default divided by 60, while the text box shows the
-                // undivided default.
-                _currentTimeValue = FreeToolConstants.Interval/60;
+                _currentTimeValue = loopInterval;
                 _currentTimeType = (int) cbTimeType.SelectedValue;
             }
-            currentRecordingFile = Settings.Default.LastFile;
+            // A recording opened from the command line keeps its own file.
+            if (recording == null)
+                currentRecordingFile = Settings.Default.LastFile;
 
             if (recording == null && !String.IsNullOrEmpty(currentRecordingFile) && File.Exists(currentRecordingFile) && UIUtilities.ShowQuestion("Load the most recent recording file?")
                 == DialogResult.Yes)
@@ -887,6 +885,23 @@ namespace ValteMex.SEUM.Recorder
         private void aboutRecorderToolStripMenuItem_Click(Object sender, EventArgs e)
         {
             ShowAbout();
+        }
+
+        private void networkRequestsToolStripMenuItem_Click(Object sender, EventArgs e)
+        {
+            // Browsers opened later report to the window themselves (OpenNewBrowser).
+            if (requestsWindow == null || requestsWindow.IsDisposed)
+            {
+                requestsWindow = new NetworkRequestsWindow();
+                browser.BrowserRequestUpdated -= browser_BrowserRequestUpdated;
+                browser.BrowserRequestUpdated += browser_BrowserRequestUpdated;
+            }
+            requestsWindow.Show(this);
+        }
+
+        private void debugConsoleToolStripMenuItem_Click(Object sender, EventArgs e)
+        {
+            consolePanel.Visible = true;
         }
 
         private static void ShowAbout()

@@ -126,6 +126,8 @@ namespace ValteMex.SEUM.Recorder
             System.Windows.Forms.ToolStripMenuItem exportToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem("&Export...", null, this.exportRecordingButton_Click);
             System.Windows.Forms.ToolStripMenuItem sendResultsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem("Send &Results...", null, this.sendLog_Click);
             System.Windows.Forms.ToolStripMenuItem quitToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem("&Quit", null, this.OnExitMIClick);
+            System.Windows.Forms.ToolStripMenuItem networkRequestsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem("Network &Requests", null, this.networkRequestsToolStripMenuItem_Click);
+            System.Windows.Forms.ToolStripMenuItem debugConsoleToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem("Debug &Console", null, this.debugConsoleToolStripMenuItem_Click);
             this.menuStrip1.SuspendLayout();
             this.standardToolStrip.SuspendLayout();
             this.toolStripContainer1.ContentPanel.SuspendLayout();
@@ -202,7 +204,7 @@ namespace ValteMex.SEUM.Recorder
             this.debugToolStripMenuItem.Name = "debugToolStripMenuItem";
             this.debugToolStripMenuItem.Text = "&Debug";
             this.debugToolStripMenuItem.Click += new System.EventHandler(this.debugToolStripMenuItem_Click);
-            this.helpToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.helpToolStripMenuItem1, this.thwackUserForumToolStripMenuItem, this.toolStripSeparator4, this.aboutRecorderToolStripMenuItem });
+            this.helpToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { this.helpToolStripMenuItem1, this.thwackUserForumToolStripMenuItem, networkRequestsToolStripMenuItem, debugConsoleToolStripMenuItem, this.toolStripSeparator4, this.aboutRecorderToolStripMenuItem });
             this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
             this.helpToolStripMenuItem.Text = "&Help";
             this.helpToolStripMenuItem1.Name = "helpToolStripMenuItem1";

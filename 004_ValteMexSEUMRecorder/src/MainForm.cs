@@ -671,6 +671,7 @@ namespace ValteMex.SEUM.Recorder
 			try
 			{
 				OpenRecordingFromFile(initialRecordingPath);
+				currentRecordingFile = initialRecordingPath;
 			} catch (XmlException e)
 			{
 				log.Error("Wrong recording XML structure", e);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
@@ -135,6 +136,10 @@ namespace ValteMex.SEUM.Tests
 
         public RecorderProcess(params string[] args)
         {
+            // A new process has a new polling engine (a singleton that keeps its first window's callback).
+            var engine = typeof(PollingEngine).GetField("_pollingEngine", BindingFlags.Static | BindingFlags.NonPublic);
+            if (engine.GetValue(null) != null) ((PollingEngine)engine.GetValue(null)).Reset();
+            engine.SetValue(null, null);
             thread = new Thread(() =>
             {
                 try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
@@ -149,8 +154,15 @@ namespace ValteMex.SEUM.Tests
             }
             Assert.Null(error);
             Assert.NotNull(Form);
+            // Mono's WindowsFormsSynchronizationContext posts to the first thread that made a control,
+            // in a process of its own the recorder's: so here to this window's thread.
+            poster = (Control)PostTarget.GetValue(null);
+            PostTarget.SetValue(null, Form);
             WaitForIdle();
         }
+
+        private static readonly FieldInfo PostTarget = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+        private readonly Control poster;
 
         public MainForm Form { get; private set; }
 
@@ -198,6 +210,7 @@ namespace ValteMex.SEUM.Tests
                 Form.BeginInvoke((Action)(() => Application.Exit()));
                 thread.Join(TimeSpan.FromSeconds(30));
             }
+            PostTarget.SetValue(null, poster);
         }
     }
 }

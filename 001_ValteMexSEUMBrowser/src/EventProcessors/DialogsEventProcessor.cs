@@ -110,6 +110,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 				if (dialogHandler != null)
 				{
 					e.result = dialogHandler.Result;
+					dialogHandler = null;
 				}
 				else
 				{
