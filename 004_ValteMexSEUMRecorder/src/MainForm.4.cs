@@ -723,7 +723,7 @@ namespace ValteMex.SEUM.Recorder
 
         private void refreshRecorderToolbarButton_Click(Object sender, EventArgs e)
         {
-            ((Control)browser).Refresh();
+            browser.InternalBrowser.Refresh();
         }
 
         private void addressBox_KeyDown(Object sender, KeyEventArgs e)
