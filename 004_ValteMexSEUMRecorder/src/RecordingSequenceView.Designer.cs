@@ -10,6 +10,10 @@ namespace ValteMex.SEUM.Recorder
             {
                 components.Dispose();
             }
+            if (disposing && popup != null)
+            {
+                popup.Dispose(); // the details popup isn't a child control
+            }
             base.Dispose(disposing);
         }
 

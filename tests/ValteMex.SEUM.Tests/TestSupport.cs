@@ -140,17 +140,19 @@ namespace ValteMex.SEUM.Tests
             var engine = typeof(PollingEngine).GetField("_pollingEngine", BindingFlags.Static | BindingFlags.NonPublic);
             if (engine.GetValue(null) != null) ((PollingEngine)engine.GetValue(null)).Reset();
             engine.SetValue(null, null);
+            var earlier = Application.OpenForms.OfType<MainForm>().ToList(); // a window an earlier test left open isn't this one
             thread = new Thread(() =>
             {
                 try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
                 catch (Exception e) { error = e; }
             });
             thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true; // a recorder a failed test left open doesn't keep the test run alive
             thread.Start();
             for (int i = 0; i < 600 && Form == null && thread.IsAlive; i++)
             {
                 Thread.Sleep(100);
-                Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible);
+                Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible && !earlier.Contains(f));
             }
             Assert.Null(error);
             Assert.NotNull(Form);
