@@ -73,6 +73,7 @@ namespace ValteMex.SEUM.Player.WatiN
                 case "{PGUP}":
                     keyCode = VK_PGUP;
                     break;
+                case "{PGDN}": // as the recorder writes it
                 case "{PGDOWN}":
                     keyCode = VK_PGDOWN;
                     break;
