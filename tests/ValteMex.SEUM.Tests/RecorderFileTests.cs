@@ -185,6 +185,7 @@ namespace ValteMex.SEUM.Tests
             Run(recorder =>
             {
                 RecordShop(recorder, 2);
+                Assert.Single(Recording(recorder).Steps.First().Actions.OfType<ActionClick>()); // the link clicked once
                 Assert.True(recorder.Do(form => Menu(form, "&Edit", "&Undo").Enabled && !Menu(form, "&Edit", "&Redo").Enabled));
                 recorder.Do(form => Menu(form, "&Edit", "&Undo").PerformClick());
                 Assert.Equal(new[] { "Shop" }, Recording(recorder).Steps.Select(s => s.Name));

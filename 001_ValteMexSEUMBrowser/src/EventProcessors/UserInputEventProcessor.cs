@@ -1039,7 +1039,9 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                         }
                         break;
                     case ElementType.Link:
-                        OnActionPerformed(new ActionClick(elementIdentification));
+                        // A link whose click is registered (a click-aware element) was recorded by the mouse click already.
+                        if (!ShouldRecordEvent(element, EventType.Click))
+                            OnActionPerformed(new ActionClick(elementIdentification));
                         break;
                 }
             }
