@@ -303,6 +303,11 @@ namespace ValteMex.SEUM.Recorder
 
         private void NewRecording()
         {
+            if (recording != null && recording.NeedSave && !recording.IsEmpty)
+            {
+                // As Record does: saving first may play the recording, and New runs again after it.
+                RegisterAfterPlaybackAction(() => { NewRecording(); return true; });
+            }
             if (pollingEngine != null)
             {
                 pollingEngine.Reset();

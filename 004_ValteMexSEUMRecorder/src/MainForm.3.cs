@@ -1051,11 +1051,12 @@ namespace ValteMex.SEUM.Recorder
 
                 switch (result)
                 {
-                    // Yes continues only if the export succeeds. No discards queued after-playback
-                    // actions and continues. Cancel discards them, restores Stopped controls and
-                    // aborts.
+                    // Yes continues only if the export succeeds; saved at once, it needs no
+                    // queued after-playback actions, so they are discarded. No discards them and
+                    // continues. Cancel discards them, restores Stopped controls and aborts.
                     case DialogResult.Yes:
                         if (!ExportRecording()) return false;
+                        ClearAfterPlaybackActions();
                         break;
                     case DialogResult.No:
                         ClearAfterPlaybackActions();

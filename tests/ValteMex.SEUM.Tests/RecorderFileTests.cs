@@ -152,11 +152,15 @@ namespace ValteMex.SEUM.Tests
             });
         }
 
-        /// <summary>New recording offers to save the changed one: No drops it, Yes saves it (played first).</summary>
+        /// <summary>
+        /// New recording offers to save the changed one: No drops it, Yes saves it (played first)
+        /// and then starts the new one. Record asks the same; a played recording is saved at once,
+        /// and nothing is left to run after the next playback.
+        /// </summary>
         [Fact]
         public void NewRecordingOffersToSaveTheChangedOne()
         {
-            string saved = Path.Combine(folder, "saved.recording");
+            string saved = Path.Combine(folder, "saved.recording"), played = Path.Combine(folder, "played.recording");
             Run(recorder =>
             {
                 RecordShop(recorder, 1);
@@ -170,9 +174,22 @@ namespace ValteMex.SEUM.Tests
                 Box("Run completed in", DialogResult.OK);
                 Box("Do you want to password protect Shop?", DialogResult.No);
                 ChooseFile(saved);
-                WaitFor(() => File.Exists(saved) && !Recording(recorder).NeedSave);
-                Start(recorder, form => Menu(form, "&File", "&New Recording").PerformClick());
-                WaitFor(() => Recording(recorder).IsEmpty);
+                WaitFor(() => File.Exists(saved) && Recording(recorder).IsEmpty);
+                Assert.Null(OpenBox());
+
+                RecordShop(recorder, 1);
+                Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Start(recorder, form => Menu(form, "&Recording", "&Record").PerformClick());
+                Box("Save changes to 'Shop' before starting a new recording?", DialogResult.Yes);
+                Box("Do you want to password protect Shop?", DialogResult.No);
+                ChooseFile(played);
+                WaitFor(() => File.Exists(played) && Recording(recorder).Steps.Count() == 1);
+                Start(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick());
+                Dialog<NameDialog>(d => Field<Button>(d, "okButton").PerformClick());
+                Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Thread.Sleep(1000);
                 Assert.Null(OpenBox());
             });
             Assert.Equal("Shop", Recording2XML.FromXML(XElement.Load(saved)).Steps.Single().Name);
@@ -304,7 +321,7 @@ namespace ValteMex.SEUM.Tests
         {
             UIUtilities.SupressMessage = false;
             IESecurityHandler.EnsureIESecuritySettings(RecorderConfiguration.Instance.UserIESecuritySettings); // the start-up question was answered before
-            foreign = Application.OpenForms.Cast<Form>().ToList(); // what an earlier test left open is none of this one's
+            foreign = Ui.OpenForms(); // what an earlier test left open is none of this one's
             using (site = new TestSite(Serve))
             {
                 var recorder = new RecorderProcess(args);
@@ -443,7 +460,7 @@ namespace ValteMex.SEUM.Tests
         /// <summary>The visible windows of this test's recorder.</summary>
         private static IEnumerable<Form> Forms()
         {
-            return Application.OpenForms.Cast<Form>().Where(f => f.Visible && !foreign.Contains(f)).ToList();
+            return Ui.OpenForms().Where(f => f.Visible && !foreign.Contains(f)).ToList();
         }
 
         private static Form OpenBox()

@@ -333,7 +333,7 @@ namespace ValteMex.SEUM.Tests
                     Raise(Control<Control>(f, "goRecorderToolbarButton"), "OnClick", EventArgs.Empty);
                 });
                 WaitForPage(recorder, "Shop");
-                var requests = Application.OpenForms.OfType<NetworkRequestsWindow>().Single();
+                var requests = Ui.OpenForms().OfType<NetworkRequestsWindow>().Single();
                 Wait(() => recorder.Do(f => RecorderProcess.Find<DataGridView>(requests).Rows.Cast<DataGridViewRow>().Any(r => Equals(r.Cells[5].Value, site.Url + "shop"))));
 
                 recorder.Do(f =>
@@ -501,7 +501,7 @@ namespace ValteMex.SEUM.Tests
                 {
                     while (!done)
                     {
-                        foreach (var form in Application.OpenForms.Cast<Form>().ToArray().Where(f => !(f is MainForm) && f.Visible))
+                        foreach (var form in Ui.OpenForms().Where(f => !(f is MainForm) && f.Visible))
                         {
                             var field = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                             var text = field == null ? string.Empty : (string)field.GetValue(form);

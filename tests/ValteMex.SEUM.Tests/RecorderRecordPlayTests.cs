@@ -293,7 +293,7 @@ namespace ValteMex.SEUM.Tests
 
         private static IEnumerable<Form> MessageBoxes()
         {
-            return Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "MessageBoxForm").ToList();
+            return Ui.OpenForms().Where(f => f.Visible && f.GetType().Name == "MessageBoxForm").ToList();
         }
 
         /// <summary>Runs the job on the window's thread and answers the message boxes it shows in turn; returns their texts.</summary>
@@ -323,7 +323,7 @@ namespace ValteMex.SEUM.Tests
         {
             for (int i = 0; i < 600; i++)
             {
-                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && match(f));
+                var dialog = Ui.OpenForms().OfType<T>().FirstOrDefault(f => f.Visible && match(f));
                 if (dialog != null) return dialog;
                 Thread.Sleep(50);
             }
@@ -340,7 +340,7 @@ namespace ValteMex.SEUM.Tests
             Func<MainForm, int> depth = form => new StackTrace().GetFrames().Count(f => f.GetMethod().Name == "ShowDialog");
             int before = recorder.Do(depth);
             dialog.Invoke((Action)(() => { answer(dialog); recorder.Form.Invalidate(true); }));
-            for (int i = 0; i < 200 && recorder.Do(depth) >= before && !Application.OpenForms.Cast<Form>().Any(f => f.Visible && f.Modal && f != dialog); i++)
+            for (int i = 0; i < 200 && recorder.Do(depth) >= before && !Ui.OpenForms().Any(f => f.Visible && f.Modal && f != dialog); i++)
                 Thread.Sleep(20);
         }
 

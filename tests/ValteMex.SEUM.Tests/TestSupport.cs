@@ -112,6 +112,16 @@ namespace ValteMex.SEUM.Tests
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
+        /// <summary>The open windows, read from a thread other than theirs (which may open or close one meanwhile).</summary>
+        public static List<Form> OpenForms()
+        {
+            while (true)
+            {
+                try { return Application.OpenForms.Cast<Form>().ToList(); }
+                catch (InvalidOperationException) { } // changed while read: read again
+            }
+        }
+
         /// <summary>Runs the thread's message loop until the condition holds.</summary>
         public static void WaitFor(Func<bool> condition, int seconds = 20)
         {
@@ -140,7 +150,7 @@ namespace ValteMex.SEUM.Tests
             var engine = typeof(PollingEngine).GetField("_pollingEngine", BindingFlags.Static | BindingFlags.NonPublic);
             if (engine.GetValue(null) != null) ((PollingEngine)engine.GetValue(null)).Reset();
             engine.SetValue(null, null);
-            var earlier = Application.OpenForms.OfType<MainForm>().ToList(); // a window an earlier test left open isn't this one
+            var earlier = Ui.OpenForms().OfType<MainForm>().ToList(); // a window an earlier test left open isn't this one
             thread = new Thread(() =>
             {
                 try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
@@ -152,7 +162,7 @@ namespace ValteMex.SEUM.Tests
             for (int i = 0; i < 600 && Form == null && thread.IsAlive; i++)
             {
                 Thread.Sleep(100);
-                Form = Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible && !earlier.Contains(f));
+                Form = Ui.OpenForms().OfType<MainForm>().FirstOrDefault(f => f.Visible && !earlier.Contains(f));
             }
             Assert.Null(error);
             Assert.NotNull(Form);
