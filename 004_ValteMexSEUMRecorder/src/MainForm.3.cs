@@ -1051,12 +1051,13 @@ namespace ValteMex.SEUM.Recorder
 
                 switch (result)
                 {
-                    // Yes continues only if the export succeeds; saved at once, it needs no
-                    // queued after-playback actions, so they are discarded. No discards them and
+                    // Yes continues only if the export succeeds; queued after-playback actions are
+                    // kept only while the playback before the save runs. No discards them and
                     // continues. Cancel discards them, restores Stopped controls and aborts.
                     case DialogResult.Yes:
-                        if (!ExportRecording()) return false;
-                        ClearAfterPlaybackActions();
+                        var exported = ExportRecording();
+                        if (!automaticPlaybackInProgress) ClearAfterPlaybackActions();
+                        if (!exported) return false;
                         break;
                     case DialogResult.No:
                         ClearAfterPlaybackActions();

@@ -155,7 +155,7 @@ namespace ValteMex.SEUM.Tests
         /// <summary>
         /// New recording offers to save the changed one: No drops it, Yes saves it (played first)
         /// and then starts the new one. Record asks the same; a played recording is saved at once,
-        /// and nothing is left to run after the next playback.
+        /// and neither that save nor one given up leaves anything to run after the next playback.
         /// </summary>
         [Fact]
         public void NewRecordingOffersToSaveTheChangedOne()
@@ -187,6 +187,20 @@ namespace ValteMex.SEUM.Tests
                 WaitFor(() => File.Exists(played) && Recording(recorder).Steps.Count() == 1);
                 Start(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick());
                 Dialog<NameDialog>(d => Field<Button>(d, "okButton").PerformClick());
+                Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Thread.Sleep(1000);
+                Assert.Null(OpenBox());
+
+                // Record again, and the save it asks for is given up in the file chooser.
+                Start(recorder, form => Menu(form, "&Recording", "&Record").PerformClick());
+                Box("Save changes to", DialogResult.Yes);
+                Box("Do you want to password protect", DialogResult.No);
+                Form chooser = null;
+                WaitFor(() => (chooser = Forms().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null);
+                chooser.BeginInvoke((Action)(() => Field<Button>(Field<FileDialog>(chooser, "owner"), "cancelButton", typeof(FileDialog)).PerformClick()));
+                WaitFor(() => !chooser.Visible);
+                Thread.Sleep(500);
                 Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
                 Box("Run completed in", DialogResult.OK);
                 Thread.Sleep(1000);
