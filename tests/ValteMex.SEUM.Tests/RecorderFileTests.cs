@@ -154,8 +154,8 @@ namespace ValteMex.SEUM.Tests
 
         /// <summary>
         /// New recording offers to save the changed one: No drops it, Yes saves it (played first)
-        /// and then starts the new one. Record asks the same; a played recording is saved at once,
-        /// and neither that save nor one given up leaves anything to run after the next playback.
+        /// and then starts the new one; Record asks the same. A save given up (of a played
+        /// recording, saved at once) leaves nothing to run after the next playback.
         /// </summary>
         [Fact]
         public void NewRecordingOffersToSaveTheChangedOne()
@@ -173,18 +173,21 @@ namespace ValteMex.SEUM.Tests
                 Box("Save changes to 'Shop' before starting a new recording?", DialogResult.Yes);
                 Box("Run completed in", DialogResult.OK);
                 Box("Do you want to password protect Shop?", DialogResult.No);
+                var chosen = DateTime.Now;
                 ChooseFile(saved);
                 WaitFor(() => File.Exists(saved) && Recording(recorder).IsEmpty);
+                Assert.True(DateTime.Now - chosen < TimeSpan.FromSeconds(8), "the window hung"); // not waiting on the player it replaces
                 Assert.Null(OpenBox());
 
                 RecordShop(recorder, 1);
-                Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
-                Box("Run completed in", DialogResult.OK);
                 Start(recorder, form => Menu(form, "&Recording", "&Record").PerformClick());
                 Box("Save changes to 'Shop' before starting a new recording?", DialogResult.Yes);
+                Box("Run completed in", DialogResult.OK);
                 Box("Do you want to password protect Shop?", DialogResult.No);
+                chosen = DateTime.Now;
                 ChooseFile(played);
                 WaitFor(() => File.Exists(played) && Recording(recorder).Steps.Count() == 1);
+                Assert.True(DateTime.Now - chosen < TimeSpan.FromSeconds(8), "the window hung");
                 Start(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick());
                 Dialog<NameDialog>(d => Field<Button>(d, "okButton").PerformClick());
                 Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
