@@ -305,9 +305,8 @@ namespace ValteMex.SEUM.Recorder
         {
             if (recording != null && recording.NeedSave && !recording.IsEmpty)
             {
-                // As Record does: saving first may play the recording, and New runs again after it,
-                // once the player's run-completed call has returned (New replaces the player).
-                RegisterAfterPlaybackAction(() => { BeginInvoke(new Action(NewRecording)); return true; });
+                // As Record does: saving first may play the recording, and New runs again after it.
+                RegisterAfterPlaybackAction(() => { NewRecording(); return true; });
             }
             if (pollingEngine != null)
             {

@@ -735,16 +735,12 @@ namespace ValteMex.SEUM.Recorder
                 {
                     // When the current recording has unsaved steps, a callback is registered that
                     // re-checks the record button and calls Record again. It runs after the
-                    // pending work on the after-playback stack finishes, once the player's
-                    // run-completed call has returned (a new recording replaces the player). It
-                    // returns true so that later callbacks on the stack still run.
+                    // pending work on the after-playback stack finishes. It returns true so that
+                    // later callbacks on the stack still run.
                     Func<bool> afterPlaybackAction = () =>
                         {
-                            BeginInvoke(new Action(() =>
-                            {
-                                recordRecorderToolbarButton.Checked = true;
-                                Record();
-                            }));
+                            recordRecorderToolbarButton.Checked = true;
+                            Record();
                             return true;
                         };
                     RegisterAfterPlaybackAction(afterPlaybackAction);

@@ -152,7 +152,9 @@ namespace ValteMex.SEUM.Recorder
                     player.Stop();
                     recording.CurrentState = RecordingSequenceState.Stopped;
                     SetupControlsState(ButtonConfiguration.Stopped);
-                    ExecuteAfterPlaybackActions();
+                    // Run once the player's run-completed call has returned: an action such as
+                    // Record or New replaces the player, which waits for its own thread.
+                    BeginInvoke(new Action(ExecuteAfterPlaybackActions));
                 }
                 else
                 {
@@ -262,7 +264,7 @@ namespace ValteMex.SEUM.Recorder
                 automaticPlaybackInProgress = false;
                 if (r.Finished && r.Successful)
                 {
-                    ExecuteAfterPlaybackActions();
+                    BeginInvoke(new Action(ExecuteAfterPlaybackActions)); // as above
                 }
             }
 
