@@ -19,6 +19,7 @@ using ValteMex.SEUM.Recorder;
 using ValteMex.SEUM.Recorder.Components;
 using ValteMex.SEUM.Recorder.Configuration;
 using Xunit;
+using static ValteMex.SEUM.Tests.Ui;
 
 namespace ValteMex.SEUM.Tests
 {
@@ -201,7 +202,7 @@ namespace ValteMex.SEUM.Tests
                 Box("Do you want to password protect", DialogResult.No);
                 Form chooser = null;
                 WaitFor(() => (chooser = Forms().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null);
-                chooser.BeginInvoke((Action)(() => Field<Button>(Field<FileDialog>(chooser, "owner"), "cancelButton", typeof(FileDialog)).PerformClick()));
+                chooser.BeginInvoke((Action)(() => Field<Button>(Field<FileDialog>(chooser, "owner"), "cancelButton").PerformClick()));
                 WaitFor(() => !chooser.Visible);
                 Thread.Sleep(500);
                 Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
@@ -307,9 +308,9 @@ namespace ValteMex.SEUM.Tests
             });
             foreach (var page in Pages.Take(pages))
             {
-                WaitFor(() => recorder.Do(form => Browser(form) != null && !Browser(form).Busy && Browser(form).DocumentTitle == page));
+                WaitFor(() => recorder.Do(form => BrowserOf(form) != null && !BrowserOf(form).Busy && BrowserOf(form).DocumentTitle == page));
                 if (page != Pages[pages - 1])
-                    Start(recorder, form => Browser(form).ClickElement(((WebBrowserObject)Browser(form).WebbrowserObject).HtmlDocument.Elements.First(e => e.tagName == "A")));
+                    Start(recorder, form => BrowserOf(form).ClickElement(((WebBrowserObject)BrowserOf(form).WebbrowserObject).HtmlDocument.Elements.First(e => e.tagName == "A")));
             }
             WaitFor(() => Recording(recorder).Steps.Count() == pages);
             Start(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick());
@@ -387,12 +388,6 @@ namespace ValteMex.SEUM.Tests
             return recorder.Do(form => Field<RecordingSequence>(form, "recording"));
         }
 
-        private static cEXWB Browser(MainForm form)
-        {
-            var browser = Field<SEUMWebBrowser>(form, "browser"); // none while the window replaces it
-            return browser == null ? null : browser.InternalBrowser;
-        }
-
         private static TreeViewExt Tree(MainForm form)
         {
             return Field<TreeViewExt>(Field<RecordingSequenceView>(form, "recordingSequenceView"), "_tree");
@@ -435,12 +430,6 @@ namespace ValteMex.SEUM.Tests
             WaitFor(() => recorder.Do(form => TimelineNodes(form).Any(n => n.Text.EndsWith(label))));
         }
 
-        private static ToolStripMenuItem Menu(MainForm form, string menu, string item)
-        {
-            var top = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(m => m.Text == menu);
-            return top.DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == item);
-        }
-
         /// <summary>Waits for the open dialog of type T (no message box over it) and acts on it.</summary>
         private static T Dialog<T>(Action<T> act) where T : Form
         {
@@ -469,7 +458,7 @@ namespace ValteMex.SEUM.Tests
 
         private static string BoxText(Form box)
         {
-            return (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+            return Field<string>(box, "msgbox_text");
         }
 
         private static List<Form> foreign = new List<Form>();
@@ -498,15 +487,10 @@ namespace ValteMex.SEUM.Tests
             var owner = Field<FileDialog>(dialog, "owner");
             dialog.BeginInvoke((Action)(() =>
             {
-                Field<ComboBox>(owner, "fileNameComboBox", typeof(FileDialog)).Text = path;
-                Field<Button>(owner, "openSaveButton", typeof(FileDialog)).PerformClick();
+                Field<ComboBox>(owner, "fileNameComboBox").Text = path;
+                Field<Button>(owner, "openSaveButton").PerformClick();
             }));
             WaitFor(() => !dialog.Visible);
-        }
-
-        private static T Field<T>(object owner, string name, Type type = null)
-        {
-            return (T)(type ?? owner.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         private static void WaitFor(Func<bool> condition, int seconds = 30)

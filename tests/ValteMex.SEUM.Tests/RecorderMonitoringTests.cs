@@ -22,6 +22,7 @@ using ValteMex.SEUM.Common.Native;
 using ValteMex.SEUM.Common.XMLPersistence;
 using ValteMex.SEUM.Recorder;
 using Xunit;
+using static ValteMex.SEUM.Tests.Ui;
 
 namespace ValteMex.SEUM.Tests
 {
@@ -91,7 +92,7 @@ namespace ValteMex.SEUM.Tests
                         var steps = RecorderProcess.Find<TreeView>(Control<RecordingSequenceView>(f, "recordingSequenceViewSteps"));
                         var bounds = steps.Nodes[0].Nodes[0].Bounds;
                         Raise(steps, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, bounds.X + 2, bounds.Y + 2, 0));
-                        var popup = (ToolStripDropDown)steps.Parent.GetType().GetField("popup", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(steps.Parent);
+                        var popup = Field<ToolStripDropDown>(steps.Parent, "popup");
                         var shown = popup.Visible;
                         popup.Close();
                         return shown + " " + string.Join("|", Texts(((ToolStripControlHost)popup.Items[0]).Control));
@@ -126,16 +127,16 @@ namespace ValteMex.SEUM.Tests
             {
                 if (form is AuthenticationDialog)
                 {
-                    ((TextBox)Field(form, "userNameTextBox")).Text = "alice";
-                    ((TextBox)Field(form, "passwordTextBox")).Text = "secret";
+                    Field<TextBox>(form, "userNameTextBox").Text = "alice";
+                    Field<TextBox>(form, "passwordTextBox").Text = "secret";
                 }
                 if (form is FileDownloadDialog)
                 {
-                    ((CheckBox)Field(form, "sizeCheckBox")).Checked = true;
-                    ((ComboBox)Field(form, "fileSizeUnitsComboBox")).SelectedItem = "KB";
-                    ((TextBox)Field(form, "sizeTextBox")).Text = "2";
+                    Field<CheckBox>(form, "sizeCheckBox").Checked = true;
+                    Field<ComboBox>(form, "fileSizeUnitsComboBox").SelectedItem = "KB";
+                    Field<TextBox>(form, "sizeTextBox").Text = "2";
                 }
-                if (form is NameDialog) ((TextBox)Field(form, "nameTextBox")).Text = "Dialogs";
+                if (form is NameDialog) Field<TextBox>(form, "nameTextBox").Text = "Dialogs";
                 if (form.GetType().Name == "DialogForm") return ChooseFile(form, upload);
                 return form.Text == "Message from webpage" ? (text == "Delete it?" ? "OK" : "Retry") : null;
             }))
@@ -155,13 +156,13 @@ namespace ValteMex.SEUM.Tests
                 Click(recorder, "get");
                 Wait(() => answers.Saw("Download file") == 1);
                 Click(recorder, "doc");
-                Wait(() => File.Exists(recorder.Do(f => ((RecordingSequence)Field(f, "recording")).Steps.SelectMany(st => st.Actions).OfType<ActionFileUpload>().Select(a => a.BackupFullName).FirstOrDefault())));
+                Wait(() => File.Exists(recorder.Do(f => Field<RecordingSequence>(f, "recording").Steps.SelectMany(st => st.Actions).OfType<ActionFileUpload>().Select(a => a.BackupFullName).FirstOrDefault())));
                 Click(recorder, "send");
                 WaitForPage(recorder, "Sent");
                 recorder.Do(f => Menu(f, "&Recording", "&Stop").PerformClick());
 
-                var actions = recorder.Do(f => ((RecordingSequence)Field(f, "recording")).Steps.SelectMany(st => st.Actions).ToArray());
-                Assert.Equal("Dialogs", recorder.Do(f => ((RecordingSequence)Field(f, "recording")).Name));
+                var actions = recorder.Do(f => Field<RecordingSequence>(f, "recording").Steps.SelectMany(st => st.Actions).ToArray());
+                Assert.Equal("Dialogs", recorder.Do(f => Field<RecordingSequence>(f, "recording").Name));
                 Assert.Contains(actions.OfType<ActionAuthenticate>(), a => a.Username == "alice" && a.Password == "secret" && !a.Cancel);
                 Assert.Equal(new[] { 4, 1 }, actions.OfType<ActionHandleDialog>().Select(a => a.Result));
                 Assert.Contains(actions.OfType<ActionFileDownload>(), a => a.UseFileName && a.FileName == "report.zip" && a.UseFileSize && a.FileSize == 2048 && a.DownloadFile);
@@ -351,9 +352,9 @@ namespace ValteMex.SEUM.Tests
         /// <summary>Fills the file dialog's name and gives its Open or Save button.</summary>
         private static string ChooseFile(Form dialog, string path)
         {
-            var chooser = Field(dialog, "owner");
-            ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(chooser)).Text = path;
-            return ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(chooser)).Text.Replace("&", "");
+            var chooser = Field<object>(dialog, "owner");
+            Field<ComboBox>(chooser, "fileNameComboBox").Text = path;
+            return Field<Button>(chooser, "openSaveButton").Text.Replace("&", "");
         }
 
         private static void Serve(HttpListenerContext context)
@@ -399,18 +400,13 @@ namespace ValteMex.SEUM.Tests
         /// <summary>A person's click on the element of the page shown (see Element); returns when the windows it opened are answered.</summary>
         private static void Click(RecorderProcess recorder, string name, string text = null)
         {
-            var done = recorder.Form.BeginInvoke((Action)(() => Browser(recorder.Form).ClickElement(Element(Browser(recorder.Form), name, text))));
+            var done = recorder.Form.BeginInvoke((Action)(() => BrowserOf(recorder.Form).ClickElement(Element(BrowserOf(recorder.Form), name, text))));
             Assert.True(done.AsyncWaitHandle.WaitOne(20000), "the click's windows were not answered");
         }
 
         private static void WaitForPage(RecorderProcess recorder, string title)
         {
-            Wait(() => recorder.Do(f => !Browser(f).Busy && Browser(f).DocumentTitle == title));
-        }
-
-        private static cEXWB Browser(MainForm form)
-        {
-            return ((SEUMWebBrowser)Field(form, "browser")).InternalBrowser;
+            Wait(() => recorder.Do(f => !BrowserOf(f).Busy && BrowserOf(f).DocumentTitle == title));
         }
 
         /// <summary>The element of the page shown with the name attribute (or the tag and text) given.</summary>
@@ -420,21 +416,10 @@ namespace ValteMex.SEUM.Tests
             return document.Elements.First(e => text == null ? Equals(e.getAttribute("name"), name) : e.tagName == name && e.innerText == text);
         }
 
-        private static ToolStripMenuItem Menu(Form form, string menu, string item)
-        {
-            var top = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(m => m.Text == menu);
-            return top.DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == item);
-        }
-
         /// <summary>Raises the control's event as its window would (OnClick, OnMouseUp, OnKeyDown...).</summary>
         private static void Raise(Control control, string method, EventArgs e)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
-        }
-
-        private static object Field(object owner, string name)
-        {
-            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using ValteMex.SEUM.Common.Actions;
 using ValteMex.SEUM.Recorder;
 using ValteMex.SEUM.Recorder.Components;
 using Xunit;
+using static ValteMex.SEUM.Tests.Ui;
 
 namespace ValteMex.SEUM.Tests
 {
@@ -59,12 +60,12 @@ namespace ValteMex.SEUM.Tests
                     Click(Field<Control>(form, "goRecorderToolbarButton"));
                 });
                 WaitForPage(recorder, "Form");
-                Boxes(recorder, form => Browser(form).ClickElement(Element(Browser(form), "a", "Record again")), "No");
+                Boxes(recorder, form => BrowserOf(form).ClickElement(Element(BrowserOf(form), "a", "Record again")), "No");
                 WaitForPage(recorder, "Form");
                 recording = recorder.Do(form => Field<RecordingSequence>(form, "recording"));
                 Assert.Equal(RecordingSequenceState.Recording, recording.CurrentState);
                 Assert.Equal(site.Url + "form", ((ActionNavigate)recording.Steps.Single().Actions.Single()).Url);
-                Answer<NameDialog>(recorder, form => Menu(form, "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
+                Answer<NameDialog>(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
             });
         }
 
@@ -76,15 +77,15 @@ namespace ValteMex.SEUM.Tests
                 recorder.Do(form =>
                 {
                     Field<Control>(form, "addressBox").Text = site.Url + "form";
-                    Menu(form, "&Record").PerformClick();
+                    Menu(form, "&Recording", "&Record").PerformClick();
                 });
                 WaitForPage(recorder, "Form");
-                Answer<VerifyContentDialog>(recorder, form => Menu(form, "&Match Content...").PerformClick(), dialog =>
+                Answer<VerifyContentDialog>(recorder, form => Menu(form, "&Recording", "&Match Content...").PerformClick(), dialog =>
                 {
                     Field<TextBox>(dialog, "textBox").Text = "Help";
                     Press(dialog, "OK");
                 });
-                Answer<NameDialog>(recorder, form => Menu(form, "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
+                Answer<NameDialog>(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
 
                 // Stopped: the check goes right after the action selected in the timeline.
                 var recording = recorder.Do(form => Field<RecordingSequence>(form, "recording"));
@@ -94,7 +95,7 @@ namespace ValteMex.SEUM.Tests
                 {
                     var tree = Field<TreeView>(Field<Control>(form, "recordingSequenceView"), "_tree");
                     tree.SelectedNode = Flatten(tree.Nodes).Single(n => n.Tag == navigate);
-                    Menu(form, "&Match Content...").PerformClick();
+                    Menu(form, "&Recording", "&Match Content...").PerformClick();
                 }, dialog =>
                 {
                     Field<TextBox>(dialog, "textBox").Text = "Error";
@@ -119,7 +120,7 @@ namespace ValteMex.SEUM.Tests
             {
                 RecordForm(recorder, site, "alice", "Shop");
 
-                var passed = Boxes(recorder, form => Menu(form, "&Play").PerformClick(), "OK");
+                var passed = Boxes(recorder, form => Menu(form, "&Recording", "&Play").PerformClick(), "OK");
                 Assert.Matches(@"^Web Transaction Watcher: Run completed in \d+(\.\d+)? seconds$", passed.Single());
                 Assert.Equal("Step 2 of 2", recorder.Do(form => Field<Label>(form, "playingStepsLabel").Text));
                 Assert.Equal(2, recorder.Do(form => Field<ProgressBar>(form, "playingProgressBar").Value));
@@ -129,13 +130,13 @@ namespace ValteMex.SEUM.Tests
 
                 // The page has lost its text field: skipping it is declined, then accepted.
                 withUserField = false;
-                var failed = Boxes(recorder, form => Menu(form, "&Play").PerformClick(), "No", "OK", "No");
+                var failed = Boxes(recorder, form => Menu(form, "&Recording", "&Play").PerformClick(), "No", "OK", "No");
                 Assert.Equal("Element not found: Element for last action was not found on the page.\nDo you want to skip this action and try to continue?", failed[0]);
                 Assert.StartsWith("Web Transaction Watcher: Run failed: ", failed[1]);
                 Assert.Contains("Reason: ", failed[1]);
                 Assert.StartsWith("Submit: May we include", failed[2]);
 
-                var skipped = Boxes(recorder, form => Menu(form, "&Play").PerformClick(), "Yes", "OK", "Yes", "OK");
+                var skipped = Boxes(recorder, form => Menu(form, "&Recording", "&Play").PerformClick(), "Yes", "OK", "Yes", "OK");
                 Assert.StartsWith("Element not found: ", skipped[0]);
                 Assert.StartsWith("Web Transaction Watcher: Run completed in ", skipped[1]);
                 Assert.Equal("Web Transaction Watcher: There is 1 skipped action. Do you want to remove it from recording?", skipped[2]);
@@ -154,12 +155,12 @@ namespace ValteMex.SEUM.Tests
 
                 for (int i = 0; i < actions.Count - 1; i++)
                 {
-                    recorder.Do(form => Menu(form, "&Debug").PerformClick());
+                    recorder.Do(form => Menu(form, "&Recording", "&Debug").PerformClick());
                     // The run waits at the action it has just played until Debug is pressed again.
-                    WaitFor(recorder, form => Menu(form, "&Debug").Enabled && Selected(form) == actions[i]);
+                    WaitFor(recorder, form => Menu(form, "&Recording", "&Debug").Enabled && Selected(form) == actions[i]);
                     Assert.Equal(i < 4 ? 1 : 2, site.Requests.Count(r => r.StartsWith("/submit"))); // the form is sent again at its click, the 5th action
                 }
-                var end = Boxes(recorder, form => Menu(form, "&Debug").PerformClick(), "OK");
+                var end = Boxes(recorder, form => Menu(form, "&Recording", "&Debug").PerformClick(), "OK");
                 Assert.StartsWith("Web Transaction Watcher: Run completed in ", end.Single());
                 Assert.Same(actions.Last(), recorder.Do(form => Selected(form)));
             });
@@ -207,11 +208,11 @@ namespace ValteMex.SEUM.Tests
                 recorder.Do(form =>
                 {
                     Field<Control>(form, "addressBox").Text = site.Url + "form";
-                    Menu(form, "&Record").PerformClick();
+                    Menu(form, "&Recording", "&Record").PerformClick();
                 });
                 WaitForPage(recorder, "Form");
                 var first = recorder.Do(form => Field<SEUMWebBrowser>(form, "browser"));
-                recorder.Do(form => Browser(form).ClickElement(Element(Browser(form), "a", "Help")));
+                recorder.Do(form => BrowserOf(form).ClickElement(Element(BrowserOf(form), "a", "Help")));
                 WaitForPage(recorder, "Help");
                 recorder.Do(form =>
                 {
@@ -234,7 +235,7 @@ namespace ValteMex.SEUM.Tests
                 var actions = recorder.Do(form => Field<RecordingSequence>(form, "recording")).Steps.SelectMany(s => s.Actions).ToList();
                 Assert.IsType<ActionCloseWindow>(actions[actions.Count - 2]);
                 Assert.Equal(site.Url + "form", ((ActionNavigate)actions.Last()).Url);
-                Answer<NameDialog>(recorder, form => Menu(form, "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
+                Answer<NameDialog>(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
             });
         }
 
@@ -243,12 +244,12 @@ namespace ValteMex.SEUM.Tests
             recorder.Do(form =>
             {
                 Field<Control>(form, "addressBox").Text = site.Url + "form";
-                Menu(form, "&Record").PerformClick();
+                Menu(form, "&Recording", "&Record").PerformClick();
             });
             WaitForPage(recorder, "Form");
             recorder.Do(form =>
             {
-                var wb = Browser(form);
+                var wb = BrowserOf(form);
                 wb.ClickElement(Element(wb, "user"));
                 wb.TypeText(user);
                 wb.ClickElement(Element(wb, "agree"));
@@ -256,7 +257,7 @@ namespace ValteMex.SEUM.Tests
                 wb.ClickElement(Element(wb, "go"));
             });
             WaitForPage(recorder, "Thanks");
-            Answer<NameDialog>(recorder, form => Menu(form, "&Stop").PerformClick(), dialog =>
+            Answer<NameDialog>(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick(), dialog =>
             {
                 Field<TextBox>(dialog, "nameTextBox").Text = name;
                 Press(dialog, "OK");
@@ -368,7 +369,7 @@ namespace ValteMex.SEUM.Tests
 
         private static void WaitForPage(RecorderProcess recorder, string title)
         {
-            WaitFor(recorder, form => !Browser(form).Busy && Browser(form).DocumentTitle == title);
+            WaitFor(recorder, form => !BrowserOf(form).Busy && BrowserOf(form).DocumentTitle == title);
         }
 
         /// <summary>The timeline's lines: the recording, its steps and their actions.</summary>
@@ -387,27 +388,6 @@ namespace ValteMex.SEUM.Tests
         private static IEnumerable<TreeNode> Flatten(TreeNodeCollection nodes)
         {
             return nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(Flatten(n.Nodes)));
-        }
-
-        private static cEXWB Browser(MainForm form)
-        {
-            return Field<SEUMWebBrowser>(form, "browser").InternalBrowser;
-        }
-
-        private static ToolStripMenuItem Menu(MainForm form, string item)
-        {
-            var recording = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(m => m.Text == "&Recording");
-            return recording.DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == item);
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            for (var type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-                if (field != null) return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(name);
         }
 
         /// <summary>The element of the page shown whose name attribute (or tag and text) is given.</summary>

@@ -8,6 +8,7 @@ using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using csExWB;
 using ValteMex.SEUM.Browser;
 using ValteMex.SEUM.Common.Element;
 using ValteMex.SEUM.Recorder;
@@ -120,6 +121,31 @@ namespace ValteMex.SEUM.Tests
                 try { return Application.OpenForms.Cast<Form>().ToList(); }
                 catch (InvalidOperationException) { } // changed while read: read again
             }
+        }
+
+        /// <summary>A private field of the object, declared by its class or a base class.</summary>
+        public static T Field<T>(object owner, string name)
+        {
+            for (var type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+                if (field != null) return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        /// <summary>An item of a drop-down of the window's main menu.</summary>
+        public static ToolStripMenuItem Menu(Form form, string menu, string item)
+        {
+            var top = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(m => m.Text == menu);
+            return top.DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == item);
+        }
+
+        /// <summary>The browser the recorder's window shows (none while the window replaces it).</summary>
+        public static cEXWB BrowserOf(MainForm form)
+        {
+            var browser = Field<SEUMWebBrowser>(form, "browser");
+            return browser == null ? null : browser.InternalBrowser;
         }
 
         /// <summary>Runs the thread's message loop until the condition holds.</summary>
