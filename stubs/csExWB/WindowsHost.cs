@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 using mshtml;
 
@@ -45,7 +46,7 @@ namespace csExWB
         private static readonly FileDialogProc fileDialogProc = OnFileDialogClosed;
         private static readonly CookieProc cookieProc = (entry, session) => cEXWB.DropCookies(entry, session);
         private static readonly Dictionary<IntPtr, cEXWB> documentWindows = new Dictionary<IntPtr, cEXWB>();
-        private static readonly Dictionary<IntPtr, KeyValuePair<cEXWB, IHTMLInputFileElement>> fileDialogs = new Dictionary<IntPtr, KeyValuePair<cEXWB, IHTMLInputFileElement>>();
+        private static readonly Dictionary<IntPtr, FileChooser> fileDialogs = new Dictionary<IntPtr, FileChooser>();
 
         [DllImport(Library)]
         private static extern void winhost_register(WindowProc window, FileDialogProc fileDialog, CookieProc cookie);
@@ -107,29 +108,40 @@ namespace csExWB
             }
         }
 
+        /// <summary>
+        /// The chooser is modal, as IE's: the click returns once it is closed, the message loop
+        /// running meanwhile. OK gives the chosen file to the input; Cancel leaves it as it was.
+        /// </summary>
         private static void OnFileInputClicked(cEXWB control, IHTMLInputFileElement input)
         {
-            var dialog = winhost_get_open_file_name();
-            lock (fileDialogs) fileDialogs[dialog] = new KeyValuePair<cEXWB, IHTMLInputFileElement>(control, input);
+            var chooser = new FileChooser();
+            lock (fileDialogs) fileDialogs[winhost_get_open_file_name()] = chooser;
+            while (!chooser.Closed && !control.IsDisposed)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            if (chooser.Path == null) return;
+            input.value = chooser.Path;
+            control.Invalidate();
         }
 
-        /// <summary>OK gives the chosen file to the input; Cancel leaves it as it was.</summary>
         private static void OnFileDialogClosed(IntPtr dialog, string path)
         {
-            KeyValuePair<cEXWB, IHTMLInputFileElement> opener;
+            FileChooser chooser;
             lock (fileDialogs)
             {
-                if (!fileDialogs.TryGetValue(dialog, out opener)) return;
+                if (!fileDialogs.TryGetValue(dialog, out chooser)) return;
                 fileDialogs.Remove(dialog);
             }
-            if (path == null) return;
-            Action choose = () =>
-            {
-                opener.Value.value = path;
-                opener.Key.Invalidate();
-            };
-            if (opener.Key.InvokeRequired) opener.Key.BeginInvoke(choose);
-            else choose();
+            chooser.Path = path;
+            chooser.Closed = true;
+        }
+
+        private sealed class FileChooser
+        {
+            public string Path;
+            public volatile bool Closed;
         }
     }
 }

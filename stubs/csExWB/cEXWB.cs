@@ -5,7 +5,8 @@
 // NavigateError (HTTP status, or 0x800C0008 when the server can't be reached), NavigateComplete2,
 // the frames' own events, DocumentComplete and StatusTextChange. A 401 asks WBAuthenticate; an
 // attachment or a response that is no page goes through the FileDownloadEx* events. As in IE the
-// load runs after Navigate returns, when the thread's message loop next runs. The view and the
+// load runs after Navigate returns, when the thread's message loop next runs (one that a key
+// started, after that key's release). The view and the
 // person's input are in cEXWB.2.cs.
 using System;
 using System.Collections.Generic;
@@ -140,7 +141,7 @@ namespace csExWB
         }
 
         /// <summary>Navigates the top browser or a frame; historyTarget is the history entry shown, -1 for a new one.</summary>
-        internal void NavigateIn(WebBrowserObject browser, string url, byte[] postData, int historyTarget)
+        internal void NavigateIn(WebBrowserObject browser, string url, byte[] postData, int historyTarget, string contentType = null)
         {
             url = Resolve(null, url);
             var before = new BeforeNavigate2EventArgs(url, browser == top);
@@ -148,7 +149,7 @@ namespace csExWB
             if (before.Cancel) return;
             var gen = Begin();
             if (StatusTextChange != null) StatusTextChange(this, new StatusTextChangeEventArgs(url));
-            Post(() => Load(browser, url, postData, gen, historyTarget, false));
+            Post(() => Load(browser, url, postData, gen, historyTarget, false, contentType));
         }
 
         private int Begin()
@@ -169,13 +170,14 @@ namespace csExWB
         private void Post(Action action)
         {
             if (!IsHandleCreated) CreateHandle();
-            BeginInvoke(action);
+            if (keyDown) heldLoad = action;
+            else BeginInvoke(action);
         }
 
-        private void Load(WebBrowserObject browser, string url, byte[] postData, int gen, int historyTarget, bool refresh)
+        private void Load(WebBrowserObject browser, string url, byte[] postData, int gen, int historyTarget, bool refresh, string contentType = null)
         {
             if (gen != generation || IsDisposed) return;
-            var loaded = LoadInto(browser, url, postData, gen, historyTarget, refresh);
+            var loaded = LoadInto(browser, url, postData, gen, historyTarget, refresh, contentType);
             if (gen != generation) return;
             Finish();
             if (loaded && !refresh && DocumentComplete != null) DocumentComplete(this, new DocumentCompleteEventArgs(browser.LocationURL, browser == top, browser));
@@ -184,9 +186,9 @@ namespace csExWB
         }
 
         /// <summary>Loads a document and its frames into browser; false when nothing was shown (download, cancel, stop).</summary>
-        private bool LoadInto(WebBrowserObject browser, string url, byte[] postData, int gen, int historyTarget, bool refresh)
+        private bool LoadInto(WebBrowserObject browser, string url, byte[] postData, int gen, int historyTarget, bool refresh, string contentType = null)
         {
-            using (var response = Fetch(url, postData))
+            using (var response = Fetch(url, postData, contentType))
             {
                 if (gen != generation) return false;
                 if (response.Status >= 400 || response.Status == DownloadFailure)
@@ -236,7 +238,7 @@ namespace csExWB
             }
         }
 
-        private Response Fetch(string url, byte[] postData)
+        private Response Fetch(string url, byte[] postData, string contentType)
         {
             if (ProtocolHandlerBeginTransaction != null) ProtocolHandlerBeginTransaction(this, new ProtocolHandlerBeginTransactionEventArgs(url));
             var response = new Response { Url = url, Status = 200, ContentType = "text/html" };
@@ -255,7 +257,7 @@ namespace csExWB
                 }
                 else
                 {
-                    FetchHttp(uri, postData, response);
+                    FetchHttp(uri, postData, contentType, response);
                 }
             }
             catch (Exception exc)
@@ -269,7 +271,7 @@ namespace csExWB
         }
 
         /// <summary>A 401 asks WBAuthenticate (up to three times) and retries with the credentials given.</summary>
-        private void FetchHttp(Uri uri, byte[] postData, Response response)
+        private void FetchHttp(Uri uri, byte[] postData, string contentType, Response response)
         {
             for (var attempt = 0; ; attempt++)
             {
@@ -282,7 +284,7 @@ namespace csExWB
                 if (postData != null)
                 {
                     request.Method = "POST";
-                    request.ContentType = "application/x-www-form-urlencoded";
+                    request.ContentType = contentType ?? "application/x-www-form-urlencoded";
                     using (var stream = request.GetRequestStream()) stream.Write(postData, 0, postData.Length);
                 }
                 HttpWebResponse http;

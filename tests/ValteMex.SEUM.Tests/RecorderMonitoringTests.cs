@@ -154,7 +154,7 @@ namespace ValteMex.SEUM.Tests
                 Click(recorder, "del");
                 WaitForPage(recorder, "Deleted");
                 Click(recorder, "get");
-                Wait(() => answers.Saw("Download file") == 1);
+                Wait(() => recorder.Do(f => Field<RecordingSequence>(f, "recording").Steps.SelectMany(st => st.Actions).OfType<ActionFileDownload>().Any()));
                 Click(recorder, "doc");
                 Wait(() => File.Exists(recorder.Do(f => Field<RecordingSequence>(f, "recording").Steps.SelectMany(st => st.Actions).OfType<ActionFileUpload>().Select(a => a.BackupFullName).FirstOrDefault())));
                 Click(recorder, "send");
@@ -170,9 +170,11 @@ namespace ValteMex.SEUM.Tests
                 Assert.Equal("monthly report", File.ReadAllText(backup));
 
                 var played = site.Requests.Length;
+                uploaded = null;
                 recorder.Do(f => Menu(f, "&Recording", "&Play").PerformClick());
                 Wait(() => answers.Saw(UIUtilities.ApplicationName + ": Run completed") == 1, 30);
                 Assert.Equal(new[] { "/", "/secret", "/deleted", "/report.zip", "/upload" }, site.Requests.Skip(played).Select(r => r.Split('?')[0]).Distinct());
+                Assert.Contains("name=\"doc\"; filename=\"report.txt\"\r\nContent-Type: application/octet-stream\r\n\r\nmonthly report\r\n", uploaded);
                 Assert.Equal(1, answers.Saw("Downloading file: "));
                 Assert.Equal(2, answers.Saw("Message from webpage: "));
 
@@ -357,6 +359,9 @@ namespace ValteMex.SEUM.Tests
             return Field<Button>(chooser, "openSaveButton").Text.Replace("&", "");
         }
 
+        /// <summary>The body of the last form posted to /upload.</summary>
+        private static string uploaded;
+
         private static void Serve(HttpListenerContext context)
         {
             switch (context.Request.Url.AbsolutePath)
@@ -377,7 +382,7 @@ namespace ValteMex.SEUM.Tests
                     break;
                 case "/deleted":
                     TestSite.Send(context, "<html><head><title>Deleted</title></head><body><form action=\"/report.zip\"><input type=\"submit\" name=\"get\" value=\"Report\"></form>"
-                        + "<form action=\"/upload\" method=\"post\"><input type=\"file\" name=\"doc\"><input type=\"submit\" name=\"send\" value=\"Send\"></form></body></html>");
+                        + "<form action=\"/upload\" method=\"post\" enctype=\"multipart/form-data\"><input type=\"file\" name=\"doc\"><input type=\"submit\" name=\"send\" value=\"Send\"></form></body></html>");
                     break;
                 case "/report.zip":
                     // Slowly, so that the download's progress shows.
@@ -389,6 +394,7 @@ namespace ValteMex.SEUM.Tests
                     context.Response.OutputStream.Write(new byte[1024], 0, 1024);
                     break;
                 case "/upload":
+                    using (var reader = new StreamReader(context.Request.InputStream)) uploaded = reader.ReadToEnd();
                     TestSite.Send(context, "<html><head><title>Sent</title></head><body><p>Sent</p></body></html>");
                     break;
                 default:

@@ -69,17 +69,44 @@ namespace ValteMex.SEUM.Tests
             });
         }
 
+        /// <summary>
+        /// Typing goes to the page, not to the menus' mnemonics; Enter in a field, held while the
+        /// window's loop runs, ends the field's step with the typing and the key, and the page the
+        /// form loads is the next step.
+        /// </summary>
+        [Fact]
+        public void TypingAndEnterInAFieldStayInItsStepAndTheLoadedPageIsTheNext()
+        {
+            Run((recorder, site) =>
+            {
+                StartRecording(recorder, site);
+                recorder.Do(form =>
+                {
+                    var wb = BrowserOf(form);
+                    wb.ClickElement(Element(wb, "user"));
+                    var letter = Message.Create(wb.Handle, 0x102 /* WM_CHAR */, (IntPtr)'e', IntPtr.Zero);
+                    Assert.False(wb.PreProcessMessage(ref letter), "a menu took the letter");
+                    wb.TypeText("zoo");
+                    wb.SendKeyDown(Keys.Enter);
+                });
+                recorder.WaitForIdle();
+                recorder.Do(form => BrowserOf(form).SendKeyUp(Keys.Enter));
+                WaitForPage(recorder, "Thanks");
+
+                var steps = recorder.Do(form => Field<RecordingSequence>(form, "recording")).Steps.ToList();
+                Assert.Equal(new[] { "Form", "Thanks" }, steps.Select(s => s.Name));
+                Assert.Equal("zoo", steps[0].Actions.OfType<ActionTextWrite>().Single().Text);
+                Assert.Equal("{ENTER}", steps[0].Actions.OfType<ActionKeyPress>().Single().KeyValue);
+                Answer<NameDialog>(recorder, form => Menu(form, "&Recording", "&Stop").PerformClick(), dialog => Press(dialog, "Cancel"));
+            });
+        }
+
         [Fact]
         public void MatchContentAddsAVerificationWhileRecordingAndAfterTheSelectedActionWhenStopped()
         {
             Run((recorder, site) =>
             {
-                recorder.Do(form =>
-                {
-                    Field<Control>(form, "addressBox").Text = site.Url + "form";
-                    Menu(form, "&Recording", "&Record").PerformClick();
-                });
-                WaitForPage(recorder, "Form");
+                StartRecording(recorder, site);
                 Answer<VerifyContentDialog>(recorder, form => Menu(form, "&Recording", "&Match Content...").PerformClick(), dialog =>
                 {
                     Field<TextBox>(dialog, "textBox").Text = "Help";
@@ -205,12 +232,7 @@ namespace ValteMex.SEUM.Tests
         {
             Run((recorder, site) =>
             {
-                recorder.Do(form =>
-                {
-                    Field<Control>(form, "addressBox").Text = site.Url + "form";
-                    Menu(form, "&Recording", "&Record").PerformClick();
-                });
-                WaitForPage(recorder, "Form");
+                StartRecording(recorder, site);
                 var first = recorder.Do(form => Field<SEUMWebBrowser>(form, "browser"));
                 recorder.Do(form => BrowserOf(form).ClickElement(Element(BrowserOf(form), "a", "Help")));
                 WaitForPage(recorder, "Help");
@@ -239,7 +261,8 @@ namespace ValteMex.SEUM.Tests
             });
         }
 
-        private void RecordForm(RecorderProcess recorder, TestSite site, string user, string name)
+        /// <summary>The person types the form page's address and starts recording.</summary>
+        private static void StartRecording(RecorderProcess recorder, TestSite site)
         {
             recorder.Do(form =>
             {
@@ -247,6 +270,11 @@ namespace ValteMex.SEUM.Tests
                 Menu(form, "&Recording", "&Record").PerformClick();
             });
             WaitForPage(recorder, "Form");
+        }
+
+        private void RecordForm(RecorderProcess recorder, TestSite site, string user, string name)
+        {
+            StartRecording(recorder, site);
             recorder.Do(form =>
             {
                 var wb = BrowserOf(form);

@@ -54,26 +54,25 @@ namespace ValteMex.SEUM.Tests
             WithBrowser((browser, server) =>
             {
                 var actions = new List<ActionBase>();
-                var starts = 0;
+                var choices = new Queue<Action>(new Action[] { browser.OnCancelFileUploadSelection, () => browser.OnFileUploadSelectionEnd(file) });
+                var chooserOpenAndHidden = new List<bool>();
                 browser.ActionPerformed += (s, e) => actions.Add(e.Object);
-                browser.FileUploadSelectionStart += (s, e) => starts++;
+                browser.FileUploadSelectionStart += (s, e) =>
+                {
+                    chooserOpenAndHidden.Add(NativeMethods.GetOpenWindows(false).Values.Contains(Chooser) && !NativeMethods.GetOpenWindows(true).Values.Contains(Chooser));
+                    choices.Dequeue()();
+                };
                 browser.Navigate(server.Url, false);
                 var input = (IHTMLInputFileElement)Element(browser, "doc");
 
+                // The click returns once its chooser is closed (as IE's modal one), here by the person's choice.
                 browser.InternalBrowser.ClickElement((IHTMLElement)input);
-                Ui.WaitFor(() => starts == 1);
-                Assert.Contains(Chooser, NativeMethods.GetOpenWindows(false).Values);
-                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(true).Values);
-                browser.OnCancelFileUploadSelection();
-                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
                 Assert.Equal(string.Empty, input.value);
-
                 browser.InternalBrowser.ClickElement((IHTMLElement)input);
-                Ui.WaitFor(() => starts == 2);
-                browser.OnFileUploadSelectionEnd(file);
-                Ui.WaitFor(() => actions.OfType<ActionFileUpload>().Any());
-                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
                 Assert.Equal(file, input.value);
+                Assert.Equal(new[] { true, true }, chooserOpenAndHidden);
+                Assert.DoesNotContain(Chooser, NativeMethods.GetOpenWindows(false).Values);
+                Ui.WaitFor(() => actions.OfType<ActionFileUpload>().Any());
                 var upload = actions.OfType<ActionFileUpload>().Single();
                 Assert.Equal(file, upload.FullName);
                 Assert.Equal("upload me", File.ReadAllText(upload.BackupFullName));
