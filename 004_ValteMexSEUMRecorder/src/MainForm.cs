@@ -470,6 +470,11 @@ namespace ValteMex.SEUM.Recorder
 	    private void LoadCommonSettings()
 		{
 			TopMost = Settings.Default.TopMost;
+			if (TopMost)
+			{
+				Timer topMostTimer = new Timer { Interval = topMostTimerPeriodMs, Enabled = true };
+				topMostTimer.Tick += TopMostTimerTick;
+			}
 
 			if (!Settings.Default.StartOnWindows)
 			{
