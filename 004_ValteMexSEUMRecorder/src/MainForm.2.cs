@@ -308,19 +308,20 @@ namespace ValteMex.SEUM.Recorder
                 // As Record does: saving first may play the recording, and New runs again after it.
                 RegisterAfterPlaybackAction(() => { NewRecording(); return true; });
             }
+            // Cancel (or a save that plays the recording first) leaves the window as it is.
+            if (!NewRecording(true))
+            {
+                return;
+            }
             if (pollingEngine != null)
             {
                 pollingEngine.Reset();
             }
             ResetMonitoringConsole();
-            NewRecording(true);
             // The getting-started panel is shown only when the start-up page is not already in the
             // main panel.
             gettingStartedPanel.Visible = !mainPanel.Controls.Contains(startUpPage);
             splitContainer.Panel2Collapsed = true;
-            // Clearing the file path means the next export asks for a new file rather than
-            // overwriting the last one.
-            currentRecordingFile = string.Empty;
         }
 
         private void ResetMonitoringConsole()

@@ -213,6 +213,38 @@ namespace ValteMex.SEUM.Tests
             Assert.Equal("Shop", Recording2XML.FromXML(XElement.Load(saved)).Steps.Single().Name);
         }
 
+        /// <summary>
+        /// New on an opened, changed recording: Cancel leaves the recording, its timeline and its
+        /// file as they were; Yes plays it and saves it to that file, then starts anew.
+        /// </summary>
+        [Fact]
+        public void NewCancelledKeepsTheRecordingAndYesSavesItToItsFile()
+        {
+            string file = Path.Combine(folder, "shop.recording");
+            Run(recorder =>
+            {
+                RecordShop(recorder, 1);
+                Start(recorder, form => Menu(form, "&File", "&Save").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Box("Do you want to password protect Shop?", DialogResult.No);
+                ChooseFile(file);
+                Start(recorder, form => Menu(form, "&File", "&Open...").PerformClick());
+                ChooseFile(file);
+                Rename(recorder, n => n.Tag is Recording, "Renamed");
+                Start(recorder, form => Menu(form, "&File", "&New Recording").PerformClick());
+                Box("Save changes to 'Renamed' before starting a new recording?", DialogResult.Cancel);
+                Assert.False(recorder.Do(form => Field<SplitContainer>(form, "splitContainer").Panel2Collapsed)); // the timeline stays
+                Assert.Equal("Renamed", Recording(recorder).Name);
+
+                Start(recorder, form => Menu(form, "&File", "&New Recording").PerformClick());
+                Box("Save changes to 'Renamed' before starting a new recording?", DialogResult.Yes);
+                Box("Run completed in", DialogResult.OK);
+                Box("Do you want to password protect Renamed?", DialogResult.No);
+                WaitFor(() => Recording(recorder).IsEmpty); // no file chooser
+            });
+            Assert.Equal("Renamed", Recording2XML.FromXML(XElement.Load(file)).Name);
+        }
+
         /// <summary>Edit > Undo takes back the last recorded step and Edit > Redo brings it back.</summary>
         [Fact]
         public void UndoAndRedoRecordingEdits()
