@@ -360,7 +360,7 @@ namespace ValteMex.SEUM.Recorder
             recording = new RecordingSequence();
             recordingSequenceView.RecordingSequence = recording;
             // A new recording is saved to a file chosen for it, not over the previous one.
-            currentRecordingFile = string.Empty;
+            currentRecordingFile = previousRecordingFileName = string.Empty;
             // The UndoRedoChanged subscription is made only after the view has been bound to the
             // new sequence.
             recording.UndoRedoChanged += new EventHandler(recording_UndoRedoChanged);

@@ -200,10 +200,7 @@ namespace ValteMex.SEUM.Tests
                 Start(recorder, form => Menu(form, "&Recording", "&Record").PerformClick());
                 Box("Save changes to", DialogResult.Yes);
                 Box("Do you want to password protect", DialogResult.No);
-                Form chooser = null;
-                WaitFor(() => (chooser = Forms().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null);
-                chooser.BeginInvoke((Action)(() => Field<Button>(Field<FileDialog>(chooser, "owner"), "cancelButton").PerformClick()));
-                WaitFor(() => !chooser.Visible);
+                ChooseFile("", "cancelButton");
                 Thread.Sleep(500);
                 Start(recorder, form => Menu(form, "&Recording", "&Play").PerformClick());
                 Box("Run completed in", DialogResult.OK);
@@ -243,6 +240,35 @@ namespace ValteMex.SEUM.Tests
                 WaitFor(() => Recording(recorder).IsEmpty); // no file chooser
             });
             Assert.Equal("Renamed", Recording2XML.FromXML(XElement.Load(file)).Name);
+        }
+
+        /// <summary>
+        /// Save As to one file, then to another; a new recording's Save given up in the file
+        /// chooser writes no file, so the first keeps its recording.
+        /// </summary>
+        [Fact]
+        public void SaveCancelledWritesOverNoOtherRecording()
+        {
+            string first = Path.Combine(folder, "first.recording"), second = Path.Combine(folder, "second.recording");
+            Run(recorder =>
+            {
+                RecordShop(recorder, 2);
+                Start(recorder, form => Menu(form, "&File", "Save &As...").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Box("Do you want to password protect Shop?", DialogResult.No);
+                ChooseFile(first);
+                Start(recorder, form => Menu(form, "&File", "Save &As...").PerformClick());
+                Box("Do you want to password protect Shop?", DialogResult.No);
+                ChooseFile(second);
+
+                RecordShop(recorder, 1);
+                Start(recorder, form => Menu(form, "&File", "&Save").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Box("Do you want to password protect Shop?", DialogResult.No);
+                ChooseFile("", "cancelButton");
+                recorder.WaitForIdle();
+            });
+            Assert.Equal(2, Recording2XML.FromXML(XElement.Load(first)).Steps.Count());
         }
 
         /// <summary>Edit > Undo takes back the last recorded step and Edit > Redo brings it back.</summary>
@@ -511,8 +537,8 @@ namespace ValteMex.SEUM.Tests
             box.BeginInvoke((Action)(() => box.Controls.OfType<Button>().First(b => b.Text == button.ToString()).PerformClick()));
         }
 
-        /// <summary>Types the path into the open file dialog and presses its Save/Open button.</summary>
-        private static void ChooseFile(string path)
+        /// <summary>Types the path into the open file dialog and presses its Save/Open button (or the one named).</summary>
+        private static void ChooseFile(string path, string button = "openSaveButton")
         {
             Form dialog = null;
             WaitFor(() => (dialog = Forms().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null);
@@ -520,7 +546,7 @@ namespace ValteMex.SEUM.Tests
             dialog.BeginInvoke((Action)(() =>
             {
                 Field<ComboBox>(owner, "fileNameComboBox").Text = path;
-                Field<Button>(owner, "openSaveButton").PerformClick();
+                Field<Button>(owner, button).PerformClick();
             }));
             WaitFor(() => !dialog.Visible);
         }
