@@ -99,7 +99,12 @@ namespace ValteMex.SEUM.Recorder
         {
             try
             {
-                Process.Start(request);
+                // Mono (6.6 and later) no longer hands a file or an address to the desktop's
+                // opener, so on Unix it is given to xdg-open here.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    Process.Start("xdg-open", "\"" + request + "\"");
+                else
+                    Process.Start(request);
             }
             catch (Exception e)
             {
