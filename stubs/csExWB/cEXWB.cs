@@ -6,8 +6,7 @@
 // the frames' own events, DocumentComplete and StatusTextChange. A 401 asks WBAuthenticate; an
 // attachment or a response that is no page goes through the FileDownloadEx* events. As in IE the
 // load runs after Navigate returns, when the thread's message loop next runs (one that a key
-// started, after that key's release). The view and the
-// person's input are in cEXWB.2.cs.
+// started, after that key's release). The view and the person's input are in cEXWB.2.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
