@@ -576,14 +576,6 @@ namespace ValteMex.SEUM.Recorder
                 {
                     OpenRecordingFromFile(openFileDialog.FileName);
 
-                    // OpenRecordingFromFile can return early on a failed load or decryption, so
-                    // the title and path are updated only when a recording is set.
-                    if (recording != null)
-                    {
-                        currentRecordingFile = openFileDialog.FileName;
-                        lblRecordingTitle.Text = recording.Name;
-                        nameTooltip.SetToolTip(lblRecordingTitle, lblRecordingTitle.Text);
-                    }
                     // Polling is reset and the monitoring console cleared for the newly loaded
                     // recording before the loop starts again.
                     if (pollingEngine != null)
@@ -591,6 +583,16 @@ namespace ValteMex.SEUM.Recorder
                         pollingEngine.Reset();
                     }
                     ResetMonitoringConsole();
+                    // OpenRecordingFromFile can return early on a failed load or decryption, so
+                    // the title and path are updated only when a recording is set. A Save As of
+                    // another recording left its file name, which a cancelled save must not use.
+                    if (recording != null)
+                    {
+                        currentRecordingFile = openFileDialog.FileName;
+                        previousRecordingFileName = string.Empty;
+                        lblRecordingTitle.Text = recording.Name;
+                        nameTooltip.SetToolTip(lblRecordingTitle, lblRecordingTitle.Text);
+                    }
                     StartLoop();
                 }
                 catch (XmlException e)

@@ -751,6 +751,11 @@ namespace ValteMex.SEUM.Recorder
                     recordRecorderToolbarButton.Checked = false;
                     return;
                 }
+                // Starting a new recording (which clears the file path, so that the next save asks
+                // for a name) resets the polling count and the monitoring display.
+                if (pollingEngine != null)
+                    pollingEngine.Reset();
+                ResetMonitoringConsole();
 
                 // Set recording name on left top corner.
                 if (this.recording != null)

@@ -768,13 +768,6 @@ namespace ValteMex.SEUM.Recorder
 
         private void recordRecorderToolbarButton_Click(object sender, EventArgs e)
         {
-            // Starting a new recording resets the polling count and the monitoring display, and
-            // clears the file path so that the next save asks for a name.
-            if (pollingEngine != null)
-                pollingEngine.Reset();
-            ResetMonitoringConsole();
-
-            currentRecordingFile = string.Empty;
             Record();
 
         }

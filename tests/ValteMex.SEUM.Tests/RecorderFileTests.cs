@@ -244,7 +244,8 @@ namespace ValteMex.SEUM.Tests
 
         /// <summary>
         /// Save As to one file, then to another; a new recording's Save given up in the file
-        /// chooser writes no file, so the first keeps its recording.
+        /// chooser writes no file, so the first keeps its recording. The second, opened and
+        /// changed, keeps its file through Record > Cancel: Save writes it, with no chooser.
         /// </summary>
         [Fact]
         public void SaveCancelledWritesOverNoOtherRecording()
@@ -267,8 +268,22 @@ namespace ValteMex.SEUM.Tests
                 Box("Do you want to password protect Shop?", DialogResult.No);
                 ChooseFile("", "cancelButton");
                 recorder.WaitForIdle();
+
+                Start(recorder, form => Menu(form, "&File", "&Open...").PerformClick());
+                Box("Save changes to", DialogResult.No);
+                ChooseFile(second);
+                Assert.Equal("Shop", recorder.Do(form => Field<Label>(form, "lblRecordingTitle").Text)); // the monitoring title
+                Rename(recorder, n => n.Tag is Recording, "Renamed");
+                Start(recorder, form => typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Field<Control>(form, "recordRecorderToolbarButton"), new object[] { EventArgs.Empty }));
+                Box("Save changes to 'Renamed' before starting a new recording?", DialogResult.Cancel);
+                Start(recorder, form => Menu(form, "&File", "&Save").PerformClick());
+                Box("Run completed in", DialogResult.OK);
+                Box("Do you want to password protect Renamed?", DialogResult.No);
+                WaitFor(() => !Recording(recorder).NeedSave); // no file chooser
             });
             Assert.Equal(2, Recording2XML.FromXML(XElement.Load(first)).Steps.Count());
+            Assert.Equal("Renamed", Recording2XML.FromXML(XElement.Load(second)).Name);
         }
 
         /// <summary>Edit > Undo takes back the last recorded step and Edit > Redo brings it back.</summary>
