@@ -574,7 +574,14 @@ namespace ValteMex.SEUM.Recorder
             {
                 try
                 {
+                    RecordingSequence openRecording = recording;
                     OpenRecordingFromFile(openFileDialog.FileName);
+                    // OpenRecordingFromFile returns early on a failed load or decryption, and then
+                    // the open recording, its file and its monitoring view stay as they were.
+                    if (recording == openRecording)
+                    {
+                        return;
+                    }
 
                     // Polling is reset and the monitoring console cleared for the newly loaded
                     // recording before the loop starts again.
@@ -583,9 +590,8 @@ namespace ValteMex.SEUM.Recorder
                         pollingEngine.Reset();
                     }
                     ResetMonitoringConsole();
-                    // OpenRecordingFromFile can return early on a failed load or decryption, so
-                    // the title and path are updated only when a recording is set. A Save As of
-                    // another recording left its file name, which a cancelled save must not use.
+                    // A Save As of another recording left its file name, which a cancelled save
+                    // must not use.
                     if (recording != null)
                     {
                         currentRecordingFile = openFileDialog.FileName;

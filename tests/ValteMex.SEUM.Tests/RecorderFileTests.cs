@@ -111,7 +111,8 @@ namespace ValteMex.SEUM.Tests
         /// <summary>
         /// Open asks a protected file's password (no confirm field), refuses a wrong one and opens
         /// it with the right one; Import of a file that is no recording is refused; a file given on
-        /// the command line opens at start and is the one saved to; the next start offers it again.
+        /// the command line opens at start and is the one saved to, also after an Open given up at
+        /// the password; the next start offers it again.
         /// </summary>
         [Fact]
         public void OpenImportAndReopenRecordingFiles()
@@ -138,6 +139,10 @@ namespace ValteMex.SEUM.Tests
             Run(recorder =>
             {
                 Assert.Equal("plain", Recording(recorder).Name);
+                Start(recorder, form => Menu(form, "&File", "&Open...").PerformClick());
+                ChooseFile(locked);
+                Dialog<PasswordDialog>(d => Field<Button>(d, "cancelButton").PerformClick());
+                Box("Recording can't be imported without correct password.", DialogResult.OK);
                 File.Delete(plain);
                 Start(recorder, form => Menu(form, "&File", "&Export...").PerformClick());
                 Box("Do you want to password protect plain?", DialogResult.No);
