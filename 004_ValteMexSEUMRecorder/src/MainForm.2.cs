@@ -592,13 +592,10 @@ namespace ValteMex.SEUM.Recorder
                     ResetMonitoringConsole();
                     // A Save As of another recording left its file name, which a cancelled save
                     // must not use.
-                    if (recording != null)
-                    {
-                        currentRecordingFile = openFileDialog.FileName;
-                        previousRecordingFileName = string.Empty;
-                        lblRecordingTitle.Text = recording.Name;
-                        nameTooltip.SetToolTip(lblRecordingTitle, lblRecordingTitle.Text);
-                    }
+                    currentRecordingFile = openFileDialog.FileName;
+                    previousRecordingFileName = string.Empty;
+                    lblRecordingTitle.Text = recording.Name;
+                    nameTooltip.SetToolTip(lblRecordingTitle, lblRecordingTitle.Text);
                     StartLoop();
                 }
                 catch (XmlException e)
