@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -95,6 +96,39 @@ namespace ValteMex.SEUM.Tests
             Assert.Equal("After", recording.Name);
             Assert.Equal(2, recording.Steps.Single().Actions.Count());
             Assert.False(recording.CanRedo);
+        }
+
+        // A page whose title is still empty at navigation is recorded again when it completes.
+        [Fact]
+        public void EditAfterAPageCompletesIsUndoneAlone()
+        {
+            var recording = new Recording { Name = "Before" };
+            recording.AddAction(new ActionNavigate("", "http://127.0.0.1/", true));
+            recording.AddAction(new ActionNavigate("", "http://127.0.0.1/", true) { IsFromDocumentCompleteEvent = true });
+            recording.Rename("After");
+
+            recording.Undo();
+            Assert.Equal("Before", recording.Name);
+            Assert.Single(recording.Steps);
+        }
+
+        [Fact]
+        public void ActionAddedToAnEarlierStepLinksOnToTheNextStep()
+        {
+            var recording = TwoStepRecording();
+            var first = recording.Steps.First();
+            var last = first.Actions.Last();
+            var added = new ActionClick(Input("submit", "again"));
+            first.AddAction(added);
+
+            Assert.Same(added, last.NextAction);
+            Assert.Same(recording.Steps.Last().Actions.First(), added.NextAction);
+        }
+
+        [Fact]
+        public void EqualElementsAreOneKey()
+        {
+            Assert.Single(new HashSet<ElementIdentification> { Input("text", "q"), Input("text", "q") });
         }
 
         [Fact]

@@ -37,8 +37,7 @@ namespace ValteMex.SEUM.Common.Element
         {
             get
             {
-                // Throws when TagName is null.
-                if (!TagName.Equals("input", StringComparison.OrdinalIgnoreCase))
+                if (!"input".Equals(TagName, StringComparison.OrdinalIgnoreCase))
                 {
                     // we return null for other input types than input
                     return null;
@@ -291,9 +290,8 @@ namespace ValteMex.SEUM.Common.Element
         public override int GetHashCode()
         {
             var inputType = InputType;
-            // Attributes.GetHashCode is the list's reference hash, so two equal elements usually
-            // get different hash codes; do not rely on this type as a dictionary key.
-            return TagName.GetHashCode() ^ (inputType == null ? 0 : inputType.GetHashCode()) ^ InnerHtml.GetHashCode() ^ Location.GetHashCode() ^ FramesLocation.GetHashCode() ^ Attributes.GetHashCode();
+            // Attributes are hashed by value, as Equals compares them.
+            return (TagName ?? string.Empty).GetHashCode() ^ (inputType == null ? 0 : inputType.GetHashCode()) ^ InnerHtml.GetHashCode() ^ Location.GetHashCode() ^ FramesLocation.GetHashCode() ^ Attributes.Aggregate(0, (hash, a) => hash ^ a.GetHashCode());
         }
 
         public static bool operator ==(ElementIdentification a, ElementIdentification b)

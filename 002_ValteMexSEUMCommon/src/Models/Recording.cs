@@ -360,9 +360,6 @@ namespace ValteMex.SEUM.Common.Models
                 ActionNavigate navigate = action as ActionNavigate;
                 if (navigate != null)
                 {
-                    // Opens a composite transaction so a new step and its first action undo as one
-                    // entry. The early returns below leave it open.
-                    _journal.StartCompositeTransaction(false);
                     // start new step or modify current step
                     if (this.ActiveStep != null)
                     {
@@ -403,6 +400,9 @@ namespace ValteMex.SEUM.Common.Models
                             }
                         }
                     }
+                    // Opens a composite transaction so a new step and its first action undo as one
+                    // entry; the updates of the current step above return before it.
+                    _journal.StartCompositeTransaction(false);
                     this.AddStep(new RecordingStep(navigate.PageTitle, navigate.Url), false);
                 }
                 

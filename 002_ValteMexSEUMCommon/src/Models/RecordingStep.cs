@@ -73,7 +73,7 @@ namespace ValteMex.SEUM.Common.Models
 
         /// <summary>
         /// Links the new action after the last one, or after the previous step's last action when
-        /// this step is empty, and makes it active.
+        /// this step is empty, and on to the next step's first action; makes it active.
         /// </summary>
         public void AddAction(Actions.ActionBase action)
         {
@@ -82,6 +82,8 @@ namespace ValteMex.SEUM.Common.Models
             else
                 if (this.PreviousStep != null && this.PreviousStep.Actions.Count() > 0)
                     this.PreviousStep.Actions.Last().NextAction = action;
+            if (this.NextStep != null && this.NextStep.Actions.Count() > 0)
+                action.NextAction = this.NextStep.Actions.First();
             action.Step = this;
             this.actions.Add(action);
             this.activeAction = action;
