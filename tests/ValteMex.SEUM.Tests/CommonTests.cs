@@ -132,6 +132,25 @@ namespace ValteMex.SEUM.Tests
         }
 
         [Fact]
+        public void ClonedRunResultKeepsItsOwnResultsWhenTheOriginalIsDisposed()
+        {
+            var run = new RunResult(TwoStepRecording());
+            var step = run.StepsResults.Last();
+            var failure = step.ScreenshotFailure = new PageScreenshot(step.StepId, new byte[] { 1 });
+            run.CurrentStepResult = step;
+            var clone = run.Clone();
+            run.Dispose();
+            Assert.Null(step.ScreenshotFailure);
+
+            var cloned = clone.StepsResults.Last();
+            Assert.Same(cloned, clone[step.StepId]);
+            Assert.Same(cloned, clone.CurrentStepResult);
+            Assert.NotSame(failure, cloned.ScreenshotFailure);
+            var action = cloned.ActionsResults.First();
+            Assert.Same(action, cloned[action.ActionId]);
+        }
+
+        [Fact]
         public void RunResultsRoundTripAndArePackedIntoZip()
         {
             var recording = TwoStepRecording();

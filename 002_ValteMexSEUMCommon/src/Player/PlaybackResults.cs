@@ -235,6 +235,12 @@ namespace ValteMex.SEUM.Common.Player
                         ScreenshotBefore = null;
                     }
 
+                    if (ScreenshotFailure != null)
+                    {
+                        ScreenshotFailure.Dispose();
+                        ScreenshotFailure = null;
+                    }
+
                     foreach (ActionResult actionResult in ActionsResults)
                     {
                         actionResult.Dispose();
@@ -252,8 +258,8 @@ namespace ValteMex.SEUM.Common.Player
         private bool disposed = false;
 
         /// <summary>
-        /// Screenshots and the action result list get their own copies, so disposing the original
-        /// does not dispose the clone's screenshots or action results.
+        /// Screenshots and the action results (list, lookup and current one) get their own copies,
+        /// so disposing the original does not dispose the clone's screenshots or action results.
         /// </summary>
         public StepResult Clone()
         {
@@ -265,8 +271,14 @@ namespace ValteMex.SEUM.Common.Player
             if (ScreenshotAfter != null)
                 clone.ScreenshotAfter = ScreenshotAfter.Clone();
 
+            if (ScreenshotFailure != null)
+                clone.ScreenshotFailure = ScreenshotFailure.Clone();
+
             clone.actionsResults = new List<ActionResult>();
-            clone.actionsResults.AddRange(actionsResults.Select(a=>a.Clone()));
+            clone.actionsResultsDictionary = new Dictionary<Guid, ActionResult>();
+            actionsResults.ForEach(a => clone.AddActionResult(a.Clone()));
+            if (CurrentActionResult != null)
+                clone.CurrentActionResult = clone[CurrentActionResult.ActionId];
 
             return clone;
         }
@@ -520,8 +532,10 @@ namespace ValteMex.SEUM.Common.Player
                 clone.ScreenshotFailure = ScreenshotFailure.Clone();
 
             clone.stepsResults = new List<StepResult>();
-
-            clone.stepsResults.AddRange(stepsResults.Select(s=>s.Clone()));
+            clone.stepsResultsDictionary = new Dictionary<Guid, StepResult>();
+            stepsResults.ForEach(s => clone.AddStepResult(s.Clone()));
+            if (CurrentStepResult != null)
+                clone.CurrentStepResult = clone[CurrentStepResult.StepId];
 
             return clone;
         }
