@@ -15,13 +15,13 @@ namespace ValteMex.SEUM.Common
         #region Properties
 
         /// <summary>
-        /// Only the (message, errorType) constructor sets this. The other constructors leave it at
-        /// the enum's default value.
+        /// Only the (message, errorType) constructor and deserialization set this. The other
+        /// constructors leave it at the enum's default value.
         /// </summary>
         public SEUMBusinessLayerErrorType ErrorType { get; set; }
 
         /// <summary>
-        /// Nothing in this class sets ServerStackTrace, so callers fill it in themselves, for
+        /// Only deserialization sets ServerStackTrace here, so callers fill it in themselves, for
         /// example from a received fault.
         /// </summary>
         public String ServerStackTrace { get; set; }
@@ -82,8 +82,21 @@ namespace ValteMex.SEUM.Common
         /// </exception>
         protected SEUMBusinessLayerException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
+            ErrorType = (SEUMBusinessLayerErrorType)info.GetValue("ErrorType", typeof(SEUMBusinessLayerErrorType));
+            ServerStackTrace = info.GetString("ServerStackTrace");
         }
 
         #endregion
+
+        /// <summary>
+        /// Writes ErrorType and ServerStackTrace beside the exception's own data.
+        /// </summary>
+        [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("ErrorType", ErrorType);
+            info.AddValue("ServerStackTrace", ServerStackTrace);
+        }
     }
 }

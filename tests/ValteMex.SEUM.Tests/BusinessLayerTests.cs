@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using ValteMex.SEUM.BusinessLayer;
@@ -129,6 +131,21 @@ namespace ValteMex.SEUM.Tests
                 proxy.Dispose();
                 factory.Abort();
                 host.Abort();
+            }
+        }
+
+        // The error's type and the server's stack trace cross a remoting boundary with it.
+        [Fact]
+        public void BusinessLayerExceptionKeepsItsTypeWhenSerialized()
+        {
+            var formatter = new BinaryFormatter();
+            using (var stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, new SEUMBusinessLayerException("Engine down", SEUMBusinessLayerErrorType.JobEngineError) { ServerStackTrace = "at Engine" });
+                stream.Position = 0;
+                var received = (SEUMBusinessLayerException)formatter.Deserialize(stream);
+                Assert.Equal(SEUMBusinessLayerErrorType.JobEngineError, received.ErrorType);
+                Assert.Equal("at Engine", received.ServerStackTrace);
             }
         }
 
