@@ -107,7 +107,7 @@ namespace ValteMex.SEUM.Common.Actions
                     using (FileStream tempFileStream = new FileStream(BackupFullName, FileMode.Open, FileAccess.Read))
                     {
                         // Allocate memory
-                        byte[] tempData = new byte[FileSize];
+                        byte[] tempData = new byte[tempFileStream.Length];
 
                         // Read all data from the local file
                         // with assumption that 'file size' is small enough

@@ -39,8 +39,8 @@ namespace ValteMex.SEUM.Common.FileTypes
 
         /// <summary>
         /// Returns true when integration is already off, and false when the root key cannot be
-        /// opened or an Originals key cannot be created. An exception is logged and the current
-        /// flag is returned.
+        /// opened, an Originals key cannot be created or a registry operation throws (the exception
+        /// is logged).
         /// </summary>
         public bool DisableBrowserIntegration()
         {
@@ -98,6 +98,7 @@ namespace ValteMex.SEUM.Common.FileTypes
             catch (Exception ex)
             {
                 _log.Error("Unable to disable browser integration for Acrobat Reader.", ex);
+                disableSuccessful = false;
             }
             finally
             {

@@ -78,7 +78,7 @@ namespace ValteMex.SEUM.Common.Helpers
         {
             string resultsPath = SequenceResultsFolderPath;
             
-            string invalidChars = "[" + new string(Path.GetInvalidFileNameChars()) + "]";
+            string invalidChars = "[" + Regex.Escape(new string(Path.GetInvalidFileNameChars())) + "]";
             Regex containsABadCharacter = new Regex(invalidChars, RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.Singleline);
             recordingName = containsABadCharacter.Replace(recordingName, string.Empty);
 

@@ -87,6 +87,7 @@ namespace ValteMex.SEUM.Common.Player
 						_log.WarnFormat("Failed to use 8bit colors on tiff, trying to use 24bits {0}", ex);
 						myEncoderParameter = new EncoderParameter(Encoder.ColorDepth, 24L);
 						myEncoderParameters.Param[0] = myEncoderParameter;
+						_imageStream.SetLength(0);
 						image.Save(_imageStream, info[info_number], myEncoderParameters);
 						
 					}
