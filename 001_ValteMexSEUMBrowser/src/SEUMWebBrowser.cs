@@ -607,16 +607,11 @@ namespace ValteMex.SEUM.Browser
                 }
 
                 identification.Attributes.AddRange(GetElementAttributes(element));
-                // For checkboxes and radios the "value" attribute is removed, so the
-                // identification does not depend on that value.
+                // For checkboxes and radios the "value" attributes (the declared one and the live
+                // value) are removed, so the identification does not depend on that value.
                 if (identification.ElementType == ElementType.Checkbox || identification.ElementType == ElementType.RadioButton)
                 {
-                    var valueAttribute =
-                        identification.Attributes.FirstOrDefault(a => a.Name.Equals("value", StringComparison.OrdinalIgnoreCase));
-                    if (valueAttribute != null)
-                    {
-                        identification.Attributes.Remove(valueAttribute);
-                    }
+                    identification.Attributes.RemoveAll(a => a.Name.Equals("value", StringComparison.OrdinalIgnoreCase));
                 }
                 identification.Location = GetElementDOMLocation(element);
                 identification.FramesLocation = GetElementFramesLocation(element);

@@ -19,7 +19,7 @@ namespace ValteMex.SEUM.Tests
         private const string FormPage = @"<html><head><title>Form</title></head><body>
 <a href=""/form?again"">Again</a>
 <form action=""/submit"" method=""get"">
-<input type=""text"" name=""user""> <input type=""password"" name=""pwd""> <input type=""checkbox"" name=""agree"" value=""yes"">
+<input type=""text"" name=""user""> <input type=""password"" name=""pwd""> <input type=""checkbox"" name=""agree"" value=""yes""> <input type=""checkbox"" name=""agree"" value=""no"">
 <select name=""color""><option value=""r"">Red</option><option value=""g"">Green</option></select>
 <input type=""submit"" name=""go"" value=""Send"">
 <button type=""button"" name=""ask"" onclick=""return confirm('Sure?')"">Ask</button>
@@ -59,6 +59,34 @@ namespace ValteMex.SEUM.Tests
         }
 
         [Fact]
+        public void PastedAndOverwrittenWordsAndASecondValuedCheckboxAreRecordedWhole()
+        {
+            WithBrowser((browser, server) =>
+            {
+                var actions = new List<ActionBase>();
+                browser.ActionPerformed += (s, e) => actions.Add(e.Object);
+                var wb = browser.InternalBrowser;
+                browser.Navigate(server.Url + "form", false);
+                var user = Element(browser, "user");
+                wb.ClickElement(user);
+                wb.TypeText("hi ");
+                Paste(wb, user, "hi there");   // a word pasted at the end
+                Paste(wb, user, "hi world");   // the selected word pasted over by one as long
+                wb.ClickElement(Element(browser, "pwd"));
+                var second = ((WebBrowserObject)browser.NativeBrowser).HtmlDocument.Elements.Last(e => Equals(e.getAttribute("name"), "agree"));
+                wb.ClickElement(second);
+
+                var texts = actions.OfType<ElementActionBase>().Where(a => Name(a) == "user").Select(a => a is ActionTextWrite
+                    ? "write " + ((ActionTextWrite)a).Text + "@" + ((ActionTextWrite)a).InputPosition
+                    : "delete " + ((ActionTextDelete)a).Text + "@" + ((ActionTextDelete)a).DeletePosition);
+                Assert.Equal(new[] { "write hi there@0", "delete there@3", "write world@3" }, texts);
+                var checkbox = actions.OfType<ActionCheckbox>().Single().ElementIdentification;
+                Assert.Equal(1, checkbox.IndexInGroup);
+                Assert.DoesNotContain(checkbox.Attributes, a => a.Name == "value");
+            });
+        }
+
+        [Fact]
         public void NavigationErrorsAndConfirmDialogAreReported()
         {
             WithBrowser((browser, server) =>
@@ -78,6 +106,16 @@ namespace ValteMex.SEUM.Tests
                 browser.InternalBrowser.ClickElement(Element(browser, "ask"));
                 Assert.Equal("Sure?", dialogs.Single().Text);
             });
+        }
+
+        /// <summary>Ctrl+V into the focused field, which the browser fills with the text it then holds.</summary>
+        private static void Paste(cEXWB wb, IHTMLElement field, string text)
+        {
+            wb.SendKeyDown(Keys.ControlKey);
+            wb.SendKeyDown(Keys.V);
+            ((IHTMLInputElement)field).value = text;
+            wb.SendKeyUp(Keys.V);
+            wb.SendKeyUp(Keys.ControlKey);
         }
 
         private static string Name(ElementActionBase action)

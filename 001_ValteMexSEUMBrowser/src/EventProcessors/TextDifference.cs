@@ -62,12 +62,19 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                         break;
                     }
                 }
-                // Equal lengths: only the first differing character is reported, e.g. "cat"→"cut"
-                // gives Removed "a", Added "u", Index 1. Identical text leaves both empty.
+                // Equal lengths: the span from the first to the last differing character is
+                // reported, e.g. "cat"→"cut" gives Removed "a", Added "u", Index 1, and
+                // "amy"→"bob" gives Removed "amy", Added "bob", Index 0. Identical text leaves
+                // both empty.
                 if (i < originalLength)
                 {
-                    returnDifference.RemovedText = originalText[i].ToString();
-                    returnDifference.AddedText = newText[i].ToString();
+                    int end = originalLength;
+                    while (originalText[end - 1] == newText[end - 1])
+                    {
+                        end--;
+                    }
+                    returnDifference.RemovedText = originalText.Substring(i, end - i);
+                    returnDifference.AddedText = newText.Substring(i, end - i);
                     returnDifference.Index = i;
                 }
             }
@@ -83,10 +90,10 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                     }
                 }
 
-                // Longer text: one inserted character at the first mismatch, or at the end when
-                // the old text is a prefix, e.g. "ab"→"abc" gives Added "c", Index 2.
-                // Multi-character insertions report only their first character.
-                returnDifference.AddedText = newText[i].ToString();
+                // Longer text: the inserted span at the first mismatch, or at the end when the old
+                // text is a prefix, e.g. "ab"→"abc" gives Added "c", Index 2, and "hi "→"hi there"
+                // gives Added "there", Index 3.
+                returnDifference.AddedText = newText.Substring(i, newLength - originalLength);
                 returnDifference.Index = i;
             }
             else
