@@ -80,6 +80,47 @@ namespace ValteMex.SEUM.Tests
         }
 
         [Fact]
+        public void BackupPausedAgainWaitsAndABackupEndingAfterALaterOneRecordsItsOwnFile()
+        {
+            // A pipe stands for a file whose copy is still going on: its backup waits for the text written into it.
+            var slow = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Shell("mkfifo " + slow);
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "second");
+            WithBrowser((browser, server) =>
+            {
+                var uploads = new List<ActionFileUpload>();
+                var chosen = new Queue<string>(new[] { slow, file, slow });
+                browser.ActionPerformed += (s, e) => { if (e.Object is ActionFileUpload) uploads.Add((ActionFileUpload)e.Object); };
+                browser.FileUploadSelectionStart += (s, e) => browser.OnFileUploadSelectionEnd(chosen.Dequeue());
+                browser.Navigate(server.Url, false);
+                var input = Element(browser, "doc");
+
+                // A second file is chosen while the first one's backup goes on; each backup records its own file.
+                browser.InternalBrowser.ClickElement(input);
+                browser.InternalBrowser.ClickElement(input);
+                Ui.WaitFor(() => uploads.Count == 1);
+                Shell("printf first > " + slow);
+                Ui.WaitFor(() => uploads.Count == 2);
+                Assert.Equal(new[] { file, slow }, uploads.Select(u => u.FullName));
+                Assert.Equal("first", File.ReadAllText(uploads[1].BackupFullName));
+
+                // Cancel on the progress dialog pauses, No continues, Cancel again pauses until continued.
+                browser.InternalBrowser.ClickElement(input);
+                Ui.WaitFor(() => { try { browser.PauseFileUploadBackup(); return true; } catch (InvalidOperationException) { return false; } });
+                browser.ContinueFileUploadBackup();
+                browser.PauseFileUploadBackup();
+                Shell("printf third > " + slow);
+                var until = DateTime.Now.AddSeconds(1);
+                while (DateTime.Now < until) { Application.DoEvents(); Thread.Sleep(20); }
+                Assert.Equal(2, uploads.Count);
+                browser.ContinueFileUploadBackup();
+                Ui.WaitFor(() => uploads.Count == 3);
+                Assert.Equal("third", File.ReadAllText(uploads[2].BackupFullName));
+            });
+        }
+
+        [Fact]
         public void ClearCookiesRemovesTheSessionCookieAndPrivacyTemplateRoundTrips()
         {
             WithBrowser((browser, server) =>
@@ -97,6 +138,12 @@ namespace ValteMex.SEUM.Tests
                 Assert.Equal(PrivacyTemplate.PRIVACY_TEMPLATE_HIGH, browser.GetCookiesPrivacyTemplate(PrivacyType.PRIVACY_TYPE_THIRD_PARTY));
                 browser.SetCookiesPrivacyTemplate(original);
             });
+        }
+
+        /// <summary>Runs the command in another process (Mono would refuse this one writing a file that its backup reads).</summary>
+        private static void Shell(string command)
+        {
+            System.Diagnostics.Process.Start("sh", "-c \"" + command + "\"").WaitForExit();
         }
 
         private static IHTMLElement Element(SEUMWebBrowser browser, string name)

@@ -225,10 +225,10 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                 log.Error("There is no running backup at the moment.");
                 throw new InvalidOperationException("There is no running backup at the moment.");
             }
-            // The wait handle is never reset, so once Set it stays signalled and a later pause in
-            // the same backup does not block.
+            // The wait handle is reset, so a pause after a continue blocks again.
             if (!isBackupPaused)
             {
+                continueBackupEvent.Reset();
                 isBackupPaused = true;
             }
         }
@@ -376,9 +376,8 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                 {
                     using (var backupFileStream = backupData.BackupFileInfo.OpenWrite())
                     {
-                        // An int byte count overflows past about 2 GB, which would make the
-                        // progress value wrong.
-                        int readBytesSum = 0;
+                        // A long byte count, so files past 2 GB report the right progress.
+                        long readBytesSum = 0;
                         int readBytes;
                         byte[] buffer = new byte[copyFileBufferLength];
                         do
@@ -413,10 +412,14 @@ namespace ValteMex.SEUM.Browser.EventProcessors
             OnFileUploadBackupProgress(args.ProgressPercentage);
         }
 
-        private void BackupFileCompleted(object sender, RunWorkerCompletedEventArgs args)
+        private void BackupFileCompleted(object sender, RunWorkerCompletedEventArgs args, FileUploadBackupData backupData)
         {
-            // Cleared first so the pause, continue and stop calls throw once the backup has ended.
-            continueBackupEvent = null;
+            // Cleared first so the pause, continue and stop calls throw once the backup has ended
+            // (not when an earlier backup ends while a later one still runs).
+            if (sender == backupWorker)
+            {
+                continueBackupEvent = null;
+            }
             bool successful = true;
             if (args.Cancelled)
             {
@@ -429,7 +432,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
                 if (exception != null)
                 {
-                    currentBackupData.FileUploadDescription.Error = exception;
+                    backupData.FileUploadDescription.Error = exception;
                     log.Error("An unexpected error occured during backup of uploaded file.", exception);
                     successful = false;
                 }
@@ -437,19 +440,19 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
             // The end event fires on success, cancel and error; listeners tell them apart by the
             // description's Error.
-            OnFileUploadBackupEnd(currentBackupData.FileUploadDescription);
+            OnFileUploadBackupEnd(backupData.FileUploadDescription);
             if (!successful)
             {
                 // A failed or cancelled backup leaves no partial file and records no upload step.
-                DeleteBackupFile(currentBackupData.BackupFileInfo.FullName);
+                DeleteBackupFile(backupData.BackupFileInfo.FullName);
                 return;
             }
 
             var action = new ActionFileUpload()
                              {
-                                 FullName = currentBackupData.OriginalFileInfo.FullName,
-                                 FileSize = currentBackupData.OriginalFileInfo.Length,
-                                 BackupFullName = currentBackupData.BackupFileInfo.FullName
+                                 FullName = backupData.OriginalFileInfo.FullName,
+                                 FileSize = backupData.OriginalFileInfo.Length,
+                                 BackupFullName = backupData.BackupFileInfo.FullName
                              };
 
             OnActionPerformed(action);
@@ -486,7 +489,9 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                                };
             backupWorker.DoWork += new DoWorkEventHandler(BackupFileWork);
             backupWorker.ProgressChanged += new ProgressChangedEventHandler(BackupFileProgressChanged);
-            backupWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackupFileCompleted);
+            // The completion gets this backup's data, which a later backup replaces in currentBackupData.
+            var backupData = currentBackupData;
+            backupWorker.RunWorkerCompleted += (sender, args) => BackupFileCompleted(sender, args, backupData);
             backupWorker.RunWorkerAsync(currentBackupData);
         }
 
