@@ -200,10 +200,10 @@ namespace ValteMex.SEUM.Browser
             lock (syncRoot)
             {
                 pendingBrowserRequests.Remove(request.URL);
-                // Remove by original url as well, since it might have not matched between request beginning and finishing if it was redirected.
-                if (request.URL != request.OriginalURL)
+                // Remove by original url and every redirect url as well, since the request is stored under each of them when it was redirected.
+                foreach (var key in pendingBrowserRequests.Where(p => p.Value == request).Select(p => p.Key).ToList())
                 {
-                    pendingBrowserRequests.Remove(request.OriginalURL);
+                    pendingBrowserRequests.Remove(key);
                 }
                 finishedBrowserRequests[request.URL] = request;
             }
