@@ -125,9 +125,11 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
 		private void browser_WBSecurityProblem(object sender, csExWB.SecurityProblemEventArgs e)
 		{
-			if ((int)e.problem == 12045 || (int)e.problem == 12038 || (int)e.problem == 12057)
+			// A certificate with an untrusted issuer, a wrong name, a failed revocation check or out
+			// of its dates is not accepted silently: S_FALSE lets the browser warn the user.
+			if ((int)e.problem == 12045 || (int)e.problem == 12038 || (int)e.problem == 12057 || (int)e.problem == 12037)
 			{
-				e.retvalue = 0;
+				e.retvalue = 1;
 			}
 			else
 			{
