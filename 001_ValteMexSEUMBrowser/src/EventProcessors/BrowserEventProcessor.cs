@@ -169,6 +169,8 @@ namespace ValteMex.SEUM.Browser.EventProcessors
             {
                 e.Cancel = true;
                 OnActionPerformed(new ActionDummy(e.url));
+                // The cancelled navigation leaves the loaded page, its state and requests as they are.
+                return;
             }
             else if (e.url.StartsWith("javascript:"))
             {

@@ -300,7 +300,8 @@ namespace ValteMex.SEUM.Browser.EventProcessors
             }
             // Capped at 100 because progress can exceed the reported maximum. Example: 600 of
             // limit 400 gives 150, capped to 100.
-            int percent = (int)Math.Min((((double)e.m_Progress/(double)progressMax)*100), 100);
+            // An unknown size (maximum 0) gives no percentage.
+            int percent = progressMax == 0 ? 0 : (int)Math.Min((((double)e.m_Progress/(double)progressMax)*100), 100);
 
             if (percent > percentFileDownloaded)
             {

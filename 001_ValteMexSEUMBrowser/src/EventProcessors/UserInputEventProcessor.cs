@@ -433,14 +433,14 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
             log.Verbose("AttachToEventsInternal enter");
 
-            // PageProcessingStart is raised before the null checks, but PageProcessingEnd only on
-            // full success. An early return leaves the start unmatched.
+            // PageProcessingStart is raised before the null checks; each early return raises
+            // PageProcessingEnd as well, so the start is always matched.
             OnPageProcessingStart();
 
             if (browser == null)
             {
                 log.Debug("AttachToEventsInternal: Browser is null");
-
+                OnPageProcessingEnd();
                 return;
             }
 
@@ -448,6 +448,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
             if (doc == null)
             {
                 log.Error("AttachToEventsInternal: Document is null");
+                OnPageProcessingEnd();
                 return;
             }
 
@@ -1163,7 +1164,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                     const string HighlightingColor = "#0000ff";
                     element.style.border = "1px solid " + HighlightingColor;
                 }
-                else if (lastActiveElement != null)
+                else if (!browser.IsAdvancedRecordingModeEnabled && lastActiveElement != null)
                 {
                     lastActiveElement.style.border = originalActiveElementBorder;
                     lastActiveElement = null;
