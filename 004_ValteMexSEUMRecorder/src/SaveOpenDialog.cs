@@ -187,6 +187,12 @@ namespace ValteMex.SEUM.Recorder
 
 		private DataRow FindRowByRecordingName(string recordingName)
 		{
+			// With no table of existing recordings no name is taken.
+			if (ExistingRecordings == null)
+			{
+				return null;
+			}
+
 			// Doubles single quotes so a name containing one stays a literal in the DataTable
 			// filter expression.
 			recordingName = recordingName.Replace("'", "''");

@@ -112,7 +112,8 @@ namespace ValteMex.SEUM.Tests
         /// Open asks a protected file's password (no confirm field), refuses a wrong one and opens
         /// it with the right one; Import of a file that is no recording is refused; a file given on
         /// the command line opens at start and is the one saved to, also after an Open given up at
-        /// the password; the next start offers it again.
+        /// the password; the next start offers it again. A page's sw://open/ link opens the server's
+        /// Open dialog, which has no list of recordings here: a name typed in it is not found.
         /// </summary>
         [Fact]
         public void OpenImportAndReopenRecordingFiles()
@@ -133,6 +134,16 @@ namespace ValteMex.SEUM.Tests
                 Start(recorder, form => Menu(form, "&File", "&Import...").PerformClick());
                 ChooseFile(junk);
                 Box("File is not a valid recording and can't be opened.", DialogResult.OK);
+                Assert.Equal("locked", Recording(recorder).Name);
+
+                Start(recorder, form => BrowserOf(form).Navigate("sw://open/"));
+                Dialog<SaveOpenDialog>(d =>
+                {
+                    Field<TextBox>(d, "recordingNameEdit").Text = "plain";
+                    Field<Button>(d, "acceptButton").PerformClick();
+                });
+                Box("Recording with that name not found.", DialogResult.OK);
+                Dialog<SaveOpenDialog>(d => Field<Button>(d, "cancelButton").PerformClick());
                 Assert.Equal("locked", Recording(recorder).Name);
             });
 
