@@ -493,8 +493,8 @@ namespace ValteMex.SEUM.Recorder
             this.sizeTextBox.Enabled = this.sizeCheckBox.Checked;
             this.fileSizeUnitsComboBox.Enabled = this.sizeCheckBox.Checked;
 
-            // This check box is disabled on every call, whatever the other states.
-            maxDownloadSizeCheckBox.Enabled = false;
+            // The maximum size applies only to a download that is included, as its inputs do.
+            maxDownloadSizeCheckBox.Enabled = downloadCheckBox.Checked;
             maxDownloadSizeUnitsComboBox.Enabled = downloadCheckBox.Checked && this.maxDownloadSizeCheckBox.Checked;
             maxDownloadSizeTextBox.Enabled = downloadCheckBox.Checked && this.maxDownloadSizeCheckBox.Checked;
             this.maxDownloadSizeLabel.Enabled = downloadCheckBox.Checked && this.maxDownloadSizeCheckBox.Checked;

@@ -345,9 +345,11 @@ namespace ValteMex.SEUM.Recorder
         {
             Settings.Default.LoopPlaying = chbLoop.Checked;
             Settings.Default.LastFile = currentRecordingFile;
-            // double.Parse throws on text that is not numeric in the current culture. That would
-            // happen during form closing.
-            Settings.Default.LoopInterval =  double.Parse(tbTime.Text);
+            // Text typed just before closing has not been checked yet (the check waits for typing
+            // to pause): an invalid interval saves the last valid one.
+            double loopInterval;
+            string errorMessage;
+            Settings.Default.LoopInterval = ValidateTime(out loopInterval, out errorMessage) ? loopInterval : _currentTimeValue;
             Settings.Default.LoopIntervalValue = (int) cbTimeType.SelectedValue;
             Settings.Default.Save();
         }

@@ -407,10 +407,18 @@ namespace ValteMex.SEUM.Recorder
 
                 ConsoleWrite("\n");
 
-                if (lastLine.StartsWith("source"))
+                if (lastLine.StartsWith("source "))
                 {
                     string path = lastLine.Substring(7);
-                    File.WriteAllText(path, browser.DocumentSource);
+                    try
+                    {
+                        File.WriteAllText(path, browser.DocumentSource);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A path that can't be written is told in the console.
+                        ConsoleWrite(ex.Message);
+                    }
                     return;
                 }
                 
@@ -546,7 +554,7 @@ namespace ValteMex.SEUM.Recorder
 
                 // The last valid value and unit are kept so that invalid input can be rolled back
                 // to them.
-                _currentTimeValue = double.Parse(this.tbTime.Text);
+                _currentTimeValue = timeValue;
                 _currentTimeType = (int)this.cbTimeType.SelectedValue;
             }
             else

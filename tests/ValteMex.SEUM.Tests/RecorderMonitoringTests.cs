@@ -112,8 +112,38 @@ namespace ValteMex.SEUM.Tests
         }
 
         /// <summary>
+        /// The interval typed just before the window closes is checked at the close (its check waits
+        /// for the typing to pause): text that is no interval saves the last valid one.
+        /// </summary>
+        [Fact]
+        public void ClosingWhileTheIntervalIsTypedSavesAValidOne()
+        {
+            try
+            {
+                using (var recorder = StartQuietly())
+                {
+                    var time = Control<TextBox>(recorder.Form, "tbTime");
+                    recorder.Do(f => time.Text = "7");
+                    recorder.Do(f =>
+                    {
+                        Raise(time, "OnKeyPress", new KeyPressEventArgs('!'));
+                        time.Text = "7!";
+                        f.Close();
+                    });
+                    Assert.True(recorder.WaitForExit(20), "the recorder did not close");
+                }
+                Assert.Equal(7.0, Settings["LoopInterval"]);
+            }
+            finally
+            {
+                Settings["LoopInterval"] = 5.0;
+                Settings.Save();
+            }
+        }
+
+        /// <summary>
         /// While recording, an HTTP login (AuthenticationDialog), a confirm and a MsgBox with the
-        /// button chosen, a file download with its name and size checks (FileDownloadDialog) and a
+        /// button chosen, a file download with its name and size checks and maximum size (FileDownloadDialog) and a
         /// file upload (the file chooser, then its backup) become actions; the recording plays them
         /// back to the site (the download with its ProgressDialog), and a later confirm is the person's again.
         /// </summary>
@@ -135,6 +165,13 @@ namespace ValteMex.SEUM.Tests
                     Field<CheckBox>(form, "sizeCheckBox").Checked = true;
                     Field<ComboBox>(form, "fileSizeUnitsComboBox").SelectedItem = "KB";
                     Field<TextBox>(form, "sizeTextBox").Text = "2";
+                    var max = Field<CheckBox>(form, "maxDownloadSizeCheckBox");
+                    if (max.Enabled) // as a person can tick it
+                    {
+                        max.Checked = true;
+                        Field<ComboBox>(form, "maxDownloadSizeUnitsComboBox").SelectedItem = "KB";
+                        Field<TextBox>(form, "maxDownloadSizeTextBox").Text = "2";
+                    }
                 }
                 if (form is NameDialog) Field<TextBox>(form, "nameTextBox").Text = "Dialogs";
                 if (form.GetType().Name == "DialogForm") return ChooseFile(form, upload);
@@ -165,7 +202,8 @@ namespace ValteMex.SEUM.Tests
                 Assert.Equal("Dialogs", recorder.Do(f => Field<RecordingSequence>(f, "recording").Name));
                 Assert.Contains(actions.OfType<ActionAuthenticate>(), a => a.Username == "alice" && a.Password == "secret" && !a.Cancel);
                 Assert.Equal(new[] { 4, 1 }, actions.OfType<ActionHandleDialog>().Select(a => a.Result));
-                Assert.Contains(actions.OfType<ActionFileDownload>(), a => a.UseFileName && a.FileName == "report.zip" && a.UseFileSize && a.FileSize == 2048 && a.DownloadFile);
+                Assert.Contains(actions.OfType<ActionFileDownload>(), a => a.UseFileName && a.FileName == "report.zip" && a.UseFileSize && a.FileSize == 2048 && a.DownloadFile
+                    && a.UseMaxDownloadSize && a.MaxDownloadSize == 2048);
                 var backup = actions.OfType<ActionFileUpload>().Single(a => a.FullName == upload).BackupFullName;
                 Assert.Equal("monthly report", File.ReadAllText(backup));
 
@@ -319,7 +357,8 @@ namespace ValteMex.SEUM.Tests
 
         /// <summary>
         /// Help > Network Requests opens the window that lists the browser's requests; Help >
-        /// Debug Console shows the console, whose source command writes the page's source to a file.
+        /// Debug Console shows the console, whose source command writes the page's source to a file
+        /// (a path it can't write, or none, is told in the console).
         /// </summary>
         [Fact]
         public void NetworkRequestsWindowAndDebugConsoleOpenFromTheMenu()
@@ -346,6 +385,12 @@ namespace ValteMex.SEUM.Tests
                     Assert.True(console.Visible);
                     console.Text = "source " + source;
                     Raise(console, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    console.AppendText("\nsource " + Path.Combine(folder, "none", "page.html"));
+                    Raise(console, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    Assert.Contains("Could not find a part of the path", console.Text);
+                    console.AppendText("\nsource");
+                    Raise(console, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    Assert.EndsWith("Unknown command!", console.Text);
                 });
                 Assert.Equal(page, File.ReadAllText(source));
             }
