@@ -211,7 +211,8 @@ namespace ValteMex.SEUM.Recorder
             }
 
             // Hiding pops the top browser and then pushes it back above the one now shown. The
-            // stack order is kept, but the visible control is no longer the stack top.
+            // stack order is kept, but the visible control is no longer the stack top; it is the
+            // current browser (address bar, title, toolbar).
             var current = browserStack.Pop();
             mainPanel.Controls.Remove(current);
 
@@ -224,7 +225,8 @@ namespace ValteMex.SEUM.Recorder
 
             if (browserStack.Count != 0)
             {
-                mainPanel.Controls.Add(browserStack.Peek());
+                browser = browserStack.Peek();
+                mainPanel.Controls.Add(browser);
                 browserStack.Push(current);
                 RefreshCloseNewWindowPanelInformations();
             }

@@ -250,9 +250,9 @@ namespace ValteMex.SEUM.Recorder
                 catch (Exception ex)
                 {
                     log.Error("Error transfering results.", ex);
-                    // A failed upload start is logged, and the uploader is disposed. The saved
-                    // file stays on disk.
-                    resultsUploader.Dispose();
+                    // A failed upload start is logged, and an upload still running is cancelled;
+                    // the uploader stays for the next run's results. The saved file stays on disk.
+                    resultsUploader.Cancel();
                 }
             }
 

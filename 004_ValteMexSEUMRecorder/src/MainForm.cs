@@ -443,12 +443,17 @@ namespace ValteMex.SEUM.Recorder
 
 	    /// <summary>
 	    /// Runs on the image loader's callback, which may not be the UI thread. The stream is
-	    /// decoded and closed here, and every change to the panel is marshalled through
+	    /// decoded into an image of its own (an image read from a stream needs the stream for its
+	    /// lifetime) and closed here, and every change to the panel is marshalled through
 	    /// BeginInvoke.
 	    /// </summary>
 	    private void ImageLoaded(MemoryStream imageStream, string url)
 	    {
-            Image img = Image.FromStream(imageStream);
+            Image img;
+            using (Image loaded = Image.FromStream(imageStream))
+            {
+                img = new Bitmap(loaded);
+            }
             imageStream.Close();
             marketingPanel.BeginInvoke((Action)delegate
             {

@@ -65,8 +65,11 @@ namespace ValteMex.SEUM.Recorder.Components
 
         private void textBox_TextChanged(Object sender, EventArgs e)
         {
-            // Keeps Text in step with what the user types.
-            _originalText = textBox.Text;
+            // Keeps Text in step with what the user types; the alternative text shown is not kept.
+            if (!_showAlternativeText)
+            {
+                _originalText = textBox.Text;
+            }
         }
 
         private void textBox_ReadOnlyChanged(Object sender, EventArgs e)

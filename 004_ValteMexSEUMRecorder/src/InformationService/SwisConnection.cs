@@ -93,6 +93,12 @@ namespace ValteMex.SEUM.Recorder.InformationService
                 _proxy.Dispose();
                 _proxy = null;
             }
+            // The query connection is closed too but kept, so that the next query or verb call
+            // finds it not open and connects again.
+            if (_connection != null)
+            {
+                _connection.Dispose();
+            }
         }
 
         /// <summary>
@@ -104,6 +110,8 @@ namespace ValteMex.SEUM.Recorder.InformationService
             // every exit path, including exceptions.
             IntPtr token = IntPtr.Zero;
             string sAddress = string.Empty;
+            // A reconnect first closes the proxy and the query connection it replaces.
+            Close();
             try
             {
                 _log.DebugFormat("Connecting to Orion Server \"{0}\" as \"{1}\".", OrionServer, Username);
