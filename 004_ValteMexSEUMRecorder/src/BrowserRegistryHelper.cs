@@ -23,9 +23,9 @@ namespace ValteMex.SEUM.Recorder
                 // The old values are kept so RestoreRegistry can put them back.
                 _previousValue = (string)UpdateRegistry("DisableScriptDebuggerIE", "yes");
                 var valPrevDlg = UpdateRegistry("SuppressScriptDebuggerDialog", 1);
-                // Values are written as strings, so the old dialog value is parsed back to an int;
-                // a non-numeric value throws and is only logged.
-                _previousDlgValue = valPrevDlg == null ? (int?)null : int.Parse((string)valPrevDlg);
+                // The old dialog value (a number, or a string of one) is kept as an int; a
+                // non-numeric value throws and is only logged.
+                _previousDlgValue = valPrevDlg == null ? (int?)null : Convert.ToInt32(valPrevDlg);
             }
             catch (Exception e)
             {

@@ -853,6 +853,7 @@ namespace ValteMex.SEUM.Recorder
             catch (Exception ex)
             {
                 log.Error("Exception occurs during playback mode.", ex);
+                recording.CurrentState = RecordingSequenceState.Stopped;
                 SetupControlsState(ButtonConfiguration.Stopped);
             }
         }

@@ -179,6 +179,7 @@ namespace ValteMex.SEUM.Recorder
         /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            base.OnFormClosing(e);
             if (_forceClose)
             {
                 return;

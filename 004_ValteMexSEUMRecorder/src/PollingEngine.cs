@@ -229,11 +229,12 @@ namespace ValteMex.SEUM.Recorder
         }
 
         /// <summary>
-        /// Clears history and timing and aborts any running loop so the next enable starts from a
+        /// Disposes and clears history and timing and aborts any running loop so the next enable starts from a
         /// fresh first playback.
         /// </summary>
         public void Reset()
         {
+            _states.ForEach(state => state.Dispose());
             _states.Clear();
             _isPlayingInProgress = false;
             _latestTime = DateTime.MinValue;

@@ -54,12 +54,17 @@ namespace ValteMex.SEUM.Recorder
             get { return recording; }
             set
             {
+                // The sequence shown before is no longer followed.
+                if (recording != null)
+                {
+                    recording.SequenceChanged -= Sequence_OnSequenceChanged;
+                    recording.UndoRedoChanged -= Sequence_OnSequenceChanged;
+                }
                 if (value != null)
                 {
                     recording = value;
-                    // Handlers are added each time a non-null sequence is assigned. Setting the
-                    // same sequence twice subscribes twice, and a sequence that is replaced keeps
-                    // its handlers.
+                    // Handlers are added each time a non-null sequence is assigned, after those of
+                    // the sequence before were removed.
                     recording.SequenceChanged += Sequence_OnSequenceChanged;
                     recording.UndoRedoChanged += Sequence_OnSequenceChanged;
                     LoadTree();

@@ -40,6 +40,7 @@ namespace ValteMex.SEUM.Recorder
             {
                 imgStatus.BackgroundImageLayout = ImageLayout.Stretch;
             }
+            g.Dispose();
 
             // The link is shown only when the manifest defines a valid "threshold" action;
             // otherwise it is hidden and the control keeps its designed size.

@@ -27,6 +27,9 @@ namespace ValteMex.SEUM.Recorder.Components
             if (disposing && components != null) {
                 components.Dispose();
             }
+            if (disposing) {
+                _delayTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

@@ -70,7 +70,7 @@ namespace ValteMex.SEUM.Recorder.Components
             // Close is reached.
             if ((keyData & Keys.Alt) == Keys.Alt)
             {
-                if ((keyData & Keys.F4) == Keys.F4)
+                if ((keyData & Keys.KeyCode) == Keys.F4)
                 {
                     return false;
                 }
