@@ -527,22 +527,23 @@ namespace ValteMex.SEUM.Recorder
                 }
             }
             // Source zips are deleted only after packing returns without throwing. A failed delete
-            // is logged and skipped, and the email prompt is still shown.
+            // is logged and skipped (the others are still deleted), and the email prompt is still
+            // shown.
             if (res)
             {
-                try
+                foreach (var fileToDelete in files)
                 {
-                    foreach (var fileToDelete in files)
+                    try
                     {
                         if (System.IO.File.Exists(fileToDelete))
                         {
                             System.IO.File.Delete(fileToDelete);
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    log.Error(ex);
+                    catch (Exception ex)
+                    {
+                        log.Error(ex);
+                    }
                 }
 
                 string message = string.Format("Please email the file \n\n {0} \n\n to feedback@support.example .", fileName);
@@ -801,8 +802,7 @@ namespace ValteMex.SEUM.Recorder
                 try
                 {
                     // If Run throws, the state and controls go back to Stopped and the error is
-                    // shown. The wait cursor below is still set afterwards, because that line sits
-                    // outside the try block.
+                    // shown; the wait cursor below is then not set.
                     player.Run(recording.Recording);
                 }
                 catch (Exception ex)
@@ -811,6 +811,7 @@ namespace ValteMex.SEUM.Recorder
                     recording.CurrentState = RecordingSequenceState.Stopped;
                     SetupControlsState(ButtonConfiguration.Stopped);
                     UIUtilities.ShowError(string.Format(errorDuringPlaybackError, ex.Message.TrimEnd('.')));
+                    return;
                 }
 
                 Cursor = Cursors.WaitCursor;

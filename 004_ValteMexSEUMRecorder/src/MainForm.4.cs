@@ -451,11 +451,12 @@ namespace ValteMex.SEUM.Recorder
 
         private void browser_FileDownloadStart(Object sender, EventArgs<FileDownloadDescription> e)
         {
-            // A dialog still open from an earlier transfer is replaced. Its Closed handler stays
-            // attached, so closing it runs Stop and cancels the download.
+            // A dialog still open from an earlier transfer is replaced. Its Closed handler is
+            // detached first, so closing it does not run Stop and cancel the new download.
             if (progressDialog != null && progressDialog.Visible)
             {
                 progressDialog.SetOperationFinished(true);
+                progressDialog.Closed -= progressDialog_Closed;
                 progressDialog.Close();
                 progressDialog = null;
             }

@@ -330,6 +330,7 @@ namespace ValteMex.SEUM.Recorder
                     maxWidth = Math.Max(maxWidth, g.MeasureString(currentState[0], font).Width);
                 }
 
+                g.Dispose();
                 // Column 0 is sized to the bold width of the new row's first part plus 100 pixels
                 // of padding.
                 this.lstViewStatus.Columns[0].Width = (int)maxWidth + 100;
@@ -661,6 +662,7 @@ namespace ValteMex.SEUM.Recorder
                     // the other rows.
                     this.lstViewStatus.Columns[0].Width = Math.Max(this.lstViewStatus.Columns[0].Width,
                                                                    (int)g.MeasureString(item.Text, item.Font).Width + 100);
+                    g.Dispose();
 
                 }
                

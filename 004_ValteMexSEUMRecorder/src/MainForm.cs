@@ -323,7 +323,9 @@ namespace ValteMex.SEUM.Recorder
 	    private void CheckDPI()
 	    {
             Graphics graphics = this.CreateGraphics();
-            if (graphics.DpiX != 96)
+            float dpiX = graphics.DpiX;
+            graphics.Dispose();
+            if (dpiX != 96)
             {
                 // user is using not supported DPI
                 // fix for closeNewWindowPanel

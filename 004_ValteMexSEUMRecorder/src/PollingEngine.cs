@@ -164,7 +164,7 @@ namespace ValteMex.SEUM.Recorder
             if (recording != null)
             {
                 AddStatus(recording, unregisterEvent);
-                LogHelper.Instance.Debug(string.Format("Playback # {0} finished. Result: {1}", PlaybackCount + 1, recording.PollingStatus));
+                LogHelper.Instance.Debug(string.Format("Playback # {0} finished. Result: {1}", PlaybackCount, recording.PollingStatus));
             }
             _isPlayingInProgress = false;
 

@@ -72,6 +72,8 @@ namespace ValteMex.SEUM.Recorder
                 else
                 {
                     recording = value;
+                    // A refresh still pending has no sequence to load.
+                    refreshTreeTimer.Stop();
                     _tree.Nodes.Clear();
                 }
             }

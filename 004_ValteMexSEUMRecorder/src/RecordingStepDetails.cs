@@ -83,7 +83,7 @@ namespace ValteMex.SEUM.Recorder
         {
             try
             {
-                imgStatus.Image = _statusImages.Images[ImageHelper.GetStatusImageIndex(step.PollingStatus)];
+                imgStatus.BackgroundImage = _statusImages.Images[ImageHelper.GetStatusImageIndex(step.PollingStatus)];
                 lblStatus.Text = Enum.GetName(typeof(Common.Helpers.PollingStatus), step.PollingStatus).Replace("_", " ");
                 // Typical is half the warning threshold, rounded to two decimals with midpoints
                 // away from zero; for example, a warning threshold of 5.005 s gives 2.5025, shown

@@ -43,11 +43,13 @@ namespace ValteMex.SEUM.Recorder
 						}
 
 						// The hash must be set before the URL is rewritten and before actions are
-						// parsed, since both splice it in.
-						_hash = CreateUserHash();
-						// Rewrites the template in place; this is reached only while _hasManifest
-						// is false, so a failed load followed by a retry inserts the hash again.
-						_urlManifest = _urlManifest.Replace("userhash=", "userhash=" + _hash);
+						// parsed, since both splice it in. The template is rewritten in place once,
+						// so a retry after a failed load requests the same URL.
+						if (_hash.Length == 0)
+						{
+							_hash = CreateUserHash();
+							_urlManifest = _urlManifest.Replace("userhash=", "userhash=" + _hash);
+						}
 						GetManifestFile();
 						initialized(_hasManifest);
 					}
