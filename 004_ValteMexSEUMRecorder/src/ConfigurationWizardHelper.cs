@@ -63,6 +63,7 @@ namespace ValteMex.SEUM.Recorder
                 // as if the wizard had exited.
                 _log.Error("An unexpected error occured during waiting for exit of CW.", ex);
             }
+            handle.Close();
             _log.Debug("CW finished.");
 
             return true;
