@@ -837,8 +837,8 @@ namespace ValteMex.SEUM.Player.WatiN
                         // With "abc" and the caret at 1, delete gives "ac" and the caret stays at
                         // 1.
                         firstPartLength = this.caretPosition;
-                        // beyond the end of string does not throw an exception, should handle the out of string ahead of time
-                        secondPartStart = this.caretPosition < textToSet.Length - 1 ? this.caretPosition + 1 : textToSet.Length - 1;
+                        // At the end of the text there is nothing after the caret, so nothing is removed.
+                        secondPartStart = this.caretPosition < textToSet.Length ? this.caretPosition + 1 : textToSet.Length;
                         keyCode = DELETE_KEYCODE;
                         break;
                     // Enter only changes text in a textarea. For other fields keyCode stays 0 and
@@ -883,7 +883,7 @@ namespace ValteMex.SEUM.Player.WatiN
 
                     if (specialHandlingNewLine)
                     {
-                        textToSet = Regex.Replace(textToSet, @"(?<![^\r])\n", "\r\n");
+                        textToSet = Regex.Replace(textToSet, @"(?<!\r)\n", "\r\n");
                     }
 
                     if (domElement.IsElementReferenceStillValid())

@@ -152,6 +152,27 @@ namespace ValteMex.SEUM.Tests
             }
         }
 
+        [Fact]
+        public void DeleteKeyRemovesTheCharacterAfterTheCaretUpToTheEnd()
+        {
+            using (var server = new TestSite(Serve))
+            {
+                var user = Id("INPUT", Form + "INPUT:0", "type=text", "name=user");
+                var recording = new Recording { Name = "delete" };
+                recording.AddAction(new ActionNavigate("Form", server.Url + "form", true));
+                recording.AddAction(new ActionTextWrite(user, "ab", 0));
+                recording.AddAction(new ActionTextWrite(user, "c", 1)); // "acb", the caret before the last character
+                recording.AddAction(new ActionKeyPress(user, "{DEL}"));
+                recording.AddAction(new ActionKeyPress(user, "{DEL}")); // at the end: nothing to remove
+                recording.AddAction(new ActionClick(Id("INPUT", Form + "INPUT:2", "type=submit", "name=go", "value=Send")));
+
+                var run = Play(recording, false, (player, r) => player.Stop());
+
+                Assert.True(run.Successful && !run.Stopped);
+                Assert.Contains("/submit?user=ac&color=r&go=Send", server.Requests);
+            }
+        }
+
         /// <summary>Navigate to the form, type the user, pick Green, tick the box, submit; then the verify action on the answer.</summary>
         private static Recording FormRecording(TestSite server, string user, ActionVerifyContent verify)
         {
