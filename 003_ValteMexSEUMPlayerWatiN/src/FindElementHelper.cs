@@ -272,9 +272,9 @@ namespace ValteMex.SEUM.Player.WatiN
 				return null;
 			}
 
-			// IndexInGroup is zero-based. It counts only elements whose recorded attributes all
-			// equal the live values exactly, using case-sensitive ==, not the ranked ones. For
-			// example, with index 1 the second exact match is taken.
+			// IndexInGroup is zero-based. It counts only elements whose recorded attributes, other
+			// than ignored ones, all equal the live values exactly, using case-sensitive ==, not the
+			// ranked ones. For example, with index 1 the second exact match is taken.
 			if (resultElement == null && attributesElements != null && attributesElements.Count > identification.IndexInGroup)
 			{
 				log.DebugFormat("Element still not found. Trying element group index.");
@@ -282,7 +282,8 @@ namespace ValteMex.SEUM.Player.WatiN
 				foreach (var el in attributesElements)
 				{
 					if (identification.Attributes.All(
-						attr => el.GetAttributeValue(attr.Name) == attr.Value))
+						attr => attributestoIgnore.Any(ignored => Regex.IsMatch(attr.Name, ignored, RegexOptions.IgnoreCase))
+						        || el.GetAttributeValue(attr.Name) == attr.Value))
 					{
 						if (elementIndex == identification.IndexInGroup)
 						{
@@ -398,7 +399,8 @@ namespace ValteMex.SEUM.Player.WatiN
 			{
 				return null;
 			}
-			if (attribute.Name.Equals("style", StringComparison.OrdinalIgnoreCase))
+			// A null value matches any element, through GetConstraint.
+			if (attribute.Name.Equals("style", StringComparison.OrdinalIgnoreCase) && attribute.Value != null)
 			{
 				// Style is compared as CSS text without trailing semicolons. For example,
 				// "color:red;" equals "color:red". Case is ignored.
@@ -436,12 +438,12 @@ namespace ValteMex.SEUM.Player.WatiN
 		/// Each non-ignored attribute that matches something adds one point to every element it
 		/// matches, and all elements with the top score are returned. For example, with id, class
 		/// and name recorded, A matching id and class scores 2 and B matching only name scores 1,
-		/// so only A is returned. An empty attribute list returns the input unchanged. If no
-		/// attribute matches anything, the result is an empty collection, not null.
+		/// so only A is returned. An attribute list that is empty or all ignored returns the input
+		/// unchanged. If no attribute matches anything, the result is an empty collection, not null.
 		/// </summary>
 		private ElementCollection FindElementsByAttributes(ElementCollection collection, IEnumerable<ElementAttribute> attributes)
 		{
-			if (!attributes.Any())
+			if (attributes.All(attribute => attributestoIgnore.Any(attr => Regex.IsMatch(attribute.Name, attr, RegexOptions.IgnoreCase))))
 			{
 				log.Debug("No attributes to refine elements collection.");
 				return collection;

@@ -33,6 +33,13 @@ namespace ValteMex.SEUM.Tests
 <input type=""submit"" name=""go"" value=""Send"">
 </form></body></html>";
 
+        private const string FindPage = @"<html><head><title>Find</title></head><body><p>Top</p>
+<form action=""/find"" method=""get"">
+<input type=""text"" name=""styled"" style=""color:red"">
+<input type=""text"" name=""q""><input type=""text"" name=""q"">
+<input type=""submit"" name=""go"" value=""Send"">
+</form><a href=""/done"">Done</a></body></html>";
+
         private const string Form = "/HTML:0/BODY:0/FORM:0/";
         private static readonly byte[] FileBody = Encoding.ASCII.GetBytes(new string('x', 1234));
 
@@ -173,6 +180,41 @@ namespace ValteMex.SEUM.Tests
             }
         }
 
+        [Fact]
+        public void ElementsAreFoundWhenRecordedAttributesAreIgnoredOrHaveNoValue()
+        {
+            using (var server = new TestSite(Serve))
+            {
+                // The style has no value: it matches any element.
+                var styled = Id("INPUT", Form + "INPUT:0", "type=text", "name=styled");
+                styled.Attributes.Add(new ElementAttribute("style", null));
+
+                // Not where it was recorded, two alike: the second by its index in the group; the
+                // ignored attribute (its value set by a script) takes no part.
+                var second = Id("INPUT", Form + "DIV:0/INPUT:0", "type=text", "name=q", "jQuery17=5");
+                second.IndexInGroup = 1;
+
+                // Not where it was recorded and only an ignored attribute: found by its inner HTML.
+                var link = Id("A", "/HTML:0/BODY:0/DIV:0/A:0", "jQuery17=6");
+                link.InnerHtml = "Done";
+
+                var recording = new Recording { Name = "find" };
+                recording.AddAction(new ActionNavigate("Find", server.Url + "find", true));
+                recording.AddAction(new ActionTextWrite(styled, "s", 0));
+                recording.AddAction(new ActionTextWrite(second, "two", 0));
+                recording.AddAction(new ActionClick(Id("INPUT", Form + "INPUT:3", "type=submit", "name=go", "value=Send")));
+                recording.AddAction(new ActionClick(link));
+                Exception failure = null;
+
+                var run = Play(recording, false, (player, r) => { failure = r.FailException.InnerException; player.Stop(); });
+
+                Assert.Null(failure);
+                Assert.True(run.Successful, Convert.ToString(run.FailException));
+                Assert.Contains("/find?styled=s&q=&q=two&go=Send", server.Requests);
+                Assert.Contains("/done", server.Requests);
+            }
+        }
+
         /// <summary>Navigate to the form, type the user, pick Green, tick the box, submit; then the verify action on the answer.</summary>
         private static Recording FormRecording(TestSite server, string user, ActionVerifyContent verify)
         {
@@ -249,6 +291,8 @@ namespace ValteMex.SEUM.Tests
             var path = context.Request.Url.AbsolutePath;
             if (path == "/form") TestSite.Send(context, FormPage);
             else if (path == "/submit") TestSite.Send(context, "<html><head><title>Thanks</title></head><body><p>Thanks " + WebUtility.HtmlEncode(context.Request.QueryString["user"]) + "</p></body></html>");
+            else if (path == "/find") TestSite.Send(context, FindPage);
+            else if (path == "/done") TestSite.Send(context, "<html><head><title>Done</title></head><body><p>Done</p></body></html>");
             else if (path == "/downloads") TestSite.Send(context, "<html><head><title>Downloads</title></head><body><a href=\"/file\">Report</a></body></html>");
             else if (path == "/secret" && context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw")))
                 TestSite.Send(context, "<html><head><title>Secret</title></head><body><p>Welcome user</p></body></html>");
