@@ -723,14 +723,24 @@ namespace ValteMex.SEUM.Player.WatiN
                     }
 
                     // Order per run: begin event, wrap the browser, run, dispose the wrapper, end
-                    // event. After that, wrappers kept for new windows are disposed.
-                    OnBeginPlayback();
+                    // event. After that, wrappers kept for new windows are disposed. A failure
+                    // outside DoWork is reported through Errored and the worker waits for the next
+                    // run.
+                    try
+                    {
+                        OnBeginPlayback();
 
-                    InitBrowser();
-                    DoWork();
-                    UnInitBrowser();
+                        InitBrowser();
+                        DoWork();
+                        UnInitBrowser();
 
-                    OnEndPlayback();
+                        OnEndPlayback();
+                    }
+                    catch (Exception ex)
+                    {
+                        log.ErrorFormat("WatiN player error: {0}", ex);
+                        OnErrored();
+                    }
 
                     //disposes all opened new windows browsers
                     while (this.ieBrowsersStack.Count > 0)
@@ -1546,10 +1556,10 @@ namespace ValteMex.SEUM.Player.WatiN
         {
             // disposed becomes true even on the finalizer path, which does nothing else. The
             // handles are closed only after Terminate has signalled the worker and tried to join
-            // it.
+            // it. Without Init there is no worker and no handle.
             if (!this.disposed)
             {
-                if (disposing)
+                if (disposing && this.isInitialized)
                 {
                     Terminate();
 

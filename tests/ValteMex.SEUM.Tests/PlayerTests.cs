@@ -215,6 +215,12 @@ namespace ValteMex.SEUM.Tests
             }
         }
 
+        [Fact]
+        public void PlayerDisposedWithoutInitThrowsNothing()
+        {
+            new WatiNPlayer().Dispose();
+        }
+
         /// <summary>Navigate to the form, type the user, pick Green, tick the box, submit; then the verify action on the answer.</summary>
         private static Recording FormRecording(TestSite server, string user, ActionVerifyContent verify)
         {
