@@ -33,7 +33,7 @@ namespace ValteMex.SEUM.Player.WatiN.Configuration
 
         public override bool CanConvertTo(ITypeDescriptorContext ctx, Type type)
         {
-            return typeof(IEnumerable<string>).IsAssignableFrom(type);
+            return type == typeof(string);
         }
 
         public override object ConvertTo(ITypeDescriptorContext context,

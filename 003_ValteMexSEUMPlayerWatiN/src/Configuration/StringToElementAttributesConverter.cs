@@ -47,7 +47,7 @@ namespace ValteMex.SEUM.Player.WatiN.Configuration
 
 		public override bool CanConvertTo(ITypeDescriptorContext ctx, Type type)
 		{
-			return typeof(IEnumerable<ElementAttribute>).IsAssignableFrom(type);
+			return type == typeof(string);
 		}
 
 		public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
