@@ -1165,6 +1165,7 @@ namespace ValteMex.SEUM.Player.WatiN
             // and leaves it open.
             if (this.isNewWindowFileDownloadBrowser)
             {
+                this.isNewWindowFileDownloadBrowser = false;
                 this.player.CloseNewWindowBrowser();
             }
         }

@@ -216,6 +216,29 @@ namespace ValteMex.SEUM.Tests
         }
 
         [Fact]
+        public void DownloadInANewWindowClosesOnlyThatWindow()
+        {
+            using (var server = new TestSite(Serve))
+            {
+                var recording = new Recording { Name = "windows" };
+                recording.AddAction(new ActionNavigate("Windows", server.Url + "windows", true));
+                recording.AddAction(new ActionClick(Id("A", "/HTML:0/BODY:0/A:0", "href=/file", "target=_blank")));
+                recording.AddAction(new ActionFileDownload { DownloadFile = true });
+                recording.AddAction(new ActionClick(Id("A", "/HTML:0/BODY:0/A:1", "href=/help", "target=_blank")));
+                recording.AddAction(new ActionClick(Id("A", "/HTML:0/BODY:0/A:0", "href=/file")));
+                recording.AddAction(new ActionFileDownload { DownloadFile = true });
+                recording.AddAction(new ActionVerifyContent("Help page", true));
+                Exception failure = null;
+
+                var run = Play(recording, false, (player, r) => { failure = r.FailException.InnerException; player.Stop(); });
+
+                Assert.Null(failure);
+                Assert.True(run.Successful, Convert.ToString(run.FailException));
+                Assert.Equal(2, server.Requests.Count(r => r == "/file"));
+            }
+        }
+
+        [Fact]
         public void PlayerDisposedWithoutInitThrowsNothing()
         {
             new WatiNPlayer().Dispose();
@@ -274,6 +297,13 @@ namespace ValteMex.SEUM.Tests
                     player.Init(browser, form);
                     player.FireEventsForFailedActions = true;
                     player.ThrowWrongLocationExceptions = true;
+                    browser.NewWindow += (s, e) =>
+                    {
+                        var window = Ui.ShowBrowser(form);
+                        window.BeginPlayback();
+                        player.SetNewWindowBrowser(window);
+                        e.NewWindowBrowser = window;
+                    };
                     player.BeginPlayback += (s, e) => browser.BeginPlayback();
                     player.EndPlayback += (s, e) => { browser.EndPlayback(); ended = true; };
                     player.RunCompleted += (s, e) =>
@@ -299,6 +329,8 @@ namespace ValteMex.SEUM.Tests
             else if (path == "/submit") TestSite.Send(context, "<html><head><title>Thanks</title></head><body><p>Thanks " + WebUtility.HtmlEncode(context.Request.QueryString["user"]) + "</p></body></html>");
             else if (path == "/find") TestSite.Send(context, FindPage);
             else if (path == "/done") TestSite.Send(context, "<html><head><title>Done</title></head><body><p>Done</p></body></html>");
+            else if (path == "/windows") TestSite.Send(context, "<html><head><title>Windows</title></head><body><a href=\"/file\" target=\"_blank\">Report</a><a href=\"/help\" target=\"_blank\">Help</a></body></html>");
+            else if (path == "/help") TestSite.Send(context, "<html><head><title>Help</title></head><body><a href=\"/file\">Report</a><p>Help page</p></body></html>");
             else if (path == "/downloads") TestSite.Send(context, "<html><head><title>Downloads</title></head><body><a href=\"/file\">Report</a></body></html>");
             else if (path == "/secret" && context.Request.Headers["Authorization"] == "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw")))
                 TestSite.Send(context, "<html><head><title>Secret</title></head><body><p>Welcome user</p></body></html>");
