@@ -600,9 +600,12 @@ namespace ValteMex.SEUM.Recorder
 
         private void browser_FileUploadBackupStart(Object sender, EventArgs<FileUploadDescription> e)
         {
+            // A dialog still open is replaced; its Closed handler is detached first, so closing it
+            // does not stop the recording.
             if (progressDialog != null && progressDialog.Visible)
             {
                 progressDialog.SetOperationFinished(true);
+                progressDialog.Closed -= progressDialog_Closed;
                 progressDialog.Close();
                 progressDialog = null;
             }
