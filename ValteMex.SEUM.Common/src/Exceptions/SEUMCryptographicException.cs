@@ -10,7 +10,7 @@ namespace ValteMex.SEUM.Common.Exceptions
         /// <summary>
         /// Initializes a new instance of the <see cref="SEUMCryptographicException"/> class.
         /// </summary>
-		public SEUMCryptographicException() : this((string)null)
+		public SEUMCryptographicException() : this(null)
 		{
 		}
 
