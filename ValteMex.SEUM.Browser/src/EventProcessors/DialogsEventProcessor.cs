@@ -94,7 +94,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
 		private void browser_WBDocHostShowUIShowMessage(object sender, csExWB.DocHostShowUIShowMessageEventArgs e)
 		{
-			if ((e.type & 7) == 0)
+			if ((e.type & MessageBoxConstants.BTN_NOT_ONLY_OK) == 0)
 			{
 				if (autohandleSimpleDialogs)
 				{
@@ -116,7 +116,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 				{
 					e.result = UserHandleDialog(e.caption, e.text, (int)e.type);
 
-					OnActionPerformed(new ActionHandleDialog(e.result, e.type == 65585));
+					OnActionPerformed(new ActionHandleDialog(e.result, e.type == MessageBoxConstants.ONBEFOREUNLOAD_DIALOG));
 				}
 			}
 
