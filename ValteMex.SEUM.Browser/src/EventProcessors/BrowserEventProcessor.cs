@@ -266,7 +266,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
         private void browser_ProcessUrlAction(object sender, ProcessUrlActionEventArgs e)
         {
-            switch ((URLACTION)e.urlAction)
+            switch (e.urlAction)
             {
                 case URLACTION.MIXED_CONTENT:
 
@@ -306,11 +306,11 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                 InitRequestsQueue();
                 // Force refresh (cached may have error page)
                 browser.InternalBrowser.Refresh();
-                OnNavigateError((Int32)e.statuscode);
+                OnNavigateError(e.statuscode);
             }
             else
             {
-                browser.LastNavigationStatusCode = (Int32)e.statuscode;
+                browser.LastNavigationStatusCode = e.statuscode;
             }
 
             // Every error that gets this far marks the navigation as unsuccessful, including the

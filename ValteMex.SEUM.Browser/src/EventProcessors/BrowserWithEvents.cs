@@ -33,7 +33,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
             {
                 // Events are attached to the root element only, once per wrapper; Dispose must run
                 // when the document unloads, or the handlers stay connected.
-                EventsObject.ConnectToHtmlElementEvents((IHTMLElement) document.documentElement);
+                EventsObject.ConnectToHtmlElementEvents(document.documentElement);
             }
         }
 

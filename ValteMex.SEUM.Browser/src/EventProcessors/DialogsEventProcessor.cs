@@ -78,7 +78,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 
 				if (browser.InvokeRequired)
 				{
-					browser.Invoke((EventHandler<DialogEventArgs>)DialogDisplayed, new object[] { this, e });
+					browser.Invoke(DialogDisplayed, new object[] { this, e });
 				}
 				else
 				{
@@ -102,7 +102,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 				}
 				else
 				{
-					UserHandleDialog(e.caption, e.text, (int)e.type);
+					UserHandleDialog(e.caption, e.text, e.type);
 				}
 			}
 			else
@@ -114,7 +114,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 				}
 				else
 				{
-					e.result = UserHandleDialog(e.caption, e.text, (int)e.type);
+					e.result = UserHandleDialog(e.caption, e.text, e.type);
 
 					OnActionPerformed(new ActionHandleDialog(e.result, e.type == MessageBoxConstants.ONBEFOREUNLOAD_DIALOG));
 				}
@@ -127,7 +127,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 		{
 			// A certificate with an untrusted issuer, a wrong name, a failed revocation check or out
 			// of its dates is not accepted silently: S_FALSE lets the browser warn the user.
-			if ((int)e.problem == 12045 || (int)e.problem == 12038 || (int)e.problem == 12057 || (int)e.problem == 12037)
+			if (e.problem == 12045 || e.problem == 12038 || e.problem == 12057 || e.problem == 12037)
 			{
 				e.retvalue = 1;
 			}
