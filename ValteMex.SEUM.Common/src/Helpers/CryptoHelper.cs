@@ -54,9 +54,7 @@ namespace ValteMex.SEUM.Common.Helpers
                     using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                     {
                         cryptoStream.Read(decryptedData, 0, decryptedData.Length);
-                        string resultData;
-                        resultData = Encoding.UTF8.GetString(decryptedData).TrimEnd((char)0);
-                        return resultData;
+                        return Encoding.UTF8.GetString(decryptedData).TrimEnd((char)0);
                     }
 
                 }
@@ -108,8 +106,7 @@ namespace ValteMex.SEUM.Common.Helpers
                     {
                         cryptoStream.Write(buffer, 0, buffer.Length);
                         cryptoStream.FlushFinalBlock();
-                        string resultData = Convert.ToBase64String(memoryStream.ToArray());
-                        return resultData;
+                        return Convert.ToBase64String(memoryStream.ToArray());
                     }
                 }
              }

@@ -19,7 +19,7 @@ namespace ValteMex.SEUM.Common.Models
             // OptimalThreshold is set to zero. TransactionStepId, the Last* fields and the
             // screenshot data keep their defaults, so the object may not yet match any database
             // row. recordingStep must not be null.
-            var ts = new TransactionStep
+            return new TransactionStep
             {
                 TransactionId = transactionId,
                 RecordingId = recordingStep.RecordingId,
@@ -32,8 +32,6 @@ namespace ValteMex.SEUM.Common.Models
 	            Name = recordingStep.Name,
 				Url = recordingStep.Url
             };
-
-            return ts;
         }
 
         [DataMember(Name = "TransactionStepId")]
