@@ -883,27 +883,27 @@ namespace ValteMex.SEUM.Recorder
             // first match. For example, 3 gives YesNoCancel before the check for 1 (OKCancel) is
             // reached, and 7 gives YesNoCancel too. A value of 5 (RetryCancel) is tested before 4
             // (YesNo), whose bit it contains.
-            if ((dialogType & 3) == 3)
+            if ((dialogType & MessageBoxConstants.BTN_YES_NO_CANCEL) == MessageBoxConstants.BTN_YES_NO_CANCEL)
             {
                 messageBoxButton = MessageBoxButtons.YesNoCancel;
             }
-            else if ((dialogType & 5) == 5)
+            else if ((dialogType & MessageBoxConstants.BTN_RETRY_CANCEL) == MessageBoxConstants.BTN_RETRY_CANCEL)
             {
                 messageBoxButton = MessageBoxButtons.RetryCancel;
             }
-            else if ((dialogType & 4) == 4)
+            else if ((dialogType & MessageBoxConstants.BTN_YES_NO) == MessageBoxConstants.BTN_YES_NO)
             {
                 messageBoxButton = MessageBoxButtons.YesNo;
             }
-            else if ((dialogType & 1) == 1)
+            else if ((dialogType & MessageBoxConstants.BTN_OK_CANCEL) == MessageBoxConstants.BTN_OK_CANCEL)
             {
                 messageBoxButton = MessageBoxButtons.OKCancel;
             }
-            else if ((dialogType & 6) == 6)
+            else if ((dialogType & MessageBoxConstants.BTN_CANCEL_TRY_CONTINUE) == MessageBoxConstants.BTN_CANCEL_TRY_CONTINUE)
             {
                 messageBoxButton = MessageBoxButtons.AbortRetryIgnore;
             }
-            else if ((dialogType & 2) == 2)
+            else if ((dialogType & MessageBoxConstants.BTN_ABORT_RETRY_IGNORE) == MessageBoxConstants.BTN_ABORT_RETRY_IGNORE)
             {
                 messageBoxButton = MessageBoxButtons.AbortRetryIgnore;
             }
@@ -918,19 +918,19 @@ namespace ValteMex.SEUM.Recorder
             MessageBoxIcon messageBoxIcon;
             // 48 contains the bits of both 16 and 32, so it must be tested first, or it would show
             // as Hand.
-            if ((dialogType & 48) == 48)
+            if ((dialogType & MessageBoxConstants.ICON_EXCLAMATION) == MessageBoxConstants.ICON_EXCLAMATION)
             {
                 messageBoxIcon = MessageBoxIcon.Exclamation;
             }
-            else if ((dialogType & 16) == 16)
+            else if ((dialogType & MessageBoxConstants.ICON_HAND) == MessageBoxConstants.ICON_HAND)
             {
                 messageBoxIcon = MessageBoxIcon.Hand;
             }
-            else if ((dialogType & 32) == 32)
+            else if ((dialogType & MessageBoxConstants.ICON_QUESTION) == MessageBoxConstants.ICON_QUESTION)
             {
                 messageBoxIcon = MessageBoxIcon.Question;
             }
-            else if ((dialogType & 64) == 64)
+            else if ((dialogType & MessageBoxConstants.ICON_ASTERISK) == MessageBoxConstants.ICON_ASTERISK)
             {
                 messageBoxIcon = MessageBoxIcon.Asterisk;
             }
@@ -943,11 +943,11 @@ namespace ValteMex.SEUM.Recorder
             // Default Button <- type;
             //
             MessageBoxDefaultButton messageBoxDefaultButton;
-            if ((dialogType & 256) == 256)
+            if ((dialogType & MessageBoxConstants.DEFBUTTON2) == MessageBoxConstants.DEFBUTTON2)
             {
                 messageBoxDefaultButton = MessageBoxDefaultButton.Button2;
             }
-            else if ((dialogType & 512) == 512)
+            else if ((dialogType & MessageBoxConstants.DEFBUTTON3) == MessageBoxConstants.DEFBUTTON3)
             {
                 messageBoxDefaultButton = MessageBoxDefaultButton.Button3;
             }
@@ -964,7 +964,7 @@ namespace ValteMex.SEUM.Recorder
 
             // The result defaults to 1, the same code as OK, so a DialogResult with no mapping
             // below, such as None, is reported as OK.
-            int result = 1;
+            int result = MessageBoxConstants.RES_IDOK;
 
             //
             // DialogResult to DialogType
@@ -972,25 +972,25 @@ namespace ValteMex.SEUM.Recorder
             switch (dialogResult)
             {
                 case DialogResult.Yes:
-                    result = 6;
+                    result = MessageBoxConstants.RES_IDYES;
                     break;
                 case DialogResult.Retry:
-                    result = 4;
+                    result = MessageBoxConstants.RES_IDRETRY;
                     break;
                 case DialogResult.OK:
-                    result = 1;
+                    result = MessageBoxConstants.RES_IDOK;
                     break;
                 case DialogResult.No:
-                    result = 7;
+                    result = MessageBoxConstants.RES_IDNO;
                     break;
                 case DialogResult.Ignore:
-                    result = 5;
+                    result = MessageBoxConstants.RES_IDIGNORE;
                     break;
                 case DialogResult.Cancel:
-                    result = 2;
+                    result = MessageBoxConstants.RES_IDCANCEL;
                     break;
                 case DialogResult.Abort:
-                    result = 3;
+                    result = MessageBoxConstants.RES_IDABORT;
                     break;
             }
 
