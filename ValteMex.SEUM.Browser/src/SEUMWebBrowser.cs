@@ -895,8 +895,7 @@ namespace ValteMex.SEUM.Browser
         {
             if (log.IsDebugEnabled)
             {
-                var a = e.Object;
-                log.Debug(a);
+                log.Debug(e.Object);
             }
             if (ActionPerformed != null)
                 ActionPerformed(this, e);

@@ -282,10 +282,9 @@ namespace ValteMex.SEUM.Browser.EventProcessors
         private void browser_FileDownloadExDownloadFileFullyWritten(object sender,
                                                                     FileDownloadExDownloadFileFullyWrittenEventArgs e)
         {
-            string path = e.m_SavedFileNamePath;
             // Content is only needed for timing and size, so the temporary file is removed as soon
             // as it is complete.
-            DeleteFile(path);
+            DeleteFile(e.m_SavedFileNamePath);
         }
 
         private void browser_FileDownloadExProgress(object sender, FileDownloadExProgressEventArgs e)
