@@ -64,12 +64,12 @@ namespace ValteMex.SEUM.Common
                 return "";
             }
 
-            string str = "";
+            string text = "";
             for (int i = 0; i < this.Errors.Count; i++)
             {
-                str = str + this.Errors[i].message + "\r\n";
+                text = text + this.Errors[i].message + "\r\n";
             }
-            return str;
+            return text;
         }
 
         /// <summary>
@@ -82,12 +82,12 @@ namespace ValteMex.SEUM.Common
                 return "";
             }
 
-            string str = "";
+            string html = "";
             for (int i = 0; i < this.Errors.Count; i++)
             {
-                str = str + this.Errors[i].message + "<br />";
+                html = html + this.Errors[i].message + "<br />";
             }
-            return str;
+            return html;
         }
     }
 }
