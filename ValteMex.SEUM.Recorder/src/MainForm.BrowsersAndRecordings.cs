@@ -656,11 +656,11 @@ namespace ValteMex.SEUM.Recorder
             }
             else
             {
-                Recording tmpFromOrion = null;
+                Recording storedRecording = null;
 
                 try
                 {
-                    tmpFromOrion = new Recording();
+                    storedRecording = new Recording();
                 }
                 catch (Exception e)
                 {
@@ -688,11 +688,11 @@ namespace ValteMex.SEUM.Recorder
                 {
                     try
                     {
-                        if (tmpFromOrion != null)
+                        if (storedRecording != null)
                         {
                             // A different Guid means the stored item is another recording, so the
                             // current one is saved as a new recording instead of overwriting it.
-                            if (tmpFromOrion.Guid != recording.Recording.Guid)
+                            if (storedRecording.Guid != recording.Recording.Guid)
                             {
                                 this.recording.Recording.RecordingId = 0;
                                 return this.SaveRecordingAs();
@@ -701,7 +701,7 @@ namespace ValteMex.SEUM.Recorder
                             // If the stored copy is newer than the local one, the user must
                             // confirm before it is overwritten. Declining returns false without
                             // saving.
-                            if (tmpFromOrion.LastUpdate > recording.Recording.LastUpdate
+                            if (storedRecording.LastUpdate > recording.Recording.LastUpdate
                                 && UIUtilities.ShowAlertQuestion(newerRecordingMessage) != DialogResult.Yes)
                             {
                                 return false;

@@ -499,7 +499,7 @@ namespace ValteMex.SEUM.Recorder
 
         private void PackResults()
         {
-            bool res = false;
+            bool resultsPacked = false;
             var fileName = string.Empty;
             // The zip files are listed once and the same list is both packed and then deleted. A
             // zip that appears after this point is neither sent nor removed.
@@ -523,13 +523,13 @@ namespace ValteMex.SEUM.Recorder
                 {
                     fileName = dialog.FileName;
                     ResultsHelper.ZipResults(ResultsHelper.SequenceResultsFolderPath, dialog.FileName, files);
-                    res = true;
+                    resultsPacked = true;
                 }
             }
             // Source zips are deleted only after packing returns without throwing. A failed delete
             // is logged and skipped (the others are still deleted), and the email prompt is still
             // shown.
-            if (res)
+            if (resultsPacked)
             {
                 foreach (var fileToDelete in files)
                 {

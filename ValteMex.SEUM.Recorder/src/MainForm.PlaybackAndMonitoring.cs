@@ -36,9 +36,9 @@ namespace ValteMex.SEUM.Recorder
                 log.DebugFormat("Run result completed with result:\n{0}", Result2XML.ToXML(e.Object, true, true, true));
             }
 
-            RunResult r = e.Object;
+            RunResult runResult = e.Object;
 
-            if (r.Stopped)
+            if (runResult.Stopped)
             {
                 if (playAgainOnStopEvent)
                 {
@@ -62,13 +62,13 @@ namespace ValteMex.SEUM.Recorder
 
             // A step failed while the run is still open. A missing element or a page mismatch can
             // be resolved by asking the user; any other failure stops playback.
-            if (!r.Finished && !r.Successful)
+            if (!runResult.Finished && !runResult.Successful)
             {
                 bool stopPlayback = true;
 
-                if (r.FailException != null)
+                if (runResult.FailException != null)
                 {
-                    ActionFailedException afe = r.FailException as ActionFailedException;
+                    ActionFailedException afe = runResult.FailException as ActionFailedException;
                     if (afe != null)
                     {
                         // A missing select-list item is excluded here, so it is treated like any
@@ -84,8 +84,8 @@ namespace ValteMex.SEUM.Recorder
                                 // successful so the run's result does not count it as a failure.
                                 // Playback then continues in the same debug mode.
                                 recording.SkipAction(afe.Action);
-                                r.CurrentStepResult.Successful = true;
-                                player.Continue(r.IsDebugMode);
+                                runResult.CurrentStepResult.Successful = true;
+                                player.Continue(runResult.IsDebugMode);
                                 stopPlayback = false;
                             }
                         }
@@ -106,7 +106,7 @@ namespace ValteMex.SEUM.Recorder
 
                                 recording.WasPlayed = false;
                                 playAgainOnStopEvent = true;
-                                playAgainWithDebug = r.IsDebugMode;
+                                playAgainWithDebug = runResult.IsDebugMode;
                                 player.Stop();
 
                                 // False is passed here, while a finished run passes true.
@@ -127,7 +127,7 @@ namespace ValteMex.SEUM.Recorder
                 {
                     // Setting Finished makes the block below record this run as failed, save it
                     // and upload it.
-                    r.Finished = true;
+                    runResult.Finished = true;
                     player.Stop();
                     recording.CurrentState = RecordingSequenceState.Stopped;
                     SetupControlsState(ButtonConfiguration.Stopped);
@@ -136,11 +136,11 @@ namespace ValteMex.SEUM.Recorder
 
             // Only finished runs update the counters, save result files and upload them. A run
             // that continues after a skipped action reaches this point again on a later step.
-            if (r.Finished)
+            if (runResult.Finished)
             {
                 recording.WasPlayed = true;
 
-                if (r.Successful)
+                if (runResult.Successful)
                 {
                     HidePlayingRecordingDialog();
                     Activate();
@@ -148,7 +148,7 @@ namespace ValteMex.SEUM.Recorder
                     // The counters live in user settings and are saved further down, so they add
                     // up across sessions. Each saved result file carries the running totals.
                     Properties.Settings.Default.SuccessfulPlaybacks++;
-                    UIUtilities.ShowInfo(String.Format(runCompletedInfo, r.Duration.TotalSeconds));
+                    UIUtilities.ShowInfo(String.Format(runCompletedInfo, runResult.Duration.TotalSeconds));
                     player.Stop();
                     recording.CurrentState = RecordingSequenceState.Stopped;
                     SetupControlsState(ButtonConfiguration.Stopped);
@@ -160,18 +160,18 @@ namespace ValteMex.SEUM.Recorder
                 {
                     Properties.Settings.Default.FailedPlaybacks++;
 
-                    log.Error(runFailedError, r.FailException);
+                    log.Error(runFailedError, runResult.FailException);
 
-                    if (r.FailException != null)
+                    if (runResult.FailException != null)
                     {
                         StringBuilder sb = new StringBuilder();
-                        sb.AppendFormat(runFailedText, r.FailException.Message);
+                        sb.AppendFormat(runFailedText, runResult.FailException.Message);
 
-                        if (r.FailException.InnerException != null)
+                        if (runResult.FailException.InnerException != null)
                         {
                             sb.AppendLine();
 
-                            Exception exception = r.FailException.InnerException;
+                            Exception exception = runResult.FailException.InnerException;
 
                             // The reason shown depends on the inner exception type. A page
                             // mismatch only adds a reason when its own inner exception has a
@@ -195,7 +195,7 @@ namespace ValteMex.SEUM.Recorder
                             }
                             else
                             {
-                                sb.AppendFormat(reasonText, r.FailException.Message);
+                                sb.AppendFormat(reasonText, runResult.FailException.Message);
                                 if (exception.InnerException != null &&
                                     !String.IsNullOrEmpty(exception.InnerException.Message))
                                 {
@@ -262,7 +262,7 @@ namespace ValteMex.SEUM.Recorder
             {
                 HidePlayingRecordingDialog();
                 automaticPlaybackInProgress = false;
-                if (r.Finished && r.Successful)
+                if (runResult.Finished && runResult.Successful)
                 {
                     BeginInvoke(new Action(ExecuteAfterPlaybackActions)); // as above
                 }
@@ -306,18 +306,18 @@ namespace ValteMex.SEUM.Recorder
             KeyValuePair<string, PollingStatus> item = this.pollingEngine.GetLastItemDisplayView();
             // The key holds two newline-separated parts. The first fills column 0 and the second
             // fills column 1.
-            string[] currentState = item.Key.Split('\n');
-            var listView = new ListViewItem(new [] { currentState[0], currentState[1] });
-            listView.ImageIndex = ImageHelper.GetStatusImageIndex(item.Value);
+            string[] columnTexts = item.Key.Split('\n');
+            var listViewItem = new ListViewItem(new [] { columnTexts[0], columnTexts[1] });
+            listViewItem.ImageIndex = ImageHelper.GetStatusImageIndex(item.Value);
             // The enum name is shown with underscores replaced by spaces, so a status named A_B
             // reads "A B".
-            listView.ToolTipText = Enum.GetName(typeof(PollingStatus), item.Value).Replace("_", " ");
-            this.lstViewStatus.Items.Add(listView);
+            listViewItem.ToolTipText = Enum.GetName(typeof(PollingStatus), item.Value).Replace("_", " ");
+            this.lstViewStatus.Items.Add(listViewItem);
 
             if (this.lstViewStatus.SelectedIndices.Count == 0)
             {
                 this.lstViewStatus.Focus();
-                listView.Selected = true;
+                listViewItem.Selected = true;
             }
 
             if (this.lstViewStatus.Columns.Count > 0)
@@ -326,8 +326,8 @@ namespace ValteMex.SEUM.Recorder
                 float maxWidth = 0f;
                 foreach (var el in lstViewStatus.Items)
                 {
-                    var font = new Font(listView.Font, FontStyle.Bold);
-                    maxWidth = Math.Max(maxWidth, g.MeasureString(currentState[0], font).Width);
+                    var font = new Font(listViewItem.Font, FontStyle.Bold);
+                    maxWidth = Math.Max(maxWidth, g.MeasureString(columnTexts[0], font).Width);
                 }
 
                 g.Dispose();
@@ -645,11 +645,11 @@ namespace ValteMex.SEUM.Recorder
             ListViewItem item = lstViewStatus.SelectedItems != null && lstViewStatus.SelectedItems.Count > 0 ? lstViewStatus.SelectedItems[0] : null;
             if (this.pollingEngine != null && item != null)
             {
-                foreach (ListViewItem it in this.lstViewStatus.Items)
+                foreach (ListViewItem listItem in this.lstViewStatus.Items)
                 {
-                    if (it != item)
+                    if (listItem != item)
                     {
-                        it.Font = new Font(it.Font, FontStyle.Regular);
+                        listItem.Font = new Font(listItem.Font, FontStyle.Regular);
                     }
                 }
 

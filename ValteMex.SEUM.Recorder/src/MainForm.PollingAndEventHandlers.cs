@@ -232,9 +232,9 @@ namespace ValteMex.SEUM.Recorder
             // Remaining seconds = (last played + interval) - now, each measured from
             // DateTime.MinValue. With last played 10:00:00, an interval of 300 and now 10:02:00,
             // this gives 180, which shows as 00:03:00.
-            double milisecs = pollingEngine.LastPlayed.Subtract(DateTime.MinValue).TotalSeconds + pollingEngine.Interval - DateTime.Now.Subtract(DateTime.MinValue).TotalSeconds;
+            double secondsLeft = pollingEngine.LastPlayed.Subtract(DateTime.MinValue).TotalSeconds + pollingEngine.Interval - DateTime.Now.Subtract(DateTime.MinValue).TotalSeconds;
             // time left before start playing;
-            TimeSpan time = TimeSpan.FromSeconds(milisecs);
+            TimeSpan time = TimeSpan.FromSeconds(secondsLeft);
             
             // Zero or negative time leaves the label unchanged. The polling engine is then due to
             // start the run.
@@ -869,9 +869,9 @@ namespace ValteMex.SEUM.Recorder
 
                 HtmlHelper.PerformLaunch(startingPath);
             }
-            catch (Exception E)
+            catch (Exception ex)
             {
-                log.Debug("Can't start help", E);
+                log.Debug("Can't start help", ex);
             }
         }
 
