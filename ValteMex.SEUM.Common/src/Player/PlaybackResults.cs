@@ -133,7 +133,7 @@ namespace ValteMex.SEUM.Common.Player
         private List<ActionResult> actionsResults = new List<ActionResult>();
 
         /// <summary>
-        /// This dictionary mirrors actionsResults by ActionId. AddActionResult is the only shown
+        /// This dictionary mirrors actionsResults by ActionId. AddActionResult is the only
         /// method that keeps the two in step.
         /// </summary>
         [DataMember(Name = "actionsResultsDictionary")]
