@@ -157,17 +157,17 @@ namespace ValteMex.SEUM.Browser
         {
             get
             {
-                IntPtr tmp = IntPtr.Zero;
+                IntPtr handle = IntPtr.Zero;
 
                 // Invoke runs GetHandle on the thread that owns the control and blocks the caller
                 // until it returns. The property can therefore be read from worker threads, but it
                 // needs the control's window handle to exist.
                 Invoke(new Action(() =>
                 {
-                    tmp = GetHandle();
+                    handle = GetHandle();
                 }));
 
-                return tmp;
+                return handle;
             }
         }
 
