@@ -348,12 +348,12 @@ namespace ValteMex.SEUM.Player.WatiN
 				if (elementsForInnerHtml.Contains(identification.ElementType))
 				{
 					log.Debug("Attributes verification passed but element should check also innerHtml. Checking.");
-					var outerHtml = locationElement.InnerHtml;
+					var innerHtml = locationElement.InnerHtml;
 					// A live element with no inner HTML passes only when the recorded inner HTML
 					// is null or empty. Otherwise the comparison ignores case under the current
 					// culture.
-					if (outerHtml != null && !outerHtml.Equals(identification.InnerHtml, StringComparison.CurrentCultureIgnoreCase)
-						|| outerHtml == null && !string.IsNullOrEmpty(identification.InnerHtml))
+					if (innerHtml != null && !innerHtml.Equals(identification.InnerHtml, StringComparison.CurrentCultureIgnoreCase)
+						|| innerHtml == null && !string.IsNullOrEmpty(identification.InnerHtml))
 					{
 						log.Debug("InnerHtml check failed. Doing standard search.");
 						return null;
