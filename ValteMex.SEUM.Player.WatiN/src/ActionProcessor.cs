@@ -844,7 +844,7 @@ namespace ValteMex.SEUM.Player.WatiN
                     // Enter only changes text in a textarea. For other fields keyCode stays 0 and
                     // the key is sent as real input below.
                     case "{ENTER}":
-                        if (((Element)textField).TagName.Equals("textarea", StringComparison.OrdinalIgnoreCase))
+                        if (textField.TagName.Equals("textarea", StringComparison.OrdinalIgnoreCase))
                         {
                             firstPartLength = this.caretPosition;
                             secondPartStart = this.caretPosition;

@@ -1435,11 +1435,9 @@ namespace ValteMex.SEUM.Player.WatiN
                 {
                     log.Verbose("=====================================================================");
 
-                    var requests = this.browser.GetPendingRequests();
-                    foreach (var request in requests)
+                    foreach (var request in this.browser.GetPendingRequests())
                     {
-                        object[] objects = new object[] { request };
-                        log.VerboseFormat("Remaining pending request: {0}", objects);
+                        log.VerboseFormat("Remaining pending request: {0}", request);
                     }
                 }
             }
