@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -657,7 +658,7 @@ namespace ValteMex.SEUM.Player.WatiN
                 this.skipWaitForBrowser = true;
 
                 // FB331325 WatiN sometimes doesn't get information about document or at least about status code for HTTP 401. Document.ReadyState is eninteractive in first WaitBrowserIdle and complete in second part.
-                if (!this.browser.LastNavigationSuccessful && this.browser.LastNavigationStatusCode != 200 /* OK */)
+                if (!this.browser.LastNavigationSuccessful && this.browser.LastNavigationStatusCode != (int)HttpStatusCode.OK)
                 {
                     throw new NavigationException(action.Url, this.browser.LastNavigationStatusCode);
                 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Configuration;
 using System.ComponentModel;
+using ValteMex.SEUM.Common.Native;
 
 namespace ValteMex.SEUM.Player.WatiN.Configuration
 {
@@ -80,7 +81,7 @@ namespace ValteMex.SEUM.Player.WatiN.Configuration
             get { return (bool) this["allowMixedContent"]; }
         }
 
-        [ConfigurationPropertyAttribute("cookiesSettings", DefaultValue = 3, IsRequired = false)]
+        [ConfigurationPropertyAttribute("cookiesSettings", DefaultValue = (int)PrivacyTemplate.PRIVACY_TEMPLATE_MEDIUM, IsRequired = false)]
         public int CookiesSettings
         {
             get { return (int) this["cookiesSettings"]; }
