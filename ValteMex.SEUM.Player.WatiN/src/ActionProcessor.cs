@@ -914,7 +914,7 @@ namespace ValteMex.SEUM.Player.WatiN
                 // default processing of onkeypress event by IE
                 log.DebugFormat("Sending key: {0}", action.KeyValue);
 
-                // sending key through VirtualKeyboard.cs doesn't work without sleeping here
+                // sending key through KeyboardSimulator doesn't work without sleeping here
                 Thread.CurrentThread.Join(this.configuration.BrowserWaitSleepTimeMs);
                 KeyboardSimulator.SendKey(HandleHelper.GetBrowserControlHandle(this.browser.Handle), action.KeyValue);
             }
@@ -1144,7 +1144,7 @@ namespace ValteMex.SEUM.Player.WatiN
                 }
             }
 
-            // After file check is successfully completed in new window (FileDownloadInNewWindow is set to true since action file download is done in look forward mode), browser should be closed.
+            // After file check is successfully completed in new window (isNewWindowFileDownloadBrowser is set to true since action file download is done in look forward mode), browser should be closed.
             if (!fileNameVerificationPassed || !fileSizeVerificationPassed)
             {
                 var exceptionMessage = new StringBuilder("File download verification failed.");

@@ -1077,7 +1077,7 @@ namespace ValteMex.SEUM.Player.WatiN
             try
             {
                 // wtwFailNotification receives RunStep's ignored-failure flag. Either flag set
-                // means EXECUTION_ERROR below.
+                // means PollingStatus.Failed below.
                 if (!stepFailed && !wtwFailNotification)
                 {
                     // Durations under 500 ms are raised to 500 before thresholds are derived. For
@@ -1090,9 +1090,9 @@ namespace ValteMex.SEUM.Player.WatiN
 
                     stepResult.Step.StepDuration = TimeSpan.FromMilliseconds(duration);
 
-                    // New thresholds are derived when the step has none yet: status NONE, or
-                    // EXECUTION_ERROR with both thresholds still zero. Because && binds tighter
-                    // than ||, the zero checks apply only to EXECUTION_ERROR. The run that defines
+                    // New thresholds are derived when the step has none yet: status Undefined, or
+                    // Failed with both thresholds still zero. Because && binds tighter
+                    // than ||, the zero checks apply only to Failed. The run that defines
                     // thresholds is not rated. Example: with 800 ms, WarnMultiplier 1.5 and
                     // WarnMinimum 2, the warning is max(1200, 2000) = 2000 ms. With
                     // CriticalMultiplier 3 and CriticalMinimum 5, the critical is max(2400, 5000)
@@ -1119,7 +1119,7 @@ namespace ValteMex.SEUM.Player.WatiN
                 else
                 {
                     // Any failure, including one ignored under FireEventsForFailedActions, marks
-                    // EXECUTION_ERROR and leaves the thresholds untouched.
+                    // Failed and leaves the thresholds untouched.
                     stepResult.Step.PollingStatus = PollingStatus.Failed;
                 }
 
