@@ -363,7 +363,7 @@ namespace ValteMex.SEUM.Player.WatiN
         private void DoElementActionWithRetry(Action action)
         {
             int browserSleepTime = this.configuration.BrowserWaitSleepTimeMs;
-            int retry = this.configuration.AccessDeniedRetryTimeMs;
+            int retryTime = this.configuration.AccessDeniedRetryTimeMs;
 
             Exception lastException;
 
@@ -423,7 +423,7 @@ namespace ValteMex.SEUM.Player.WatiN
                     continue;
                 }
             }
-            while ((findStopWatch.ElapsedMilliseconds < retry) && (!this.ShouldStop));
+            while ((findStopWatch.ElapsedMilliseconds < retryTime) && (!this.ShouldStop));
 
             log.Warn("Can't access required element on the page. Trying to continue.", lastException);
         }
