@@ -26,7 +26,7 @@ namespace ValteMex.SEUM.Browser.EventProcessors
 {
     internal class UserInputEventProcessor : IDisposable, IEventProcessor
     {
-        private const int ElementHTMLSampleLen = 200;
+        private const int TextReadRetryWait = 200;
 
         #region Private members
 
@@ -640,11 +640,11 @@ namespace ValteMex.SEUM.Browser.EventProcessors
                         throw;
                     }
 
-                    // Between retries the thread waits ElementHTMLSampleLen milliseconds (200) and
+                    // Between retries the thread waits TextReadRetryWait milliseconds (200) and
                     // pumps messages so the browser can settle. The fourth failure (i == 3)
                     // rethrows, so there are at most four reads and three waits of about 600 ms in
                     // total.
-                    Thread.CurrentThread.Join(ElementHTMLSampleLen); // Suspend thread for a short period
+                    Thread.CurrentThread.Join(TextReadRetryWait); // Suspend thread for a short period
                     Application.DoEvents(); // Process Windows Messages. Allow others to update IE stuff
                     continue;
                 }
