@@ -33,9 +33,9 @@ namespace ValteMex.SEUM.Recorder
         }
 
         /// <summary>
-        /// Returns an image key name, not a number, despite the method name.
+        /// Returns the key of the step's image in the tree's image list.
         /// </summary>
-        public static string GetStepImageIndex(PollingStatus polingStatus)
+        public static string GetStepImageKey(PollingStatus polingStatus)
         {
             switch (polingStatus)
             {

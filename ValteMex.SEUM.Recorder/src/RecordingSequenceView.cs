@@ -196,7 +196,7 @@ namespace ValteMex.SEUM.Recorder
                     var step = e.Node.Tag as RecordingStep;
                     if (step != null)
                     {
-                        e.Node.ImageKey = ImageHelper.GetStepImageIndex(step.PollingStatus);
+                        e.Node.ImageKey = ImageHelper.GetStepImageKey(step.PollingStatus);
                         e.Node.SelectedImageKey = e.Node.ImageKey;
                     }
                 }
@@ -226,7 +226,7 @@ namespace ValteMex.SEUM.Recorder
                     var step = e.Node.Tag as RecordingStep;
                     if (step != null)
                     {
-                        e.Node.ImageKey = ImageHelper.GetStepImageIndex(step.PollingStatus);
+                        e.Node.ImageKey = ImageHelper.GetStepImageKey(step.PollingStatus);
                         e.Node.SelectedImageKey = e.Node.ImageKey;
                     }
                 }
