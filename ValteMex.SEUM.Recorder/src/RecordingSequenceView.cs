@@ -567,10 +567,10 @@ namespace ValteMex.SEUM.Recorder
             {
                 step.Name = step.Name.Remove(0, numberPrefix.Length);
             }
-            // Only a step with a polling status above zero, in threshold mode, shows its own
+            // Only a step with a polling status above Undefined, in threshold mode, shows its own
             // stored duration; otherwise the caller's extra text is used, which is empty except
             // right after a step completes during playback.
-            if ((int)step.PollingStatus > 0)
+            if (step.PollingStatus > PollingStatus.Undefined)
             {
                 if (showThreshold)
                 {
@@ -670,7 +670,7 @@ namespace ValteMex.SEUM.Recorder
                     recording.Recording.ChangeText(action, editForm.EditValue);
                     // The label is refreshed from the action's Description after the change, and
                     // the recording is marked as having unsaved changes.
-                    selectedNode.Text = ((ActionBase)action).Description;
+                    selectedNode.Text = action.Description;
                     recording.Recording.MarkDirty(true);
                 }
             }
@@ -688,7 +688,7 @@ namespace ValteMex.SEUM.Recorder
                 if (dialogResult == DialogResult.OK)
                 {
                     recording.Recording.ChangeVerifyContent(action, dialog.TextToVerify, dialog.ShouldContain);
-                    selectedNode.Text = ((ActionBase)action).Description;
+                    selectedNode.Text = action.Description;
                     recording.Recording.MarkDirty(true);
                 }
             }
