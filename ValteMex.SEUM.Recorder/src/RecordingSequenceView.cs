@@ -175,14 +175,14 @@ namespace ValteMex.SEUM.Recorder
                 return;
             }
 
-            TreeNode[] stepNode = _tree.Nodes.Find(e.Object.Recording.Guid.ToString(), true);
+            TreeNode[] recordingNode = _tree.Nodes.Find(e.Object.Recording.Guid.ToString(), true);
 
-            if (stepNode.Length != 1)
+            if (recordingNode.Length != 1)
             {
                 return;
             }
             string text = string.Format("{0} : {1}", FormatDuration(e.Object.Duration), e.Object.Recording.Name);
-            stepNode[0].Text = text;
+            recordingNode[0].Text = text;
         }
 
         private void Tree_AfterExpand(object sender, TreeViewEventArgs e)
