@@ -529,7 +529,7 @@ namespace ValteMex.SEUM.Recorder
             {
                 AddStep(recordingNode, step);
 
-                // In threshold mode the steps after the first NotTimely step are not listed; that
+                // In threshold mode the steps after the first Failed step are not listed; that
                 // step itself is still added.
                 if (ShowThresholds && step.PollingStatus == PollingStatus.Failed)
                 {
@@ -574,7 +574,7 @@ namespace ValteMex.SEUM.Recorder
             {
                 if (showThreshold)
                 {
-                    // A NotTimely step is shown without a duration, giving "2)  Name" with two
+                    // A Failed step is shown without a duration, giving "2)  Name" with two
                     // spaces.
                     return string.Format("{0}) {1} {2}", stepNode.Index + 1, step.PollingStatus == PollingStatus.Failed ? string.Empty : FormatDuration(step.StepDuration), step.Name);
                 }

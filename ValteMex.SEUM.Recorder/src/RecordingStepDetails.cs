@@ -91,7 +91,7 @@ namespace ValteMex.SEUM.Recorder
                 lblTypicalValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds / 2, 2, MidpointRounding.AwayFromZero)); // let's use 50% of warning threshold value as typical
                 lblWarningValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.WarningThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
                 lblCriticalValue.Text = step.PollingStatus == PollingStatus.Undefined ? _unknownThreshold : string.Format("{0} sec", Math.Round(step.CriticalThreshold.TotalSeconds, 2, MidpointRounding.AwayFromZero));
-                // Unmonitored steps show "unknown" for every threshold and leave the duration
+                // Undefined steps show "unknown" for every threshold and leave the duration
                 // blank.
                 lblDuration.Text = step.PollingStatus == PollingStatus.Undefined ? string.Empty : string.Format("{0} sec", Math.Round(step.StepDuration.TotalSeconds, 2, MidpointRounding.AwayFromZero));
             }
