@@ -84,7 +84,7 @@ namespace ValteMex.SEUM.Recorder.Components
             {
                 // When the base does not handle the key, focus cycles among the inner control's
                 // children. Shift reverses the direction.
-                if (keyData == Keys.Tab || keyData == (Keys.LButton | Keys.Back | Keys.Shift))
+                if (keyData == Keys.Tab || keyData == (Keys.Tab | Keys.Shift))
                 {
                     bool bForward = (keyData & Keys.Shift) != Keys.Shift;
 
