@@ -211,9 +211,9 @@ namespace ValteMex.SEUM.Recorder
 
                     // Wait time is the rest of the interval, converted to milliseconds and capped
                     // at Int32.MaxValue; e.g. Interval 60 and 45 s elapsed gives 15000 ms.
-                    double millisecondsTimeout = _latestTime == DateTime.MinValue ? Interval : Interval - totalSecs;
-                    millisecondsTimeout = millisecondsTimeout < 0 ? 0 : millisecondsTimeout;
-                    var wholeTimeout = (int)(millisecondsTimeout * 1000 > Int32.MaxValue ? Int32.MaxValue : millisecondsTimeout * 1000);
+                    double remainingSeconds = _latestTime == DateTime.MinValue ? Interval : Interval - totalSecs;
+                    remainingSeconds = remainingSeconds < 0 ? 0 : remainingSeconds;
+                    var wholeTimeout = (int)(remainingSeconds * 1000 > Int32.MaxValue ? Int32.MaxValue : remainingSeconds * 1000);
                     
                     lock (_pollingSync)
                     {
