@@ -192,13 +192,13 @@ namespace ValteMex.SEUM.Recorder
 			// alike. ASCII encoding turns non-ASCII characters into '?'.
 			string machineIdentifier = Environment.MachineName + Environment.UserDomainName + Environment.UserName;
 			ASCIIEncoding ascii = new ASCIIEncoding();
-			byte[] machineMD5Bytes = ascii.GetBytes(machineIdentifier);
+			byte[] machineIdentifierBytes = ascii.GetBytes(machineIdentifier);
 			MD5 md5 = MD5.Create();
 
 			byte[] bHash = null;
 			if (md5 != null)
 			{
-				bHash = md5.ComputeHash(machineMD5Bytes);
+				bHash = md5.ComputeHash(machineIdentifierBytes);
 				md5.Clear();
 			}
 
