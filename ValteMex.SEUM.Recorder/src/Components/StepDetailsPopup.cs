@@ -78,9 +78,9 @@ namespace ValteMex.SEUM.Recorder.Components
                 this.Close();
             }
 
-            bool processCmdKey = base.ProcessDialogKey(keyData);
+            bool keyHandled = base.ProcessDialogKey(keyData);
 
-            if (!processCmdKey)
+            if (!keyHandled)
             {
                 // When the base does not handle the key, focus cycles among the inner control's
                 // children. Shift reverses the direction.
@@ -92,7 +92,7 @@ namespace ValteMex.SEUM.Recorder.Components
                 }
             }
 
-            return processCmdKey;
+            return keyHandled;
         }
 
         /// <summary>
